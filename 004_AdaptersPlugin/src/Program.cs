@@ -1,0 +1,76 @@
+using AdaptersPluginMef.Contract;
+using System;
+using System.Linq;
+using static AdaptersPlugin.Helpers.Helpers;
+using Newtonsoft.Json;
+using System.Reflection;
+using AdaptersPlugin;
+
+namespace AdaptersPlugin
+{
+	class Program
+	{
+		/// <summary>
+		/// Relative to the working directory; ignored under a debugger, where PluginManager uses
+		/// "plugins".
+		/// </summary>
+		private static readonly string _pluginFolder = @"..\..\..\Plugins\";
+		private static PluginManager _app;
+
+
+		static void Main(string[] args)
+		{
+			_app = new PluginManager(_pluginFolder);
+			_app.LoadPlugins();
+			PrintPluginInfo();
+			Console.ReadKey();
+		}
+
+		/// <summary>
+		/// Prints info about any plugins that are loaded
+		/// </summary>
+		private static void PrintPluginInfo()
+		{
+			// Throws if LoadPlugins failed and left Plugins null.
+			Console.WriteLine(string.Format("{0} plugin(s) loaded..", _app.Plugins.Count));
+			Console.WriteLine("Displaying plugin info...");
+			Console.WriteLine();
+
+			foreach (var p in _app.Plugins)
+			{
+				Console.WriteLine("----------------------------------------");
+				Console.WriteLine("Name: " + p.Metadata.PluginName);
+				Console.WriteLine("Description: " + p.Metadata.Description);
+				Console.WriteLine("Version: " + p.Metadata.Version);
+
+				var settings = p.Value.GetSettings();
+				var methods = p.Value.GetType().GetMethods();
+
+
+				var fields = p.Value.GetSettings().GetType().GetFields().Select(x => new { Name = x.Name, Type = x.FieldType.FullName, Value = x.GetValue(settings)}).ToList();
+				Console.WriteLine(JsonConvert.SerializeObject(fields));
+
+				// Every loaded plug-in must have a public parameterless DoPairing method, or mi1
+				// is null and Invoke throws.
+				var mi1 = p.Value.GetType().GetMethod("DoPairing");
+				var result = mi1.Invoke(p.Value, null);
+
+				var restmethod = methods.Where(x => x.IsDefined(typeof(RestInvokableAttribute), true)).ToList();
+				var restmethodpar = restmethod.Select(x => new { Name = x.Name, Parameters = x.GetParameters() }).ToList();
+				Console.WriteLine(JsonConvert.SerializeObject(restmethodpar));
+
+				// Started only when enabled and never stopped before the process exits.
+				if (settings.Enabled)
+					p.Value.Start();
+
+				Console.WriteLine(JsonConvert.SerializeObject(restmethod));
+
+
+				// TypeNameHandling.Auto adds $type entries when a runtime type differs from the
+				// declared one.
+				var json = JsonConvert.SerializeObject(settings, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto });
+				Console.WriteLine(json);
+			}
+		}
+	}
+}
