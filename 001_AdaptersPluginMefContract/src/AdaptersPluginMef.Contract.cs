@@ -30,13 +30,16 @@ namespace AdaptersPluginMef.Contract
         Init,
         Running,
         Error,
+        UNDEFINED,
+        WAITING_FOR_CLIENT,
     }
 
     public enum PluginStatusEventType
     {   COMPLETED,
         SETTINGS_CHANGED,
-        STATUS_CHANGED 
-         
+        STATUS_CHANGED,
+        STARTED,
+        FORGET_HMAC
     }
 
     public delegate void PluginStatusOccured(object sender, PluginStatusEventArgs e);

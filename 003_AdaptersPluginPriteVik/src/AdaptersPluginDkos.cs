@@ -139,7 +139,7 @@ namespace AdaptersPlugin.PriteVik
             switch (priteVikServer.GetState())
             {
                 case ServerState.RUNNING:
-                    return PluginStatus.RUNNING;
+                    return PluginStatus.Running;
 
                 case ServerState.STOPPED:
                     return PluginStatus.UNDEFINED;
@@ -172,6 +172,9 @@ namespace AdaptersPlugin.PriteVik
             }
             throw new Exception("Timeout");
         }
+
+        /// <summary>The host's pairing call: pairing a POS client is trusted mode.</summary>
+        public string DoPairing() => EnableTrustedMode();
 
         private void CheckRunning()
         {

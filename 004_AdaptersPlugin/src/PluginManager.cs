@@ -1,4 +1,5 @@
 using AdaptersPluginMef.Contract;
+using AdaptersPlugin.Helpers;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;

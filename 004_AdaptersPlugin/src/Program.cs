@@ -14,7 +14,7 @@ namespace AdaptersPlugin
 		/// Relative to the working directory; ignored under a debugger, where PluginManager uses
 		/// "plugins".
 		/// </summary>
-		private static readonly string _pluginFolder = @"..\..\..\Plugins\";
+		private static readonly string _pluginFolder = System.IO.Path.Combine("..", "..", "..", "Plugins");
 		private static PluginManager _app;
 
 
@@ -22,8 +22,24 @@ namespace AdaptersPlugin
 		{
 			_app = new PluginManager(_pluginFolder);
 			_app.LoadPlugins();
+			LoadPluginSettings();
 			PrintPluginInfo();
-			Console.ReadKey();
+			if (!Console.IsInputRedirected)
+				Console.ReadKey();
+		}
+
+		/// <summary>
+		/// Gives each plug-in the settings of the JSON file named after it beside the plug-ins, when
+		/// there is one.
+		/// </summary>
+		private static void LoadPluginSettings()
+		{
+			foreach (var p in _app.Plugins ?? new())
+			{
+				var file = System.IO.Path.Combine(_pluginFolder, p.Metadata.PluginName + ".json");
+				if (System.IO.File.Exists(file))
+					_app.SetSettings(p.Metadata.PluginName, System.IO.File.ReadAllText(file));
+			}
 		}
 
 		/// <summary>
@@ -50,20 +66,27 @@ namespace AdaptersPlugin
 				var fields = p.Value.GetSettings().GetType().GetFields().Select(x => new { Name = x.Name, Type = x.FieldType.FullName, Value = x.GetValue(settings)}).ToList();
 				Console.WriteLine(JsonConvert.SerializeObject(fields));
 
-				// Every loaded plug-in must have a public parameterless DoPairing method, or mi1
-				// is null and Invoke throws.
+				// Pairing needs a running plug-in.
+				if (settings.Enabled)
+					p.Value.Start();
+
 				var mi1 = p.Value.GetType().GetMethod("DoPairing");
-				var result = mi1.Invoke(p.Value, null);
+				try
+				{
+					var result = mi1?.Invoke(p.Value, null);
+					Console.WriteLine("Pairing: " + result);
+				}
+				catch (TargetInvocationException ex)
+				{
+					Console.WriteLine("Pairing failed: " + ex.InnerException?.Message);
+				}
+				Console.WriteLine("Status: " + p.Value.GetStatus());
 
 				var restmethod = methods.Where(x => x.IsDefined(typeof(RestInvokableAttribute), true)).ToList();
 				var restmethodpar = restmethod.Select(x => new { Name = x.Name, Parameters = x.GetParameters() }).ToList();
 				Console.WriteLine(JsonConvert.SerializeObject(restmethodpar));
 
-				// Started only when enabled and never stopped before the process exits.
-				if (settings.Enabled)
-					p.Value.Start();
-
-				Console.WriteLine(JsonConvert.SerializeObject(restmethod));
+				Console.WriteLine(JsonConvert.SerializeObject(restmethod.Select(x => x.Name)));
 
 
 				// TypeNameHandling.Auto adds $type entries when a runtime type differs from the

@@ -10,6 +10,9 @@ namespace PriteVik
         SuspendRequested = 2,
         Stopped = 3,
         Suspended = 4,
-        Error = 5
+        Error = 5,
+        FORGOT_HMAC = 6,
+        RUNNING = Running,
+        STOPPED = Stopped
     }
 }
