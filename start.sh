@@ -3,6 +3,7 @@
 # Plug-in settings are read from 004_AdaptersPlugin/Plugins/<PluginName>.json.
 set -euo pipefail
 cd "$(dirname "$0")"
+shopt -s nullglob
 for s in stubs/*/setup.sh; do bash "$s"; done
 dotnet build CashDevice.slnx >/dev/null
 cd 004_AdaptersPlugin/bin/Debug/net10.0
