@@ -44,9 +44,9 @@ namespace BRITEVEX.selftest
 			process.StartInfo.RedirectStandardOutput = true;
 			process.StartInfo.RedirectStandardError = true;
 			process.StartInfo.FileName = processName;
-			// The test name is quoted twice so that names with spaces, such as "test_USB CLS",
-			// stay one argument after the outer quoting is removed.
-			process.StartInfo.Arguments = string.Format(baseArguments,Quoted(Quoted(testName)));
+			// The test name stays one argument even with spaces, such as "test_USB CLS": on Linux
+			// the script gets it directly, through plink it is quoted twice for the remote shell.
+			process.StartInfo.Arguments = Info.IsLinux ? Quoted(testName) : string.Format(baseArguments,Quoted(Quoted(testName)));
 
 			process.Start();
 
