@@ -233,7 +233,7 @@ namespace AdapterPlugin.Dws
         /// </summary>
         private void DwsClient_UserMessageChanged(object sender, EventArgs e)
         {
-            pluginStatusOccuredEvent?.Invoke(this, new AdaptersPluginMef.Contract.PluginStatusEventArgs("DWS", AdaptersPluginMef.Contract.PluginStatusEventType.OperationalStatusChanged));
+            pluginStatusOccuredEvent?.Invoke(this, new AdaptersPluginMef.Contract.PluginStatusEventArgs("DWS", AdaptersPluginMef.Contract.PluginStatusEventType.STATUS_CHANGED));
         }
         #endregion
 
@@ -330,7 +330,7 @@ namespace AdapterPlugin.Dws
                 _parameters.Enabled = true;
                 MQTTBrokerRestart();
                 // SettingsChanged tells the host to persist the new token and Enabled flag.
-                pluginStatusOccuredEvent?.Invoke(this, new AdaptersPluginMef.Contract.PluginStatusEventArgs("DWS", AdaptersPluginMef.Contract.PluginStatusEventType.SettingsChanged));
+                pluginStatusOccuredEvent?.Invoke(this, new AdaptersPluginMef.Contract.PluginStatusEventArgs("DWS", AdaptersPluginMef.Contract.PluginStatusEventType.SETTINGS_CHANGED));
                 return _parameters.Token;
             }
             else
@@ -338,6 +338,8 @@ namespace AdapterPlugin.Dws
                 throw new Exception("DoAssociation error");
             }
         }
+
+        public string DoPairing() => DoAssociation();
         #endregion
         #region DWS catalog action
 
@@ -386,7 +388,7 @@ namespace AdapterPlugin.Dws
                             _parameters.MQTTUrl = MQTTUrl;
                             _parameters.MQTTPort = MQTTPort;
 
-                            pluginStatusOccuredEvent?.Invoke(this, new AdaptersPluginMef.Contract.PluginStatusEventArgs("DWS", AdaptersPluginMef.Contract.PluginStatusEventType.SettingsChanged));
+                            pluginStatusOccuredEvent?.Invoke(this, new AdaptersPluginMef.Contract.PluginStatusEventArgs("DWS", AdaptersPluginMef.Contract.PluginStatusEventType.SETTINGS_CHANGED));
                         }
                     }
                     // A successful check clears any earlier error shown to the user.
@@ -397,7 +399,7 @@ namespace AdapterPlugin.Dws
                     // A refused token disables the plugin and tells the host to save that, before
                     // the checker stops the plugin.
                     _parameters.Enabled = false;
-                    pluginStatusOccuredEvent?.Invoke(this, new AdaptersPluginMef.Contract.PluginStatusEventArgs("DWS", AdaptersPluginMef.Contract.PluginStatusEventType.SettingsChanged));
+                    pluginStatusOccuredEvent?.Invoke(this, new AdaptersPluginMef.Contract.PluginStatusEventArgs("DWS", AdaptersPluginMef.Contract.PluginStatusEventType.SETTINGS_CHANGED));
                 }
 
                 return topState;

@@ -24,7 +24,9 @@ namespace AdaptersPlugin
 			_app.LoadPlugins();
 			LoadPluginSettings();
 			PrintPluginInfo();
-			if (!Console.IsInputRedirected)
+			if (Console.IsInputRedirected)
+				Console.In.Read();
+			else
 				Console.ReadKey();
 		}
 

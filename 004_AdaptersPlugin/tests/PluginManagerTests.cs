@@ -204,6 +204,7 @@ namespace AdaptersPlugin.Tests
                 RedirectStandardInput = true,
             };
             using var p = Process.Start(psi);
+            p.StandardInput.Close(); // the host waits for input before it ends
             var output = p.StandardOutput.ReadToEnd();
             Assert.IsTrue(p.WaitForExit(60000));
             return output;

@@ -88,8 +88,9 @@ public struct XfsCapabilities
     }
 };
 
-struct TransactionStatus
+public struct TransactionStatus
 {
+    internal TransactionStatus(IntPtr data) { this = (TransactionStatus)Marshal.PtrToStructure(data, typeof(TransactionStatus)); }
     internal uint currentTransaction;
     internal uint currentOperation;
     internal uint cashAtBezel;
@@ -100,8 +101,9 @@ struct TransactionStatus
 };
 
 [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 2)]
-struct XfsCashOrder
+public struct XfsCashOrder
 {
+    internal XfsCashOrder(IntPtr data) { this = (XfsCashOrder)Marshal.PtrToStructure(data, typeof(XfsCashOrder)); }
     public XfsCurrency Currency;
     public XfsDenomination Denomination;
 
@@ -233,7 +235,7 @@ struct XfsCashUnit
 };
 
 [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Size = 8)]
-struct XfsCurrency
+public struct XfsCurrency
 {
     [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
     char[] currencyCode;
@@ -501,9 +503,12 @@ struct SimplifiedPcu
 /// Sets or gets information on supported denominations
 /// </summary>
 [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 2)]
-struct XfsDenominationInfo
+public struct XfsDenominationInfo
 {
-    public XfsCashType CashType;
+    public XfsDenominationInfo(ref XfsDenominationInfo info) { this = info; }
+    internal XfsCashType cashType;
+    public BNRNativeWrapper.CashUnit.CashType CashType { get { return new BNRNativeWrapper.CashUnit.CashType(cashType); } }
+    public XfsDenominationInfo ToStruct() { return this; }
     UInt32 _enabled;
     public UInt32 SecurityLevel; // 0,1,3,5,7
     public char StudyVersion;
@@ -567,17 +572,18 @@ struct LogicalCashUnitList
 };
 
 [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Size = 8)]
-struct XfsDenominationItem
+public struct XfsDenominationItem
 {
-    UInt32 unit;
-    UInt32 count;
+    public XfsDenominationItem(int count, int unit) { this.unit = unit; this.count = count; }
+    int unit;
+    int count;
 
-    public uint Unit
+    public int Unit
     {
         get { return unit; }
         set { unit = value; }
     }
-    public uint Count
+    public int Count
     {
         get { return count; }
         set { count = value; }

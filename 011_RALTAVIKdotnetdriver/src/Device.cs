@@ -132,7 +132,7 @@ namespace RALTAVIK.dotnet.driver
         #region METHOD
 
         /// <summary>
-        /// The cancel flag is read by Dispense and Empty while they wait. COMMAND_DONE sets
+        /// The cancel flag is read by Dispense and Empty while they wait. IDLING sets
         /// _cancelCompletedEvent while the flag is set, and this method waits for it for up to
         /// 10000 ms. The device is disabled and the flag cleared whether or not that wait succeeds.
         /// </summary>
@@ -252,7 +252,7 @@ namespace RALTAVIK.dotnet.driver
                 {
                     _device.DispenseBills(note.Denomination.Value, note.Count);
                     _operationCompletedEvent.Reset();
-                    // This waits for COMMAND_DONE from the device event handler for up to 120000
+                    // This waits for IDLING from the device event handler for up to 120000
                     // ms. A timeout or a pending cancel stops the dispense on the device and ends
                     // the loop after this denomination's count is updated.
                     if (!_operationCompletedEvent.WaitOne(TimeoutOperationTable[_operationType]) || _cancelRequest)
@@ -384,7 +384,7 @@ namespace RALTAVIK.dotnet.driver
         }
 
         /// <summary>
-        /// Each pass opens the device and then sleeps until _resumeThreadDevice is set. A BROKEN
+        /// Each pass opens the device and then sleeps until _resumeThreadDevice is set. A COMMUNICATION_ERROR
         /// status sets it to trigger a reopen, and StopThreadDevice sets it to exit. Open failures
         /// are logged and the thread waits again.
         /// </summary>
@@ -540,12 +540,13 @@ namespace RALTAVIK.dotnet.driver
             _lastEventCode = code;
             switch (code)
             {
-                case EventCode.BILL_REJECTED_CERTO:
+                case EventCode.REJECT_UNKNOWN:
+                case EventCode.REJECT_FULL:
                     {
                         OnIntermediateOccuredEvent(new OperationEventArgs(-1, OperationType.NONE, IntermediateEvent.NOTE_REJECTED, ErrorCode.UnknowNoteTyoe, data), _cashUnitType);
                         break;
                     }
-                case EventCode.COMMUNICATION_BROKEN:
+                case EventCode.REMOVE_FROM_INLET:
                     {
                         OnIntermediateOccuredEvent(new OperationEventArgs(-1, OperationType.NONE, IntermediateEvent.GENERIC_ERROR, ErrorCode.UnhandledErrorFromMonitor, "NOTE_REMOVE_FROM_INLET"), _cashUnitType);
                         break;
@@ -566,20 +567,20 @@ namespace RALTAVIK.dotnet.driver
                             ErrorCode.UnhandledErrorFromMonitor, data != null && data is NoteData ? ((NoteData)data).ToLanviLinType() : data), _cashUnitType);
                         break;
                     }
-                case EventCode.BILL_ACCEPTED:
-                case EventCode.BILL_STACKED:
+                case EventCode.ESCROW_TO_RECYCLER:
+                case EventCode.ESCROW_TO_CASHBOX:
                     {
                         // Accepted or stacked notes are tagged CASH_IN only while a cash-in is in
                         // progress, and NONE otherwise.
                         OnIntermediateOccuredEvent(new OperationEventArgs(-1, _operationType == OperationType.CASH_IN ? OperationType.CASH_IN : OperationType.NONE, IntermediateEvent.NOTE_INSERTED, ErrorCode.UnhandledErrorFromMonitor, data != null && data is NoteData ? ((NoteData)data).ToLanviLinType() : data), _cashUnitType);
                         break;
                     }
-                case EventCode.BILL_RECYCLING:
+                case EventCode.RECYCLER_TO_CUSTOMER:
                     {
                         OnIntermediateOccuredEvent(new OperationEventArgs(-1, OperationType.DISPENSE, IntermediateEvent.NOTE_PRESENTED, ErrorCode.UnhandledErrorFromMonitor, data != null && data is NoteData ? ((NoteData)data).ToLanviLinType() : data), _cashUnitType);
                         break;
                     }
-                case EventCode.COMMAND_DONE:
+                case EventCode.IDLING:
                     {
                         // Both Dispense and Empty wait on _operationCompletedEvent. The cancel
                         // event is only signalled while a cancel is pending.
@@ -588,7 +589,7 @@ namespace RALTAVIK.dotnet.driver
                             _cancelCompletedEvent.Set();
                         break;
                     }
-                case EventCode.DISPENSE_ERROR:
+                case EventCode.MISSING_NOTE_REPORT:
                     {
                         // For this event code, data is expected to be a List<NoteData>. Any other
                         // type throws on the cast.
@@ -610,7 +611,7 @@ namespace RALTAVIK.dotnet.driver
             Log.Log.WriteLine($"StatusOccured_Event: online={isOnline} statusCode=[{status.ToString()} - {(value is uint ? ", value=0x" + ((uint)value).ToString("X") : value.ToString())}]");
             switch (status)
             {
-                case StatusCode.UPDATED:
+                case StatusCode.STATUS_UPDATE:
                     {
                         if (value is StatusData)
                         {
@@ -621,7 +622,7 @@ namespace RALTAVIK.dotnet.driver
                     }
                 // A broken link closes the port, marks the device UNAVAILABLE with a CLOSED part,
                 // and wakes the device thread so it runs DeviceInit again.
-                case StatusCode.BROKEN:
+                case StatusCode.COMMUNICATION_ERROR:
                     {
                         Log.Log.WriteLine($"Closing port");
                         System.Diagnostics.Debug.WriteLine("Closeing port");
@@ -715,7 +716,7 @@ namespace RALTAVIK.dotnet.driver
                 if (statusData.Status.HasStatus(StatusFlags.RESETTING))
                     _status.DevicePartStatusList.Add(new DevicePart("RESETTING", "ERROR", true, _cashUnitType));
 
-                if (statusData.JamLocation != JamLocation.NONE)
+                if (statusData.JamLocation != JamLocationType.NO_JAM_DETECT)
                     _status.DevicePartStatusList.Add(new DevicePart(statusData.JamLocation.ToString(), "ERROR", true, _cashUnitType));
             }
             catch (Exception ex)

@@ -27,6 +27,8 @@ namespace BNRNativeWrapper
         BccInserted = 3001,
         SubCashin = 3000,
         InputRefused = 6209,
+        InputBillAcknowledge = SubCashin,
+        Execute = 3002,
     }
 
     /// <summary>
@@ -53,7 +55,9 @@ namespace BNRNativeWrapper
         MixTable = 6042,
         MixDenom = 6043,
         MinBills = 6044,
-        OptimumChange = 6064
+        OptimumChange = 6064,
+        OptimiseMagazinesUse = MixAlgorithm,
+        MinimumNotesDispensed = MinBills
     }
 
     public enum AntiFishingLevel
@@ -164,7 +168,37 @@ namespace BNRNativeWrapper
         Successful = 0,
 
         // 상기값이 아니다.
-        NotUsed = -1
+        NotUsed = -1,
+
+        // The names the device layer reads; each shares the value of the code it stands for.
+        WFS_SUCCESS = Success,
+        XFS4_ERR_OK = Success,
+        WFS_ERR_CANCELED = Canceled,
+        XFS4_ERR_CANCELLED = Canceled,
+        WFS_ERR_HARDWARE_ERROR = HardwareError,
+        XFS4_ERR_HARDWARE = HardwareError,
+        XFS4_ERR_NOT_SUPP = NotSupported,
+        XFS4_ERR_USER_ERROR = UserError,
+        XFS4_ERR_INVALID_DATA = ParameterInvalid,
+        XFS4_ERR_SEQUENCE = Illegal,
+        XFS4_ERR_CONNECTION = NoHardware,
+        XFS4_ERR_FILEIO = 1005,
+        XFS4_ERR_MANIP = 1019,
+        XFS4_ERR_TIMEOUT = 1014,
+        WFS_ERR_DISP_SHUTTERTIMEOUT = XFS4_ERR_TIMEOUT,
+        XFS4_ERR_ALIGN = 1024,
+        BNR_XFS4_ERR_BILL_JAM = CashDeviceError,
+        BNR_XFS4_ERR_CASHU_MISSING = CashUnitError,
+        BNR_XFS4_ERR_INVALID_CURRENCY = InvalidCurrency,
+        BNR_XFS4_ERR_NOT_DISPENSABLE = NotDispensable,
+        BNR_XFS4_ERR_TOO_MANY_ITEMS = TooManyBills,
+        WFS_ERR_DISP_TOOMANYITEMS = TooManyBills,
+        BNR_XFS4_ERR_BILL_TAKEN = 6090,
+        BNR_XFS4_ERR_CASH_FULL = 6075,
+        BNR_XFS4_ERR_CASHBOX_NOT_FITTED = 6076,
+        BNR_XFS4_ERR_CASHBOX_REMOVED = 6077,
+        BNR_XFS4_ERR_COUNT_CONFIRM = 6078,
+        BNR_XFS4_ERR_COUNT_FAILED = 6079
     }
 
     /// <summary>
@@ -178,15 +212,22 @@ namespace BNRNativeWrapper
 
         UserError = 6175,
 
-        HardwareError = 6174
+        HardwareError = 6174,
 
+        Connected = OnLine,
+        WrongMachineConfiguration = 6176,
+        UnderAforceLoading = 6177,
+        RecoveryNeeded = 6178
     }
 
     public enum EnableDenomination
     {
         False = 0,
 
-        True = 1
+        True = 1,
+
+        NonDispensable = False,
+        Dispensable = True
     }
 
     /// <summary>
@@ -213,6 +254,10 @@ namespace BNRNativeWrapper
         CashUnitStop = 6183,
 
         CashUnitUnknown = 6184,
+
+        Active = Ok,
+        DispenserNotEmpty = 6188,
+        StatusUnknown = CashUnitUnknown,
     }
 
     /// <summary>

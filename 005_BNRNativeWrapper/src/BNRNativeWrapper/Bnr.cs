@@ -25,7 +25,7 @@ namespace BNRNativeWrapper
     /// The delegates are created once and reused by Open and OpenWithSerialNr, so the driver always
     /// receives the same instances that these fields keep alive.
     /// </summary>
-    public Bnr()
+    public unsafe Bnr()
     {
       _operationCompleteCallback = NativeOperationCompletedCb;
       _statusCallback = new NativeStatusOccured(NativeStatusOccuredCb);
@@ -296,7 +296,7 @@ namespace BNRNativeWrapper
 
     /// <summary>
     /// The marshalled cash unit is handed over as two pointers into the same buffer: one 4 bytes
-    /// in, and one 20758 bytes after that. These offsets must match the layout that
+    /// in, and one at the physical unit list. These offsets must match the layout that
     /// XfsCashUnit.ToUnmanagedStruct writes.
     /// </summary>
     public void ConfigureCashUnit(CashUnit.CashUnit cashUnit)
@@ -304,7 +304,7 @@ namespace BNRNativeWrapper
       IntPtr pCashUnit = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(XfsCashUnit)));
       cashUnit.ToUnmanagedStruct(pCashUnit);
       int offset = 4;
-      int offset2 = 20758 + offset;
+      int offset2 = (int)Marshal.OffsetOf(typeof(XfsCashUnit), "PhysicalCashUnitList");
 
       int result = NativeLibWrapper.bnr_ConfigureCashUnit((uint)cashUnit.TransportCount, pCashUnit + offset, pCashUnit + offset2);
 
@@ -372,9 +372,7 @@ namespace BNRNativeWrapper
 
       XfsDispenseRequest dr = new XfsDispenseRequest();
       dr.MixNumber = (uint)algorithm;
-      // The amount is cast to uint, so a negative amount reaches the driver as a large positive
-      // value.
-      dr.Denomination.Amount = (uint)amount;
+      dr.Denomination.Amount = amount;
       dr.Currency.CurrencyCode = currencyCode;
 
       IntPtr pDr = Marshal.AllocHGlobal(Marshal.SizeOf(dr));
@@ -432,7 +430,7 @@ namespace BNRNativeWrapper
 
       XfsDispenseRequest dr = new XfsDispenseRequest();
       dr.MixNumber = (uint)algorithm;
-      dr.Denomination.Amount = (uint)amount;
+      dr.Denomination.Amount = amount;
       dr.Currency.CurrencyCode = currencyCode;
 
       IntPtr pDr = Marshal.AllocHGlobal(Marshal.SizeOf(dr));
@@ -603,7 +601,7 @@ namespace BNRNativeWrapper
       IntPtr pCashUnit = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(XfsCashUnit)));
       cashUnit.ToUnmanagedStruct(pCashUnit);
       int offset = 4;
-      int offset2 = 20758 + offset;
+      int offset2 = (int)Marshal.OffsetOf(typeof(XfsCashUnit), "PhysicalCashUnitList");
       int result = NativeLibWrapper.bnr_UpdateCashUnit((uint)cashUnit.TransportCount, pCashUnit + offset, pCashUnit + offset2);
 
       if (result != 0)

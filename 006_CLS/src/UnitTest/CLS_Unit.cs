@@ -399,7 +399,7 @@ namespace UnitTest
                 Log.WriteLine("Denominating...");
                 // Denominate runs before the real dispense; notDispensed is passed by ref to both
                 // calls, so after the second call it holds what that call reports.
-                _device.Denominate(amount, "EUR", ref notDispensed);
+                _device.Denominate(amount, "EUR", out notDispensed);
                 Log.WriteLine("Requesting dispense of: {0:d}", amount);
                 _device.Dispense(amount, ref notDispensed);
                 Log.WriteLine("Not dispensed: {0:d}", notDispensed);

@@ -10,7 +10,7 @@ using Fennerex.SairPro;
 using Fennerex.Utility.Platform;
 using System.Timers;
 using Fennerex.Utility;
-using MQTTnet.Client;
+using MQTTnet;
 using Helpers;
 
 /// <summary>

@@ -1,7 +1,7 @@
 using Fennerex.Components.Diagnostics;
 using Fennerex.Components.LanviLinManager;
 using MQTTnet;
-using MQTTnet.Client;
+using MQTTnet;
 using Dws.Models;
 using Newtonsoft.Json;
 using BRITEVEX.dotnet.device;
@@ -82,7 +82,7 @@ namespace DWS
 
         public override Task HandleReceivedDwsMessage(MqttApplicationMessageReceivedEventArgs obj)
         {
-            if (obj.ApplicationMessage.PayloadSegment == null)
+            if (obj.ApplicationMessage.Payload.IsEmpty)
             {
                 Logger.WriteLine("ERROR: ApplicationMessage.Payload is null");
                 return Task.CompletedTask;
@@ -90,7 +90,7 @@ namespace DWS
 
             Logger.WriteLine("### RECEIVED APPLICATION MESSAGE ###");
             Logger.WriteLine("+ Topic = " + obj.ApplicationMessage.Topic);
-            Logger.WriteLine("+ Payload = " + System.Text.Encoding.UTF8.GetString(obj.ApplicationMessage.PayloadSegment.ToArray()));
+            Logger.WriteLine("+ Payload = " + obj.ApplicationMessage.ConvertPayloadToString());
             Logger.WriteLine(string.Format("+ QoS = {0}", obj.ApplicationMessage.QualityOfServiceLevel));
             Logger.WriteLine(string.Format("+ Retain = {0}", obj.ApplicationMessage.Retain));
             Logger.WriteLine("");
@@ -98,7 +98,7 @@ namespace DWS
             DwsCtrl cmd = new DwsCtrl();
             try
             {
-                var payload = System.Text.Encoding.UTF8.GetString(obj.ApplicationMessage.PayloadSegment.ToArray());
+                var payload = obj.ApplicationMessage.ConvertPayloadToString();
 
                 Logger.WriteLine("Received message topic:{0} payload: {1}", obj.ApplicationMessage.Topic, payload);
                 cmd = JsonConvert.DeserializeObject<DwsCtrl>(payload);
@@ -286,7 +286,7 @@ namespace DWS
         private void HandleLogUpload(string token, string url)
         {
             List<String> locations = new List<string>();
-            locations.Add(System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "log\\*"));
+            locations.Add(System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "log", "*"));
             if (Fennerex.Utility.Platform.Info.IsLinux)
             {
                 locations.Add("/var/log");

@@ -1,7 +1,7 @@
 using Fennerex.Components.Diagnostics;
 using Fennerex.Utility.Platform;
 using MQTTnet;
-using MQTTnet.Client;
+using MQTTnet;
 using Newtonsoft.Json;
 using System.Net.Http;
 using System.Net.Http.Headers;

@@ -110,7 +110,7 @@ namespace EBDSProtocol
                 Helpers.Log.Log.WriteLine(
                     DEBUGLOGLEVEL,
                     "SendData [ctrl={0}]: [{1}]",
-                    ((MessageType)(packet[3] & 0xF0)).ToString(),
+                    ((MessageType)(packet[2] & 0xF0)).ToString(),
                     EbdsPacket.ToHexString(packet));
 
                 // A write that takes longer than 100 ms throws TimeoutException to the caller,

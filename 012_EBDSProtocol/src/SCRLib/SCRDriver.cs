@@ -816,17 +816,17 @@ namespace SCRLib
 
             }
 
-            // Handlers run asynchronously through BeginInvoke, so subscribers are called on
+            // Handlers run asynchronously through Task.Run, so subscribers are called on
             // another thread and are not awaited. Status updates reach them only when the online
             // state or jam status changed.
             if (onlinechanged)
-                StatusOccuredEvent?.BeginInvoke(code, data, isOnline, null, null);
+                System.Threading.Tasks.Task.Run(() => StatusOccuredEvent?.Invoke(code, data, isOnline));
         }
 
         private void OnIntermediateOccuredEvent(EventCode code, object data)
         {
             global::Helpers.Log.Log.WriteLine("OnIntermediateOccuredEvent eventcode:{0}, data:{1}", code.ToString(), data is NoteData ? (data as NoteData).ToString() : data);
-            IntermediateOccuredEvent?.BeginInvoke(code, data, null, null);
+            System.Threading.Tasks.Task.Run(() => IntermediateOccuredEvent?.Invoke(code, data));
         }
 
         public void SetupDevice()

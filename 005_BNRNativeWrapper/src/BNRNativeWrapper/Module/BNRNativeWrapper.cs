@@ -40,7 +40,12 @@ namespace BNRNativeWrapper.Module
         BSS_FULL            = 4,
         BSS_NOT_TESTED      = 5,
         BSS_WRONG_DENO      = 6,
-        BSS_BILLS_NOT_VALID = 7
+        BSS_BILLS_NOT_VALID = 7,
+        BillStorageStatusOK = BSS_NO_ERROR,
+        Disconnected = 8,
+        InvalidConfiguration = 9,
+        FullFailure = 10,
+        FullJammed = 11
     }
 
     /// <summary>
@@ -110,7 +115,8 @@ namespace BNRNativeWrapper.Module
         Ok            = 1,
         WrongSetting  = 2,
         WrongBills    = 3,
-        BillsNotValid = 4
+        BillsNotValid = 4,
+        OK = Ok
     }
 
     /// <summary>
@@ -488,16 +494,16 @@ namespace BNRNativeWrapper.Module
     /// <summary>
     /// Every module variant starts at offset 8, right after the 8-byte base of Id and
     /// OperationalStatus, so the variants overlap and only the one matching the module type holds
-    /// meaningful data. The 764-byte size must cover the largest variant.
+    /// meaningful data. The 544-byte size covers the largest variant, the main module's 536 bytes.
     /// </summary>
-    [StructLayout(LayoutKind.Explicit, Size = 764)]
+    [StructLayout(LayoutKind.Explicit, Size = 544)]
     internal struct ModuleStatusStruct
     {
         [FieldOffset(0)]
         public ModuleStatusBaseClassStruct Base;
 
         /// <summary>
-        /// The union members sit at the same offset, so adding a variant larger than 756 bytes
+        /// The union members sit at the same offset, so adding a variant larger than 536 bytes
         /// would need the total Size raised to match.
         /// </summary>
         [FieldOffset(8)]
@@ -575,7 +581,14 @@ namespace BNRNativeWrapper.Module
         OperationalDegraded = 3u,
         CheckingError      = 1u,
         NotOperational     = 2u,
-        Operational        = 0u
+        Operational        = 0u,
+        OK                 = Operational,
+        NotWorking         = NotOperational,
+        Unoperational      = NotOperational,
+        Poor               = OperationalDegraded,
+        Unknown            = CheckingError,
+        Good               = 5u,
+        NotInOperation     = 6u
     }
 
     public enum PositionerErrorCode
@@ -774,7 +787,7 @@ namespace BNRNativeWrapper.Module.Bundler
 
     /// <summary>
     /// With no StructLayout the C# default of sequential layout applies. Four uint fields come
-    /// first, then 26 items of 16 bytes each, for 16 + 416 = 432 bytes, which fits in the 756 bytes
+    /// first, then 26 items of 16 bytes each, for 16 + 416 = 432 bytes, which fits in the 536 bytes
     /// after the base in ModuleStatusStruct.
     /// </summary>
     [NativeCppClass]

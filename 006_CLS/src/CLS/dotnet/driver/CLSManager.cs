@@ -25,6 +25,8 @@ namespace CLS.dotnet.driver
        
         void doPolling()
         {
+            // A background worker, so a device left open does not keep the process alive.
+            Thread.CurrentThread.IsBackground = true;
             // Initial delay of 500 ms before the first poll.
             Thread.Sleep(500);
             while (!terminate)
@@ -39,9 +41,9 @@ namespace CLS.dotnet.driver
                     else if (_threadState == ThreadState.SuspendRequested)
                     {
                         Helpers.Log.Log.WriteLine("Suspended");
-                        // The worker suspends itself here and runs the next line only after Start
-                        // calls Resume; then it marks itself Running again.
-                        _pollingThread?.Suspend();
+                        // The worker waits here and runs the next line only after Start (or Stop)
+                        // lifts the request; then it marks itself Running again.
+                        while (_threadState == ThreadState.SuspendRequested && !terminate) Thread.Sleep(80);
                         Helpers.Log.Log.WriteLine("Resume");
                         _threadState = ThreadState.Running;
                     }
@@ -63,20 +65,21 @@ namespace CLS.dotnet.driver
         public void Start()
         {
             terminate = false;
+            _threadState = ThreadState.Running;
             Helpers.Log.Log.WriteLine("Start");
-            // A self-suspended worker must be resumed, since calling Start on an already started
-            // thread throws ThreadStateException.
-            if (_pollingThread.ThreadState == System.Threading.ThreadState.Suspended)
-                _pollingThread.Resume();
-            else
+            // A waiting worker resumes by itself once the state is Running, and a thread can be
+            // started only once: an ended worker is replaced, a live one is left running.
+            if (_pollingThread.ThreadState == System.Threading.ThreadState.Stopped)
+                _pollingThread = new Thread(new ThreadStart(doPolling));
+            if (_pollingThread.ThreadState == ThreadState.Unstarted)
                 _pollingThread.Start();
         }
       
         /// <summary>
         /// This method stops the polling thread and, when waiting for it,
-        /// kills the polling thread if it has not ended in time.
+        /// interrupts the polling thread if it has not ended in time.
         /// </summary>
-        /// <param name="waitforstop">Wait for the polling thread to end, aborting it after the timeout.</param>
+        /// <param name="waitforstop">Wait for the polling thread to end, interrupting it after the timeout.</param>
        
         [SecurityPermissionAttribute(SecurityAction.Demand, ControlThread = true)]
         public void Stop(bool waitforstop = true)
@@ -86,10 +89,10 @@ namespace CLS.dotnet.driver
                 terminate = true;
                 if (waitforstop)
                 {
-                    // Gives the worker up to 3000 ms to see terminate before it is aborted.
+                    // Gives the worker up to 3000 ms to see terminate before it is interrupted.
                     _pollingThread?.Join(3000);
                     if (_pollingThread.ThreadState != ThreadState.Stopped)
-                        _pollingThread.Abort();
+                        _pollingThread.Interrupt();
                 }
                 Thread.Sleep(1000);
             }

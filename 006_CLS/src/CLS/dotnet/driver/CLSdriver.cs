@@ -1413,8 +1413,8 @@ namespace CLS.dotnet.driver
         }
 
         /// <summary>
-        /// Idle, error, none and warning count as stable; any other device state means an operation
-        /// is still in progress.
+        /// Ready, error and none count as stable; any other device state means an operation is
+        /// still in progress.
         /// </summary>
         public bool IsInStableState()
         {
@@ -1425,10 +1425,9 @@ namespace CLS.dotnet.driver
             Log.Log.WriteLine($"CLS getDeviceState res={ret}, state {currentState:X}");
             Log.Log.WriteLine($"CLS IsInStableState current state: {currentState}");
 
-            return currentState == (byte)CLS_State.CLS_ST_IDLE ||
+            return currentState == (byte)CLS_State.CLS_ST_READY ||
                    currentState == (byte)CLS_State.CLS_ST_ERROR ||
-                   currentState == (byte)CLS_State.CLS_ST_NONE ||
-                   currentState == (byte)CLS_State.CLS_ST_WARNING;
+                   currentState == (byte)CLS_State.CLS_ST_NONE;
         }
 
         /// <summary>
@@ -1564,7 +1563,8 @@ namespace CLS.dotnet.driver
                     };
                 }
                 Log.Log.WriteLine($"Device CLS cash in: {(_hopperDatas[index].Value / 100f).ToString("0.00")}, level {_hopperDatas[index].Level:d} path: {pathOrCode}");
-                e = new OperationEventArgs(_operation.Id, OperationType.CashIn, IntermediateEvent.DispensingChunk,
+                onPollingOccurredEvent(c);
+                e = new OperationEventArgs(_operation.Id, OperationType.CashIn, IntermediateEvent.CashIn,
                             (ErrorCode)(-1), c);
             } else if((hopperNumberWithType & 0xF0) == 0xC0 || (hopperNumberWithType & 0xF0) == 0x80) {
                 //Acceptor - Unknown or rejected or unsorted coin 

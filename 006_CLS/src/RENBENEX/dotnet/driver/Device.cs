@@ -3,14 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Helpers.DispenseAlgorithmHelper;
-using RENBENEX.dotnet.driver.helpers;
+using CLS.dotnet.driver.helpers;
 using Helpers.Log;
 using BRITEVEX.dotnet.device;
 using BRITEVEX.dotnet.device.Configuration;
 using _CashUnitType = BRITEVEX.dotnet.device._CashUnitType;
 using Device = BRITEVEX.dotnet.device.Device;
 
-namespace RENBENEX.dotnet.driver
+namespace CLS.dotnet.driver
 {
     public sealed class Device : SingleDevice, IDisposable
     {
@@ -42,7 +42,7 @@ namespace RENBENEX.dotnet.driver
                     IsPhysical = true,
                     Name = "RE" + x.channel,
                     Route = x.Route,
-                    Status = x.Status == HopperStatus.Ok
+                    Status = x.Status == CLS_Hopper_Status.NONE
                         ? x.IsOnline && x.Route != CashUnitKind.None ? CashUnitStatus.OK : CashUnitStatus.UNDEFINED
                         : CashUnitStatus.UNDEFINED,
                     Threshold = new Threshold(0, 0, x.Full, x.FloatLevel),
@@ -79,7 +79,7 @@ namespace RENBENEX.dotnet.driver
         private AutoResetEvent _deviceReadyEvent = new AutoResetEvent(false);
         private AutoResetEvent _deviceConnectedEvent = new AutoResetEvent(false);
         private ErrorCode _lastCommandResult = (ErrorCode)(-1);
-        private RENBENEXManager _pollingThread;
+        private CLSManager _pollingThread;
 
         public override DeviceStatus DeviceStatus
         {
@@ -181,7 +181,7 @@ namespace RENBENEX.dotnet.driver
 
             _driver.PollingOccuredEvent += PollingOccured_Event;
             // The polling thread is created here but started only in Open.
-            _pollingThread = new RENBENEXManager(ref _driver);
+            _pollingThread = new CLSManager(ref _driver);
             Log.WriteLine("_pollingThread new RENBENEXManager");
         }
         public override void Open()
@@ -202,7 +202,7 @@ namespace RENBENEX.dotnet.driver
 
                     var res = _driver.Open();
                     Log.WriteLine("driver.Open retcode: {0}", res);
-                    if (res != RENBENEX_eventCode.RET_NO_ERROR)
+                    if (res != CLS_eventCode.RET_SUCCESS)
                     {
                         _status.Status = DeviceStatusCode.Fault;
                         _status.DevicePartStatusList.Add(new DevicePart("CLOSED", "ERROR", true, _cashUnitType));
@@ -222,11 +222,11 @@ namespace RENBENEX.dotnet.driver
 
                         // Only an API-not-started result leads to a retry. Any other error marks
                         // the device Fault, flags offline hoppers, and still lets Open finish.
-                        if (res == RENBENEX_eventCode.RET_ERROR_API_NOT_STARTED)
+                        if (res == CLS_eventCode.RET_ERROR_API_NOT_STARTED)
                         {
                             throw new Exception(String.Format("UpdateUnitData error res: {0}", res));
                         }
-                        if (res != RENBENEX_eventCode.RET_NO_ERROR)
+                        if (res != CLS_eventCode.RET_SUCCESS)
                         {
                             Log.WriteLine("UpdateUnitData error retcode {0:X}", res);
                             _status.Status = DeviceStatusCode.Fault;
@@ -319,11 +319,11 @@ namespace RENBENEX.dotnet.driver
             int attemp = 40;
 
             Log.WriteLine("Device status {0} {1}", opDescription, _driver.State.ToString());
-            if (_driver.State == RENBENEX_State.RENBENEX_ST_ERROR) throw new Exception(string.Format("device not ready for {0}", opDescription));
+            if (_driver.State == CLS_State.CLS_ST_ERROR) throw new Exception(string.Format("device not ready for {0}", opDescription));
 
             // CashInEnd is sent only while the device is accepting or inserting coins. In any
             // other state that is not an error, the call is a no-op.
-            if (_driver.State != RENBENEX_State.RENBENEX_ST_ACCEPTANCE && _driver.State != RENBENEX_State.RENBENEX_ST_INSERTION)
+            if (_driver.State != CLS_State.CLS_ST_ACCEPTANCE && _driver.State != CLS_State.CLS_ST_INSERTION)
             {
                 Log.WriteLine("INFO - the {0} process has been skipped ;)", opDescription);
             }
@@ -620,7 +620,7 @@ namespace RENBENEX.dotnet.driver
             List<CashCount> listCashCountNotDispensed = new List<CashCount>();
 
             var err = _driver.UpdateUnitData();
-            if (err != RENBENEX_eventCode.RET_NO_ERROR)
+            if (err != CLS_eventCode.RET_SUCCESS)
             {
                 throw new Exception(string.Format("ERROR - the DISPENSE process on RENBENEX, has timed out!"));
             }
@@ -848,7 +848,7 @@ namespace RENBENEX.dotnet.driver
                     _driver.Close();
                     _opened = false;
                 }
-                else if (e.StatusChanged == StatusChanged.DriverStatus && e.Data is RENBENEX_State)
+                else if (e.StatusChanged == StatusChanged.DriverStatus && e.Data is CLS_State)
                 {
                     // Reaching a stable state releases anyone waiting in Close, Empty or Reset.
                     if (_driver.IsInStableState())
@@ -856,15 +856,15 @@ namespace RENBENEX.dotnet.driver
                         _autoResetReadyEvent.Set();
                         _resetEvent.Set();
                     }
-                    if ((RENBENEX_State)e.Data == RENBENEX_State.RENBENEX_ST_ERROR) _status.Status = DeviceStatusCode.Warning;
-                    if ((RENBENEX_State)e.Data == RENBENEX_State.RENBENEX_ST_READY)
+                    if ((CLS_State)e.Data == CLS_State.CLS_ST_ERROR) _status.Status = DeviceStatusCode.Warning;
+                    if ((CLS_State)e.Data == CLS_State.CLS_ST_READY)
                     {
                         _status.Status = DeviceStatusCode.Normal;
                         _status.DevicePartStatusList.Remove("MECH", _cashUnitType);
                         _status.DevicePartStatusList.Remove("MAIN_SYSTEM", _cashUnitType);
                         _status.DevicePartStatusList.Remove("CLOSED", _cashUnitType);
 
-                        var hoppers = _driver.HopperDatas.Where(x => x.Status != HopperStatus.Ok);
+                        var hoppers = _driver.HopperDatas.Where(x => x.Status != CLS_Hopper_Status.NONE);
 
                         foreach (var hop in hoppers)
                         {
@@ -875,7 +875,7 @@ namespace RENBENEX.dotnet.driver
                     else
                         _deviceReadyEvent.Reset();
 
-                    Log.WriteLine("Change DeviceStatusCode {0} [RENBENEX_State: {1}]", _status.Status.ToString(), ((RENBENEX_State)e.Data).ToString());
+                    Log.WriteLine("Change DeviceStatusCode {0} [RENBENEX_State: {1}]", _status.Status.ToString(), ((CLS_State)e.Data).ToString());
                     // Data is replaced with the aggregated status before forwarding, so listeners
                     // receive DeviceStatus and not the raw value.
                     e.Data = _status;
@@ -970,7 +970,7 @@ namespace RENBENEX.dotnet.driver
         {
             // The states NONE and READY count as ready straight away. Otherwise this waits for the
             // READY event from polling.
-            if ((_driver.State == RENBENEX_State.RENBENEX_ST_NONE || _driver.State == RENBENEX_State.RENBENEX_ST_READY) || _deviceReadyEvent.WaitOne(msec))
+            if ((_driver.State == CLS_State.CLS_ST_NONE || _driver.State == CLS_State.CLS_ST_READY) || _deviceReadyEvent.WaitOne(msec))
                 return true;
 
             return false;

@@ -54,10 +54,10 @@ namespace IXRIFEN.dotnet.driver
             Settings = settings;
 
             _device = new Bnr();
-            Bnr.CashOccuredEvent += new CashOccured(CashOccured_Event);
-            Bnr.IntermediateOccuredEvent += new IntermediateOccured(IntermediateOccured_Event);
-            Bnr.OperationCompletedEvent += new OperationCompleted(OperationCompleted_Event);
-            Bnr.StatusOccuredEvent += new StatusOccured(StatusOccured_Event);
+            Bnr.CashOccuredEvent += new BNRNativeWrapper.CashOccured(CashOccured_Event);
+            Bnr.IntermediateOccuredEvent += new BNRNativeWrapper.IntermediateOccured(IntermediateOccured_Event);
+            Bnr.OperationCompletedEvent += new BNRNativeWrapper.OperationCompleted(OperationCompleted_Event);
+            Bnr.StatusOccuredEvent += new BNRNativeWrapper.StatusOccured(StatusOccured_Event);
             _status = new DeviceStatus() { Status = DeviceStatusCode.NotOperational };
         }
 
@@ -363,7 +363,7 @@ namespace IXRIFEN.dotnet.driver
 
                     if (statusChanged == BnrStatusChanged.StatusBillTaken)
                     {
-                        if (xfsCashOrder.Denomination != null)
+                        if (xfsCashOrder.Denomination.Items != null)
                         {
                             // The amount is read from the stored _cashOrder and not from the
                             // event's order, so the value comes from the last cash order seen by
@@ -905,7 +905,7 @@ namespace IXRIFEN.dotnet.driver
             XfsCapabilities caps = new XfsCapabilities();
             try
             {
-                res = _device.GetCapabilities(ref caps);
+                res = _device.GetCapabilities(out caps);
                 Helpers.Log.Log.WriteLine("Capabilities [res:{0}] [{1}]", res, Helpers.Serializer.SerializerHelper.ToJSON(caps));
                 if (res == 0)
                 {

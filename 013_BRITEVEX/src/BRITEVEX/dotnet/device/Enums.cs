@@ -160,13 +160,13 @@ namespace BRITEVEX.dotnet.device
         Dispense,
         SetCurrency,
         UserRequested,
-        CASHING,
         NONE,
         CASH_IN,
         DISPENSE,
         EMPTY,
         ESCROW,
         CANCEL_CMD,
+        CASHING = AcceptingMoney,
     }
 
     public enum IntermediateEvent
@@ -178,12 +178,12 @@ namespace BRITEVEX.dotnet.device
         CashIn,
         Execute,
         InputBillAcknowledge,
-        CASH_UNIT_ADDED,
         NOTE_REJECTED,
         GENERIC_ERROR,
         NOTE_NOT_IDENTIFIED,
         NOTE_INSERTED,
         NOTE_PRESENTED,
+        CASH_UNIT_ADDED = InputBillAcknowledge,
     }
 
     /// <summary>(ErrorCode)(-1) stands for "no error code", so no member is -1.</summary>

@@ -58,12 +58,12 @@ namespace CLS.dotnet.driver.helpers
 			foreach (var h in _hopperDatas)
 			{
 				byte ct = h.coinType;
-				// A hopper routed to Reject contributes nothing; otherwise bit coinType is set.
-				// Bits are only ever set, never cleared, so with two hoppers of the same coinType
-				// one non-reject route enables it. A coinType of 8 or more lands in the preset
-				// high byte, and a shift of 16 or more is lost in the UInt16 cast. Example:
-				// hoppers with coin types 0 and 2, neither Reject, give 0xFF05.
-				mask |= (UInt16)((h.Route == BRITEVEX.dotnet.device.CashUnitKind.Reject ? 0 : 1) << ct);
+				// A hopper routed to Stacker or Cashbox keeps its coins and contributes nothing;
+				// any other route sets bit coinType, which the driver reads back as Overflow.
+				// A coinType of 8 or more lands in the preset high byte, and a shift of 16 or more
+				// is lost in the UInt16 cast. Example: hoppers with coin types 0 and 2, both
+				// routed to Overflow, give 0xFF05.
+				mask |= (UInt16)((h.Route == BRITEVEX.dotnet.device.CashUnitKind.Stacker || h.Route == BRITEVEX.dotnet.device.CashUnitKind.Cashbox ? 0 : 1) << ct);
 			}
 			return mask;
 		}
