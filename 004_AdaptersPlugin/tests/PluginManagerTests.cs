@@ -135,6 +135,17 @@ namespace AdaptersPlugin.Tests
         }
 
         [Test]
+        public void DetailsLeaveOutHiddenFields()
+        {
+            var pm = new PluginManager(BuiltPluginFolder());
+            pm.LoadPlugins();
+            var details = pm.GetPluginDetails("DWS");
+            Assert.IsFalse(details.Any(d => d.Name == "Token"));
+            Assert.AreEqual(true, details.Single(d => d.Name == "Serialnumber").Readonly);
+            Assert.AreEqual(false, details.Single(d => d.Name == "DWSUrl").Readonly);
+        }
+
+        [Test]
         public void InvokeErrors()
         {
             var pm = Load(false);
