@@ -1379,7 +1379,10 @@ namespace CLS.dotnet.driver
         {
             try
             {
-                int i = CLS_api.closeApi();
+                // Under channelLock, as in SetDenominationRoute: closing the API in the middle of a
+                // poll cut its hopper re-read short and lost the coin types the routes are rebuilt from.
+                int i;
+                lock (channelLock) i = CLS_api.closeApi();
                 Log.Log.WriteLine("closeApi return code: " + i);
             }
             catch (Exception e)
