@@ -73,10 +73,12 @@ static void push(queue_t *q, unsigned long due, unsigned long word)
     if (due > last_due) last_due = due;
 }
 
-/* First poll step after everything already queued. */
+/* First poll step after everything already queued; a new operation's first event comes no sooner
+   than the second poll from now, as a device takes its time (the driver stores an operation's id
+   after the call that starts it returns). */
 static unsigned long next_slot(void)
 {
-    return last_due > tick ? last_due + 1 : tick + 1;
+    return last_due > tick ? last_due + 1 : tick + 2;
 }
 
 static void push_state(unsigned long due, uint8_t s)
