@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using AdaptersPlugin;
 using AdaptersPluginMef.Contract;
+using EBDSProtocol.Tests;
 using NUnit.Framework;
 
 namespace AdaptersPlugin.Tests
@@ -206,7 +207,22 @@ namespace AdaptersPlugin.Tests
             StringAssert.Contains("\"Port\":" + _port, output);
         }
 
-        private static string RunHost(string cwd)
+        /// <summary>The DWS plug-in opens the note recycler on the shared simulator; the host still ends once its input ends.</summary>
+        [Test]
+        public void HostEndsWithTheNoteRecyclerOpen()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(_root, "dws", "Plugins")).FullName;
+            foreach (var f in Directory.GetFiles(BuiltPluginFolder()).Where(f => !f.Contains("PriteVik")))
+                File.Copy(f, Path.Combine(folder, Path.GetFileName(f)));
+            File.WriteAllText(Path.Combine(folder, "config.json"), "{ \"NOTE\": { \"HasCashbox\": true } }");
+            var sim = Simulator.Shared();
+            var cwd = Directory.CreateDirectory(Path.Combine(_root, "dws", "bin", "Debug", "net10.0")).FullName;
+            sim.Insert(1); // taken in (and refused) only by the driver's polls
+            var output = RunHost(cwd, sim.WaitIdle);
+            StringAssert.Contains("Name: DWS", output);
+        }
+
+        private static string RunHost(string cwd, Action beforeInputEnds = null)
         {
             var psi = new ProcessStartInfo("dotnet", "\"" + Path.Combine(TestContext.CurrentContext.TestDirectory, "AdaptersPlugin.dll") + "\"")
             {
@@ -215,10 +231,18 @@ namespace AdaptersPlugin.Tests
                 RedirectStandardInput = true,
             };
             using var p = Process.Start(psi);
-            p.StandardInput.Close(); // the host waits for input before it ends
-            var output = p.StandardOutput.ReadToEnd();
-            Assert.IsTrue(p.WaitForExit(60000));
-            return output;
+            var output = p.StandardOutput.ReadToEndAsync();
+            try
+            {
+                beforeInputEnds?.Invoke();
+                p.StandardInput.Close(); // the host waits for input before it ends
+                Assert.IsTrue(p.WaitForExit(60000), "the host ends by itself once its input ends");
+            }
+            finally
+            {
+                if (!p.HasExited) p.Kill(true);
+            }
+            return output.Result;
         }
     }
 }

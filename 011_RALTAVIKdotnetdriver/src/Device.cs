@@ -362,6 +362,7 @@ namespace RALTAVIK.dotnet.driver
             if (_threadDeviceState == ThreadState.Stopped)
             {
                 _threadDevice = new Thread(new ThreadStart(ThreadDevice));
+                _threadDevice.IsBackground = true; // an open device does not keep the process alive
                 _threadDevice.Start();
                 Log.Log.WriteLine("ThreadDevice started");
             }

@@ -1215,6 +1215,7 @@ new byte[] { (byte)option, data }), out rxData);
             if (_threadPollingState == ThreadState.Stopped)
             {
                 _threadPolling = new Thread(DoPoll);
+                _threadPolling.IsBackground = true; // an open device does not keep the process alive
                 _threadPolling.Start();
                 global::Helpers.Log.Log.WriteLine("Polling started");
             }
