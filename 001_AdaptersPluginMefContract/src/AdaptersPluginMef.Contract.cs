@@ -39,7 +39,8 @@ namespace AdaptersPluginMef.Contract
         SETTINGS_CHANGED,
         STATUS_CHANGED,
         STARTED,
-        FORGET_HMAC
+        FORGET_HMAC,
+        STOPPED
     }
 
     public delegate void PluginStatusOccured(object sender, PluginStatusEventArgs e);

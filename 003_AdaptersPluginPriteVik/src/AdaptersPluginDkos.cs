@@ -66,11 +66,16 @@ namespace AdaptersPlugin.PriteVik
         public bool Start()
         {
             // Returns true without rebuilding the server when it already reports RUNNING; any
-            // other state creates a new server on the current Port.
+            // other state stops the old server and creates a new one on the current Port.
             if (priteVikServer != null && priteVikServer.GetState() == ServerState.RUNNING)
             {
                 Logger.WriteLine("Plugin already running");
                 return true;
+            }
+            if (priteVikServer != null)
+            {
+                priteVikServer.PluginStatusOccuredEvent -= PriteVikServer_statusOccuredEvent;
+                priteVikServer.StopLanvilinClient();
             }
 
             Logger.WriteLine("Starting plugin");
@@ -115,7 +120,7 @@ namespace AdaptersPlugin.PriteVik
                     priteVikServer = null;
 
                     // Signal stop completed
-                    pluginStatusOccuredEvent?.Invoke(this, new PluginStatusEventArgs("PriteVik", PluginStatusEventType.STARTED));
+                    pluginStatusOccuredEvent?.Invoke(this, new PluginStatusEventArgs("PriteVik", PluginStatusEventType.STOPPED));
 
                     return true;
 

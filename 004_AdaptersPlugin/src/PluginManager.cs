@@ -65,9 +65,9 @@ namespace AdaptersPlugin
 			}
 			catch (CompositionException compositionException)
 			{
-				// Composition errors are only printed; Plugins may then stay null and later calls
-				// that iterate it would throw.
+				// Composition errors are printed and leave no plug-in loaded.
 				Console.WriteLine(compositionException.ToString());
+				Plugins ??= new List<Lazy<IExternalAdapter, IPluginInfo>>();
 			}
 		}
 
@@ -199,9 +199,7 @@ namespace AdaptersPlugin
 				{
 					try
 					{
-						// Parameters are ignored and the method is invoked with none, so only
-						// parameterless methods succeed.
-						response = method.Invoke(plugin.Value, null);
+						response = method.Invoke(plugin.Value, parameters);
 						success = true;
 					}
 					catch (Exception ex)
@@ -252,9 +250,8 @@ namespace AdaptersPlugin
 				// Only fields are updated; unknown names and properties are skipped without error.
 				var field = plugin.Value.Settings.GetType().GetField(item.Name);
 				if (null == field) continue;
-				// SetValue throws if the value's type does not match the field, e.g. a JSON Int64
-				// for an int field.
-				field.SetValue(plugin.Value.Settings, item.Value);
+				// The value is converted to the field's type, e.g. a JSON Int64 for an int field.
+				field.SetValue(plugin.Value.Settings, item.Value is IConvertible ? Convert.ChangeType(item.Value, field.FieldType) : item.Value);
 			}
 
 			// Listeners are told once after all fields are set, with null event args.

@@ -49,7 +49,6 @@ namespace AdaptersPlugin
 		/// </summary>
 		private static void PrintPluginInfo()
 		{
-			// Throws if LoadPlugins failed and left Plugins null.
 			Console.WriteLine(string.Format("{0} plugin(s) loaded..", _app.Plugins.Count));
 			Console.WriteLine("Displaying plugin info...");
 			Console.WriteLine();

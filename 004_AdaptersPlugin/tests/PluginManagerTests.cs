@@ -110,10 +110,13 @@ namespace AdaptersPlugin.Tests
             Assert.AreEqual(PluginStatus.UNDEFINED, pm.GetPluginList()[0].Status, "a disabled plug-in is not started");
 
             pm.SetSettings("PriteVik", $"{{\"Enabled\":true,\"Port\":{_port}}}");
+            var events = new List<PluginStatusEventType>();
+            pm.Plugins[0].Value.pluginStatusOccuredEvent += (s, e) => events.Add(e.Data);
             pm.Start();
             Assert.AreEqual(PluginStatus.Running, pm.GetPluginList()[0].Status);
             pm.Stop();
             Assert.AreEqual(PluginStatus.UNDEFINED, pm.GetPluginList()[0].Status);
+            Assert.AreEqual(new[] { PluginStatusEventType.STARTED, PluginStatusEventType.STOPPED }, events);
             // The listener is closed, so the port can be bound again.
             var l = new TcpListener(IPAddress.Loopback, _port);
             l.Start();
@@ -156,6 +159,22 @@ namespace AdaptersPlugin.Tests
             Assert.AreEqual("UNKNOWN_METHOD [GetHMAC]", r);
             Assert.IsFalse(pm.InvokeMethod("PriteVik", "EnableTrustedMode", null, out r));
             Assert.AreEqual("SERVER_STOPPED", r);
+        }
+
+        /// <summary>A plug-in with an int setting and a REST method that takes parameters, loaded from a copy of this assembly.</summary>
+        [Test]
+        public void InvokeWithParametersAndSetIntFromJsonDetails()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(_root, "echo")).FullName;
+            File.Copy(typeof(EchoPlugin).Assembly.Location, Path.Combine(folder, "AdaptersPlugin.Tests.dll"));
+            var pm = new PluginManager(folder);
+            pm.LoadPlugins();
+            Assert.IsTrue(pm.InvokeMethod("echo", "Repeat", new object[] { "ab", 2 }, out var r));
+            Assert.AreEqual("abab", r);
+
+            var details = Newtonsoft.Json.JsonConvert.DeserializeObject<List<PluginDetail>>("[{\"Name\":\"Times\",\"Value\":3}]");
+            Assert.IsTrue(pm.SetSettings("echo", details));
+            Assert.AreEqual(3, ((EchoPlugin.EchoSettings)pm.GetSettings("echo")).Times);
         }
 
         [Test]
@@ -244,5 +263,32 @@ namespace AdaptersPlugin.Tests
             }
             return output.Result;
         }
+    }
+
+    [System.ComponentModel.Composition.Export(typeof(IExternalAdapter)),
+    System.ComponentModel.Composition.ExportMetadata("PluginName", "Echo"),
+    System.ComponentModel.Composition.ExportMetadata("Description", "test plug-in"),
+    System.ComponentModel.Composition.ExportMetadata("Version", "1")]
+    public class EchoPlugin : IExternalAdapter
+    {
+        public class EchoSettings : ISetting
+        {
+            public bool Enabled { get; set; }
+            public int Times;
+        }
+
+        public event AdaptersPluginMef.Contract.PluginStatusOccured pluginStatusOccuredEvent { add { } remove { } }
+        public PluginSettingsChanged pluginSettingsChanged { get; set; }
+        public ISetting Settings { get; set; } = new EchoSettings();
+        public bool SetSettings(ISetting parameters) { Settings = parameters; return true; }
+        public bool SetSettings(string parameters) => false;
+        public ISetting GetSettings() => Settings;
+        public PluginStatus GetStatus() => PluginStatus.Running;
+        public string GetLastErrorMessage() => null;
+        public bool Start() => true;
+        public bool Stop() => true;
+
+        [RestInvokable]
+        public string Repeat(string text, int count) => string.Concat(Enumerable.Repeat(text, count));
     }
 }

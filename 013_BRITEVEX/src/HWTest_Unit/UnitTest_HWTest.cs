@@ -19,6 +19,10 @@ namespace HWTest_Unit
 			// Trace output from RunTest goes to the console so the script output appears in the
 			// test log.
 			Trace.Listeners.Add(new ConsoleTraceListener());
+			// The hardware-test stand-in lists the USB devices of this folder: one device.
+			var usb = System.IO.Directory.CreateTempSubdirectory().FullName;
+			System.IO.File.WriteAllText(System.IO.Path.Combine(usb, "1-1"), "");
+			System.Environment.SetEnvironmentVariable("HWTEST_USB_DIR", usb);
         }
 
 		public UnitTest_HWTest()
@@ -29,14 +33,16 @@ namespace HWTest_Unit
 		public void testRAM()
 		{
 			string output;
-			selftest.RunTest("test_USB CLS", out output);
+			Assert.IsTrue(selftest.RunTest("test_USB CLS", out output), output);
+			StringAssert.Contains("USB CLS", output);
 
 		}
 		[Test]
 		public void helpJson()
         {
 			string output;
-			selftest.RunTest("--helpjson", out output);
+			Assert.IsTrue(selftest.RunTest("--helpjson", out output), output);
+			StringAssert.StartsWith("[", output);
 		}
 
 		[OneTimeTearDown]

@@ -215,7 +215,8 @@ namespace BRITEVEX.selftest
 			{
 				Task.Yield();
 				Task.Delay(1000).Wait();
-				var eventArgs = new TestCompleteEventArgs("STOPPED", 0, 0);
+				// A run that ended by an exception, e.g. a script that cannot be started, reports ERROR.
+				var eventArgs = new TestCompleteEventArgs(antecedent.IsFaulted ? "ERROR" : "STOPPED", 0, 0);
 				testCompleteEvent?.Invoke(this,eventArgs);
 
 			} );

@@ -37,7 +37,7 @@ namespace BRITEVEX.selftest
 
 		public bool RunTest(string testName, out string output)
 		{
-			var process = new Process();
+			using var process = new Process();
 
 			process.StartInfo.UseShellExecute = false;
 			process.StartInfo.RedirectStandardInput = true;
@@ -49,6 +49,9 @@ namespace BRITEVEX.selftest
 			process.StartInfo.Arguments = Info.IsLinux ? Quoted(testName) : string.Format(baseArguments,Quoted(Quoted(testName)));
 
 			process.Start();
+			// Standard error is drained in the background, so the script cannot block on a full
+			// stderr pipe while standard output is read to the end.
+			process.BeginErrorReadLine();
 
 			// Synchronously read the standard output of the spawned process.
 			System.IO.StreamReader reader = process.StandardOutput;
@@ -61,7 +64,11 @@ namespace BRITEVEX.selftest
 
 			// Output is read to the end before waiting, so the process cannot block on a full
 			// stdout pipe.
-			process.WaitForExit(5000);
+			if (!process.WaitForExit(5000))
+			{
+				process.Kill(true);
+				return false;
+			}
 			var retCode = process.ExitCode;
 			return (retCode == 0);
 
