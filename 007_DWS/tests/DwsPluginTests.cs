@@ -158,11 +158,53 @@ namespace DWS.Tests
         [TestCase("CD_FIRMWARE_ABORT", null, "NOT_IMPLEMENTED")]
         [TestCase("CD_GET_INVENTORY", null, null)]
         [TestCase("CD_FIRMWARE", Dws + "/files/none.bin", null)]
+        [TestCase("CD_GET_MODULES_STATUS", "http://127.0.0.1:1/upload", null)]
+        [TestCase("CD_GET_INVENTORY", "http://127.0.0.1:1/upload", null)]
+        [TestCase("CD_LOG", "http://127.0.0.1:1/upload", null)]
         public void Command_Fails(string code, string url, string value)
         {
             var reply = Command(code, url);
             Assert.AreEqual(1, (int)reply["RESULT"]);
             if (value != null) Assert.AreEqual(value, (string)reply["VALUE"]);
+        }
+
+        [Test]
+        public void ControlMessage_NullPayload_IsIgnored()
+        {
+            var message = new MQTTnet.MqttApplicationMessageBuilder().WithTopic("ctrl").WithPayload("null").Build();
+            var args = new MQTTnet.MqttApplicationMessageReceivedEventArgs("test", message, new MQTTnet.Packets.MqttPublishPacket(), null);
+            Assert.DoesNotThrow(() => new SMDWSClient().HandleReceivedDwsMessage(args));
+        }
+
+        [Test]
+        public void Firmware_FailedDownload_IsNotStaged()
+        {
+            File.WriteAllText("lanvilin.bin", "old");
+            File.SetUnixFileMode("lanvilin.bin", UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            Assert.AreEqual(1, (int)Command("CD_FIRMWARE", Dws + "/files/none.bin")["RESULT"]);
+            Thread.Sleep(1000);
+            Assert.AreEqual(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode("lanvilin.bin"));
+        }
+
+        [Test]
+        public void RestGet_WithBody_IsSent()
+        {
+            Assert.AreEqual(HttpStatusCode.OK, new RestClient(Dws, _deviceId, "").Get<object>($"/devices/{_deviceId}/services", new { all = true }, out _));
+        }
+
+        [Test]
+        public void RestErrors_FreeTheirConnections()
+        {
+            Func<int> sockets = () => Directory.GetFiles("/proc/self/fd").Count(f => new FileInfo(f).LinkTarget?.StartsWith("socket:") == true);
+            var before = sockets();
+            var rest = new RestClient(Dws, _deviceId, "not-issued");
+            for (int i = 0; i < 5; i++)
+            {
+                Assert.AreEqual(HttpStatusCode.Unauthorized, rest.Get<object>($"/devices/{_deviceId}/services", null, out _));
+                Assert.AreEqual(HttpStatusCode.Unauthorized, rest.Post<object>("/oauth2/devices", new Oauth2Devices(), out _));
+                Thread.Sleep(100);
+            }
+            Assert.LessOrEqual(sockets() - before, 2);
         }
 
         [Test]

@@ -101,7 +101,7 @@ namespace DWS
                 var payload = obj.ApplicationMessage.ConvertPayloadToString();
 
                 Logger.WriteLine("Received message topic:{0} payload: {1}", obj.ApplicationMessage.Topic, payload);
-                cmd = JsonConvert.DeserializeObject<DwsCtrl>(payload);
+                cmd = JsonConvert.DeserializeObject<DwsCtrl>(payload) ?? new DwsCtrl();
 
                 if (!Enum.IsDefined(typeof(Commands), cmd.CODE))
                 {
@@ -166,13 +166,13 @@ namespace DWS
                             }
                             HandleGetModulesStatus(cmd.TOKEN, cmd.URL).ContinueWith(e =>
                             {
-                                PublishAsync("feed", new Feed { TOKEN = cmd.TOKEN, VALUE = "", RESULT = 0 });
+                                PublishAsync("feed", new Feed { TOKEN = cmd.TOKEN, VALUE = "", RESULT = e.IsFaulted ? 1 : 0 });
                             });
                             break;
                         case Commands.CD_GET_INVENTORY:
                             HandleGetInventory(cmd.TOKEN, cmd.URL).ContinueWith(e =>
                             {
-                                PublishAsync("feed", new Feed { TOKEN = cmd.TOKEN, VALUE = "", RESULT = 0 });
+                                PublishAsync("feed", new Feed { TOKEN = cmd.TOKEN, VALUE = "", RESULT = e.IsFaulted ? 1 : 0 });
                             });
                             break;
                         case Commands.CD_DB_RESYNC:
@@ -239,7 +239,7 @@ namespace DWS
             var t = DownloadFileAsync(token, new Uri(url), downloadFileName).ContinueWith((e) =>
             {
                 ProcessFirmwareUpdate(downloadFileName);
-            }
+            }, TaskContinuationOptions.OnlyOnRanToCompletion
             );
         }
 
@@ -301,7 +301,7 @@ namespace DWS
 
                 UploadFileAsync(token, new Uri(url), zipFileName).ContinueWith((t) =>
                 {
-                    PublishAsync("feed", new Feed { TOKEN = token, VALUE = System.IO.Path.GetFileName(zipFileName), RESULT = 0 });
+                    PublishAsync("feed", new Feed { TOKEN = token, VALUE = System.IO.Path.GetFileName(zipFileName), RESULT = t.IsFaulted ? 1 : 0 });
                     if (System.IO.File.Exists(zipFileName))
                     {
                         System.IO.File.Delete(zipFileName);

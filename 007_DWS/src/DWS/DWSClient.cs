@@ -219,7 +219,8 @@ namespace DWS
         }
 
         /// <summary>
-        /// Downloads url into path, then reports the result on the feed topic.
+        /// Downloads url into path, then reports the result on the feed topic; a failed download
+        /// faults the task after its report.
         /// </summary>
         public async Task DownloadFileAsync(string token, Uri url, string path)
         {
@@ -238,6 +239,7 @@ namespace DWS
             {
                 Logger.WriteLine("Download error {0} [{1}]", url, ex.Message);
                 await PublishAsync("feed", new Dws.Models.Feed { TOKEN = token, VALUE = ex.Message, RESULT = 1 });
+                throw;
             }
         }
 

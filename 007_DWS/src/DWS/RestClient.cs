@@ -70,6 +70,7 @@ namespace DWS
             }
             catch (WebException ex)
             {
+                using var errorResponse = ex.Response;
                 // The out value is always set on a WebException. Other exceptions, such as a JSON
                 // parse failure, reach the caller.
                 response = default(T);
@@ -97,21 +98,12 @@ namespace DWS
             request.ContentType = contentType;
             request.Method = "GET";
 
-            // Serialized even when body is null, only so that it can be logged.
+            // A GET carries no body (the request refuses one), so the body is serialized only so
+            // that it can be logged.
             var json = JsonConvert.SerializeObject(body, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
 
             try
             {
-                // A body is written only when one is given, so a plain GET sends no request
-                // stream.
-                if (body != null)
-                {
-                    using (var streamWriter = new StreamWriter(request.GetRequestStream()))
-                    {
-                        streamWriter.Write(json);
-                    }
-                }
-
                 using (var httpResponse = (HttpWebResponse)request.GetResponse())
                 {
                     using (Stream stream = httpResponse.GetResponseStream())
@@ -128,6 +120,7 @@ namespace DWS
             }
             catch (WebException ex)
             {
+                using var errorResponse = ex.Response;
                 response = default(T);
                 var statusCode = ex.Response != null ? ((HttpWebResponse)ex.Response).StatusCode : HttpStatusCode.InternalServerError ;
                 Fennerex.Components.Diagnostics.Logger.WriteLine(string.Format("Get [request:{0} body: {1}] - {2}, statusCode: {3}]", uri, json, ex.Message, statusCode));
