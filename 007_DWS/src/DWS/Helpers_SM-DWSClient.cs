@@ -72,17 +72,21 @@ namespace DWS
         {
             // Only one sync task runs at a time. A call while it is still running is ignored, and
             // that pass picks up any new records.
-            if (_TaskSyncDB == null || _TaskSyncDB.IsCompleted)
+            lock (_SyncRoot)
             {
-                CtsCloudDBSync = new CancellationTokenSource();
-                _TaskSyncDB = new Task(() => TaskSyncDB(CtsCloudDBSync.Token));
-                _TaskSyncDB.Start();
+                if (_TaskSyncDB == null || _TaskSyncDB.IsCompleted)
+                {
+                    CtsCloudDBSync?.Dispose();
+                    CtsCloudDBSync = new CancellationTokenSource();
+                    _TaskSyncDB = new Task(() => TaskSyncDB(CtsCloudDBSync.Token));
+                    _TaskSyncDB.Start();
+                }
             }
         }
 
         public void StopSync()
         {
-            CtsCloudDBSync?.Cancel();
+            lock (_SyncRoot) CtsCloudDBSync?.Cancel();
 
             DbLanviLin.Instance.StoreTransactionLogEvent -= Instance_StoreTransactionLogEvent;
         }
@@ -121,18 +125,20 @@ namespace DWS
         {
             // The fields start at -1 and null, so nothing syncs until UpdateSettings has supplied
             // real values.
-            return maxAge >= 0 && maxRow >= 0 && url != null;
+            return maxAge >= 0 && maxRow > 0 && url != null;
         }
 
         /// <summary>
-        /// Cancels the running pass, then starts a new task that picks up the re-flagged records.
-        /// It returns the count given by the database call.
+        /// Cancels the running pass and waits for its end, then starts a new task that picks up the
+        /// re-flagged records. It returns the count given by the database call.
         /// </summary>
         public int ResyncAll()
         {
-            CtsCloudDBSync?.Cancel();
+            lock (_SyncRoot) CtsCloudDBSync?.Cancel();
 
             int updated = DbLanviLin.Instance.TransactionsLogUpateResyncAll();
+
+            if (_TaskSyncDB != null) Task.WaitAny(_TaskSyncDB);
 
             StartSync();
 

@@ -35,7 +35,7 @@ namespace DWS
                                 var extension = Path.GetExtension(file);
 
                                 var clone = Path.Combine(Path.GetDirectoryName(file), Path.GetFileNameWithoutExtension(file) + "_clone" + extension);
-                                File.Copy(file, clone);
+                                File.Copy(file, clone, true);
                                 archive.CreateEntryFromFile(clone, Path.GetFileName(clone), CompressionLevel.Optimal);
                                 File.Delete(clone);
                             }
@@ -106,7 +106,8 @@ namespace DWS
                 string path;
                 if (item.Contains("*") || item.Contains("?"))
                 {
-                    path = item.Substring(0, item.LastIndexOf(Path.DirectorySeparatorChar));
+                    // A pattern with no folder is looked up in the current folder.
+                    path = item.LastIndexOf(Path.DirectorySeparatorChar) < 0 ? "." : item.Substring(0, item.LastIndexOf(Path.DirectorySeparatorChar));
                     searchPattern = item.Substring(item.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                 }
                 else
