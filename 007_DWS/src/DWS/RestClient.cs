@@ -98,12 +98,21 @@ namespace DWS
             request.ContentType = contentType;
             request.Method = "GET";
 
-            // A GET carries no body (the request refuses one), so the body is serialized only so
-            // that it can be logged.
+            // Serialized even when body is null, only so that it can be logged.
             var json = JsonConvert.SerializeObject(body, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
 
             try
             {
+                // A GET request refuses a body, so none is written for it; the body is only
+                // logged.
+                if (body != null && request.Method != "GET")
+                {
+                    using (var streamWriter = new StreamWriter(request.GetRequestStream()))
+                    {
+                        streamWriter.Write(json);
+                    }
+                }
+
                 using (var httpResponse = (HttpWebResponse)request.GetResponse())
                 {
                     using (Stream stream = httpResponse.GetResponseStream())
