@@ -203,6 +203,21 @@ namespace BNRNativeWrapper.Tests
         }
 
         [Test]
+        public void MainModuleUseHistoryReadsTheNativePackedRecord()
+        {
+            // The native record: a 2-byte repair count, then five 4-byte cycle counts, 22 bytes in all.
+            IntPtr record = Marshal.AllocHGlobal(22);
+            Marshal.WriteInt16(record, 0, 7);
+            for (int i = 0; i < 5; i++)
+                Marshal.WriteInt32(record, 2 + 4 * i, 1000 + i);
+            var history = Marshal.PtrToStructure<Module.MainModule.MainModuleUseHistoryStruct>(record);
+            Marshal.FreeHGlobal(record);
+            Assert.AreEqual(22, Marshal.SizeOf<Module.MainModule.MainModuleUseHistoryStruct>());
+            Assert.AreEqual(7, history.RepairCount);
+            Assert.AreEqual(new uint[] { 1000, 1001, 1002, 1003, 1004 }, new[] { history.MainTransportCycleCount, history.StackerCycleCount, history.BundlerDivSystemCycleCount, history.BillIntakeCycleCount, history.PositionerCycleCount });
+        }
+
+        [Test]
         public void CreateExceptionTellsApiUsbAndXfsCodesApart()
         {
             Assert.AreEqual(BnrApiErrorCode.NotOpened, ((BnrApiException)BnrExceptionFactory.CreateException(1)).Code);

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
 
-// The wrapper's first test project checks the sizes of its internal structs.
+// The wrapper's test projects check the layouts of its internal structs.
 [assembly: InternalsVisibleTo("BNRNativeWrapper.UnitTest")]
+[assembly: InternalsVisibleTo("BNRNativeWrapper.Tests")]

@@ -89,7 +89,7 @@ namespace BNRNativeWrapper.Module.MainModule
     /// <summary>
     /// ・－／取扱履歴（４８)
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, Size = (int)22)]
+    [StructLayout(LayoutKind.Sequential, Pack = 2, Size = (int)22)]
     unsafe struct MainModuleUseHistoryStruct
     {
         /// <summary>
