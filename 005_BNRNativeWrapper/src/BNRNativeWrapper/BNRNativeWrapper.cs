@@ -295,7 +295,7 @@ namespace BNRNativeWrapper
         BufferUnderrun = 0x271d,// 10013
         NotAccessed = 0x271f,// 10015
         FIFO = 0x2720,// 10016
-        EndpointHalted = 0x2770,// 10048
+        EndpointHalted = 0x2740,// 10048
         NoMemory = 0x2810,// 10256
         InvalidUrbFunction = 0x2811,// 10257
         InvalidParameter = 0x2812,// 10258

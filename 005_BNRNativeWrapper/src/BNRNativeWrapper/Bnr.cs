@@ -244,10 +244,11 @@ namespace BNRNativeWrapper
     public int CashIn(int amount = 0, String currency = null)
     {
       // The driver takes the amount by pointer, so it is written into a 4-byte unmanaged int. The
-      // default of 0 is passed through unchanged.
+      // default of 0 is passed through unchanged. The int is freed straight after the call.
       var ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(4);
       System.Runtime.InteropServices.Marshal.WriteInt32(ptr,amount);
       var result = NativeLibWrapper.bnr_CashIn(ptr, currency);
+      System.Runtime.InteropServices.Marshal.FreeHGlobal(ptr);
       if (result <= 0)
       {
         throw BnrExceptionFactory.CreateException(-result);
@@ -309,7 +310,10 @@ namespace BNRNativeWrapper
       int result = NativeLibWrapper.bnr_ConfigureCashUnit((uint)cashUnit.TransportCount, pCashUnit + offset, pCashUnit + offset2);
 
       if (result != 0)
+      {
+        Marshal.FreeHGlobal(pCashUnit);
         throw BnrExceptionFactory.CreateException(-result);
+      }
 
       // The driver may have rewritten the buffer, so it is read back before it is freed.
       XfsCashUnit returnCashUnit = (XfsCashUnit)Marshal.PtrToStructure(pCashUnit, typeof(XfsCashUnit));
@@ -325,7 +329,7 @@ namespace BNRNativeWrapper
     {
       XfsDispenseRequest dr = new XfsDispenseRequest();
       dr.MixNumber = 6043;
-      int numCopy = (6043 <= items.GetLength(0)) ? 6043 : items.GetLength(0);
+      int numCopy = (20 <= items.GetLength(0)) ? 20 : items.GetLength(0);
       dr.Denomination.Size = (uint)numCopy;
       dr.Denomination.Items = new XfsDenominationItem[20];
       for (int i = 0; i < numCopy; i++)
@@ -392,7 +396,7 @@ namespace BNRNativeWrapper
     {
       XfsDispenseRequest dr = new XfsDispenseRequest();
       dr.MixNumber = 6043;
-      int numCopy = (6043 <= items.GetLength(0)) ? 6043 : items.GetLength(0);
+      int numCopy = (20 <= items.GetLength(0)) ? 20 : items.GetLength(0);
       dr.Denomination.Size = (uint)numCopy;
       dr.Denomination.Items = new XfsDenominationItem[20];
       for (int i = 0; i < numCopy; i++)
@@ -603,11 +607,10 @@ namespace BNRNativeWrapper
       int offset = 4;
       int offset2 = (int)Marshal.OffsetOf(typeof(XfsCashUnit), "PhysicalCashUnitList");
       int result = NativeLibWrapper.bnr_UpdateCashUnit((uint)cashUnit.TransportCount, pCashUnit + offset, pCashUnit + offset2);
+      Marshal.FreeHGlobal(pCashUnit);
 
       if (result != 0)
         throw BnrExceptionFactory.CreateException(-result);
-
-      Marshal.FreeHGlobal(pCashUnit);
     }
 
     /// <summary>
@@ -858,7 +861,10 @@ namespace BNRNativeWrapper
 
         int status = NativeLibWrapper.bnr_QueryCashUnit(pCashUnitStruct);
         if (status != 0)
+        {
+          Marshal.FreeHGlobal(pCashUnitStruct);
           throw BnrExceptionFactory.CreateException(-status);
+        }
         XfsCashUnit getCashUnit = (XfsCashUnit)Marshal.PtrToStructure(pCashUnitStruct, typeof(XfsCashUnit));
         CashUnit.CashUnit returnCashUnit = new CashUnit.CashUnit(ref getCashUnit);
         Marshal.FreeHGlobal(pCashUnitStruct);
@@ -1017,7 +1023,10 @@ namespace BNRNativeWrapper
 
         int status = NativeLibWrapper.bnr_GetStatus(pStatus);
         if (status != 0)
+        {
+          Marshal.FreeHGlobal(pStatus);
           throw BnrExceptionFactory.CreateException(-status);
+        }
 
         Status returnStatus = new Status(pStatus);
         Marshal.FreeHGlobal(pStatus);
@@ -1041,7 +1050,10 @@ namespace BNRNativeWrapper
 
         int status = NativeLibWrapper.bnr_GetTransactionStatus(pStatus);
         if (status != 0)
+        {
+          Marshal.FreeHGlobal(pStatus);
           throw BnrExceptionFactory.CreateException(-status);
+        }
 
         // The result object reads from pStatus, so it must be built before the buffer is freed.
         TransactionStatus returnStatus = new TransactionStatus(pStatus);
@@ -1075,7 +1087,10 @@ namespace BNRNativeWrapper
 
         int status = NativeLibWrapper.bnr_GetSystemStatus(pStatus);
         if (status != 0)
+        {
+          Marshal.FreeHGlobal(pStatus);
           throw BnrExceptionFactory.CreateException(-status);
+        }
 
         SystemStatusDetail sStatus = new SystemStatusDetail(pStatus);
         Marshal.FreeHGlobal(pStatus);
