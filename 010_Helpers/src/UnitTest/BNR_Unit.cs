@@ -279,8 +279,7 @@ namespace UnitTest
         {
             Helpers.Log.Log.WriteLine("DENOMINATE_THEN_DISPENSE");
 
-            // This test has no finally block, so the device is left open, and the exception is
-            // rethrown after logging.
+            // The exception is rethrown after logging, and the device is closed in either case.
             try
             {
                 this._device.Open();
@@ -313,7 +312,11 @@ namespace UnitTest
             catch (Exception ex)
             {
                 Helpers.Log.Log.WriteLine("ERROR - {0}", ex.ToString());
-                throw ex;
+                throw;
+            }
+            finally
+            {
+                this._device.Close();
             }
         }
 
