@@ -1,7 +1,10 @@
 /* Stand-in for the bill recycler's native driver library (libbnr.so, loaded by
  * 005_BNRNativeWrapper's NativeLibWrapper). It keeps recyclers, a loader and a cashbox with counts,
  * runs the commands the wrapper calls on them and reports through the three callbacks of bnr_Open.
- * Notes a cash-in accepts come from the environment variable BNR_NOTES (comma separated values). */
+ * Notes a cash-in accepts come from the environment variable BNR_NOTES (comma separated values).
+ * standin_Limit(notes, bundles), called by a test, makes a dispense jam (nothing moved) once it
+ * would take the device past `notes` more notes, and the customer leave a presented bundle at the
+ * outlet (the present times out) after `bundles` more were taken; -1: no limit. */
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -56,7 +59,8 @@ _Static_assert(sizeof(CdrStatus) == 56 && sizeof(Identification) == 7330, "statu
 enum { API_NOT_OPENED = 1 };
 enum {
     XFS_OK = 0, XFS_SEQUENCE = 1010, XFS_INVALID_DATA = 1018, XFS_CANCELED = 1021, XFS_NOT_SUPP = 1022,
-    XFS_INVALID_CURRENCY = 6081, XFS_NOT_DISPENSABLE = 6087, XFS_TOO_MANY_ITEMS = 6092
+    XFS_INVALID_CURRENCY = 6081, XFS_NOT_DISPENSABLE = 6087, XFS_TOO_MANY_ITEMS = 6092,
+    XFS_TIMEOUT = 1014, XFS_BILL_JAM = 6073
 };
 enum {
     OP_RESET = 6101, OP_PARK = 6102, OP_CANCEL_WAITING = 6103, OP_REJECT = 6104, OP_DISPENSE = 6107,
@@ -101,6 +105,7 @@ static int escrow[64], escrowSize;     /* logical unit index of each note in the
 static Item bezel[LCU_COUNT];          /* notes dispensed and not yet presented, by unit */
 static uint8_t capabilities[198];
 static int64_t clockOffset;
+static int notesBeforeJam = -1, bundlesTaken = -1; /* see standin_Limit; -1: no limit */
 
 static OperationCompletedCb onCompleted;
 static StatusOccuredCb onStatus;
@@ -452,6 +457,12 @@ API int bnr_Dispense(const DispenseRequest *request)
     int id = startOperation(OP_DISPENSE);
     CashOrder order;
     int result = plan(request, &order);
+    if (result == XFS_OK && notesBeforeJam >= 0) {
+        int notes = 0;
+        for (uint32_t k = 0; k < order.denomination.size; k++) notes += (int)order.denomination.items[k].count;
+        if (notes > notesBeforeJam) result = XFS_BILL_JAM; /* nothing leaves the recyclers */
+        else notesBeforeJam -= notes;
+    }
     if (result == XFS_OK) {
         for (uint32_t k = 0; k < order.denomination.size; k++) {
             int i = (int)order.denomination.items[k].unit - 1;
@@ -480,12 +491,25 @@ API int bnr_Present(void)
         complete(id, OP_PRESENT, XFS_SEQUENCE, NULL);
         END(id);
     }
+    if (bundlesTaken == 0) { /* left at the outlet: the notes stay there for a retract */
+        complete(id, OP_PRESENT, XFS_TIMEOUT, NULL);
+        END(id);
+    }
+    if (bundlesTaken > 0) bundlesTaken--;
     CashOrder order;
     orderFromItems(&order, bezel);
     memset(bezel, 0, sizeof(bezel));
     post(EV_STATUS, 0, ST_BILL_TAKEN, XFS_OK, 0, copy(&order, sizeof(order)));
     complete(id, OP_PRESENT, XFS_OK, &order);
     END(id);
+}
+
+API void standin_Limit(int notes, int bundles)
+{
+    pthread_mutex_lock(&lock);
+    notesBeforeJam = notes;
+    bundlesTaken = bundles;
+    pthread_mutex_unlock(&lock);
 }
 
 /* Moves notes left after a dispense to the cashbox. */
