@@ -15,6 +15,9 @@ namespace IXRIFEN.Tests
         [DllImport("libc")]
         private static extern int setenv(string name, string value, int overwrite);
 
+        [DllImport("bnr")]
+        private static extern void standin_Limit(int notes, int bundles);
+
         private dotnet.driver.Device _device;
         private readonly BlockingCollection<OperationEventArgs> _intermediate = new BlockingCollection<OperationEventArgs>();
         private readonly ConcurrentQueue<OperationEventArgs> _completed = new ConcurrentQueue<OperationEventArgs>();
@@ -47,6 +50,28 @@ namespace IXRIFEN.Tests
         private static CashType Eur(int value)
         {
             return new CashType("EUR", value);
+        }
+
+        private void CashInNotes(int notes, int value)
+        {
+            setenv("BNR_NOTES", string.Join(",", Enumerable.Repeat(value, notes)), 1);
+            try
+            {
+                _device.CashInStart();
+                _device.CashIn();
+                for (int i = 0; i < notes; i++) _intermediate.Take();
+                _device.Cancel();
+                _device.CashInEnd();
+            }
+            finally
+            {
+                setenv("BNR_NOTES", "", 1);
+            }
+        }
+
+        private int RecyclerValue()
+        {
+            return _device.CashUnits.Where(x => x.IsPhysical && x.Route == CashUnitKind.REJECT).Sum(x => x.Denomination.Amount * x.Denomination.Items[0].Count);
         }
 
         [Test]
@@ -122,6 +147,13 @@ namespace IXRIFEN.Tests
         }
 
         [Test]
+        public void DispenseByAmountThatNoNoteFitsPaysNothing()
+        {
+            _device.Dispense(300, "EUR", out int notDispensed);
+            Assert.AreEqual(300, notDispensed);
+        }
+
+        [Test]
         public void DispenseByCountsOfMoreThan15NotesGoesInBatches()
         {
             int re1 = Count("RE1"), re2 = Count("RE2");
@@ -187,6 +219,57 @@ namespace IXRIFEN.Tests
             Assert.AreEqual(2000, Unit("LO1").Denomination.Amount);
             Assert.AreEqual(2000, _device.Modules.Single(x => x.Identification.Serial == "IX0E0401").CashType.Value);
             Assert.Throws<ArgumentException>(() => _device.SetLoaderCashType(300));
+        }
+
+        [Test]
+        public void SetMinLevelCarriesWhatASmallRecyclerCannotHold()
+        {
+            // RE6 (High 0) joins RE3 for 2000; its Low stays 0, so RE3 takes the whole level.
+            _device.SetDenominationRoute(new[] { new CashRoute(Eur(2000), CashUnitKind.RECYCLER) });
+            _device.SetDenominationMinLevel(new[] { new CashLevel(Eur(2000), 10) });
+            Assert.AreEqual(10, Unit("RE3").Threshold.Low + Unit("RE6").Threshold.Low);
+        }
+
+        [Test]
+        public void SetRouteToRecyclingWithNoRecyclerFreeFails()
+        {
+            _device.SetDenominationRoute(new[] { new CashRoute(Eur(2000), CashUnitKind.RECYCLER), new CashRoute(Eur(10000), CashUnitKind.RECYCLER) });
+            Assert.Throws<Exception>(() => _device.SetDenominationRoute(new[] { new CashRoute(Eur(20000), CashUnitKind.RECYCLER) }));
+        }
+
+        [Test]
+        public void WhenALaterBatchJamsTheBatchesTakenStayPaid()
+        {
+            CashInNotes(16, 500);
+            int amount = RecyclerValue();
+            standin_Limit(15, -1);
+            try
+            {
+                // More than 15 notes: the fallback pays 15, then the second batch jams.
+                _device.Dispense(amount, "EUR", out int notDispensed);
+                Assert.Less(notDispensed, amount);
+                Assert.AreEqual(RecyclerValue(), notDispensed);
+            }
+            finally
+            {
+                standin_Limit(-1, -1);
+            }
+        }
+
+        [Test]
+        public void WhenALaterBundleIsLeftOnlyItIsNotDispensed()
+        {
+            CashInNotes(16, 500);
+            standin_Limit(-1, 1);
+            try
+            {
+                _device.Dispense(new[] { new CashCount(Eur(500), 16) }, out CashCount[] notDispensed);
+                Assert.AreEqual(500, notDispensed.Sum(x => x.Denomination.Value * x.Count));
+            }
+            finally
+            {
+                standin_Limit(-1, -1);
+            }
         }
     }
 }

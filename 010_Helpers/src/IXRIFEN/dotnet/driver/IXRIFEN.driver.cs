@@ -43,6 +43,7 @@ namespace IXRIFEN.dotnet.driver
         private bool disposedValue = false;
 
         private bool BillsError15 = false;
+        private int _recoveryReset = 0;
         #endregion
         #region constructor
         public Device() : this(CashUnitType.Change, null) { }
@@ -298,11 +299,6 @@ namespace IXRIFEN.dotnet.driver
             _operationCompletedResult = result;
 
             Helpers.Log.Log.WriteLine("INFO - OperationCompleted_Event, operationId: {0}, result: {1}, extendedResult: {2}", operationId, result, extendedResult);
-            // The waiter is released before the Retract bookkeeping and before the cash order is
-            // stored, so a waiter may read _retractAmount or _cashOrder before this handler has
-            // updated them.
-            _autoResetEvent.Set();
-
 
             // Evaluate in more detail for Retract/Reject
             if(operationId == OperationId.Retract)
@@ -337,6 +333,10 @@ namespace IXRIFEN.dotnet.driver
                }
             }
 
+            // The waiter is released only after the Retract bookkeeping, the cash order and the
+            // flag above are updated.
+            _autoResetEvent.Set();
+
             // Notify event
             OnOperationCompletedEvent(new OperationEventArgs(processId, Helpers.ToType.Helper.ToLanviLinType(operationId), IntermediateEvent.None, Helpers.ToType.Helper.ToLanviLinType(result), data == null || !(data is XfsCashOrder) ? data : Helpers.ToType.Helper.ToLanviLinType(_cashOrder)), _cashUnitType);
 
@@ -365,10 +365,7 @@ namespace IXRIFEN.dotnet.driver
                     {
                         if (xfsCashOrder.Denomination.Items != null)
                         {
-                            // The amount is read from the stored _cashOrder and not from the
-                            // event's order, so the value comes from the last cash order seen by
-                            // the intermediate or completion handler.
-                            _dispensedAmount += _cashOrder.Denomination.Amount;
+                            _dispensedAmount += xfsCashOrder.Denomination.Amount;
                         }
                          // This releases a Present that is waiting for cash to be taken.
                          _cashAvailabelEvent.Set();
@@ -685,8 +682,8 @@ namespace IXRIFEN.dotnet.driver
 
         /// <summary>
         /// Dispenses an amount with the device's own change algorithm. This overload never throws:
-        /// any exception sets notDispensed to the whole amount. Too-many-items falls back to
-        /// dispensing a computed note list.
+        /// any exception sets notDispensed to the amount not reported as taken. Too-many-items
+        /// falls back to dispensing a computed note list.
         /// </summary>
         public override void Dispense(int amount, string currency, out int notDispensed)
         {
@@ -733,6 +730,11 @@ namespace IXRIFEN.dotnet.driver
                     {
                         throw new Exception(string.Format("ERROR - the DISPENSE process has been aborted due to an error [{0}]", _operationCompletedResult));
                     }
+                    else
+                    {
+                        // Any other failure, or no completion in time, presented nothing.
+                        notDispensed = amount;
+                    }
 
                 }
                 else
@@ -753,7 +755,8 @@ namespace IXRIFEN.dotnet.driver
             }
             catch (Exception ex)
             {
-                notDispensed = amount;
+                // Notes already taken, e.g. earlier batches of the too-many-items fallback, stay paid.
+                notDispensed = amount - _dispensedAmount;
                 Helpers.Log.Log.WriteLine("INFO - the DISPENSE process error {0}", ex.Message.ToString());
             }
 
@@ -1062,11 +1065,10 @@ namespace IXRIFEN.dotnet.driver
                     {
                         hasChanges = true;
                         rU.PhysicalCashUnit.Threshold.Low = minToBeSet;
-
-                        // The carry is only updated when the unit's Low actually changes. An
-                        // unchanged unit leaves remainder as it was.
-                        remainder = delta < 0 ? remainder + Math.Abs(delta) : 0;
                     }
+
+                    // The carry is updated whether or not the unit's Low changed.
+                    remainder = delta < 0 ? remainder + Math.Abs(delta) : 0;
                 }
             }
 
@@ -1159,6 +1161,9 @@ namespace IXRIFEN.dotnet.driver
                 {
                     string freePCU = cuClone.LogicalCashUnits.Where(x => x.CuType == CashUnitInfoType.WFS_INFO_CASH_CU_LOGICAL && x.CuKind == BnrCashUnitKind.RECYCLER && x.PhysicalCashUnit.Locked).Select(x => x.PhysicalCashUnit.Name).FirstOrDefault();
                     Threshold lev = new Threshold(0, 0, 0, 0);
+                    // With no locked recycler left, the route cannot be applied.
+                    if (string.IsNullOrEmpty(freePCU))
+                        throw new Exception(string.Format("ERROR - the SetDenominationsRoute process has been aborted due to an error [ All recyclers have already been assigned. You can change the route of denomination [{0} {1}] or release an assigned recycler! ]", dr.Denomination.CurrencyCode, dr.Denomination.Value));
                     // This assigns cUChanges instead of combining it, but PrepareCashUnit4Route
                     // either returns true or throws, so the flag can only end up true here.
                     cUChanges = PrepareCashUnit4Route(dr, freePCU, lev, cuClone, true, denominations);
@@ -1464,7 +1469,7 @@ namespace IXRIFEN.dotnet.driver
             }
 
             // notDispensed is set before anything is dispensed, so it reflects stock shortfall
-            // only. A later failed present replaces it with the whole request.
+            // only. A later failed present adds the notes of its batch.
             notDispensed = notDispensableList.ToArray();
 
             if (thenDispense)
@@ -1548,7 +1553,7 @@ namespace IXRIFEN.dotnet.driver
                     {
                         if (!Present(false))
                         {
-                            notDispensed = toDispense;
+                            notDispensed = notDispensed.Concat(list.Select(x => new CashCount(cuClone.LogicalCashUnits.Where(y => y.Number == x.Unit).Select(y => new CashType(y.CashType.CurrencyCode, y.CashType.Value)).First(), x.Count))).ToArray();
                         }
                     }
                 }
@@ -1850,9 +1855,10 @@ namespace IXRIFEN.dotnet.driver
                     _status.DevicePartStatusList.Add(new DevicePart("RESETTING", "ERROR", true, _cashUnitType));
 
                     // A device that needs recovery is reset on a separate thread, so this status
-                    // handler is not blocked by the reset's 60-second wait. Errors from the reset
-                    // are only logged.
-                    new Thread(() => { try { this.Reset(); } catch (Exception ex) { Helpers.Log.Log.WriteLine("Reset exception {0}", ex.Message); } }).Start();
+                    // handler is not blocked by the reset's 60-second wait; one such reset at a
+                    // time, so resets do not share the wait. Errors from the reset are only logged.
+                    if (Interlocked.CompareExchange(ref _recoveryReset, 1, 0) == 0)
+                        new Thread(() => { try { this.Reset(); } catch (Exception ex) { Helpers.Log.Log.WriteLine("Reset exception {0}", ex.Message); } finally { _recoveryReset = 0; } }).Start();
                 }
                 else _status.DevicePartStatusList.Remove("RESETTING", _cashUnitType);
             }
