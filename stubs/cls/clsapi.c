@@ -1,6 +1,7 @@
 /* Stand-in for the coin system's native libraries: the CLS coin API (CLSAPI.dll) and its
    ccTalk link over USB-HID (HIDUSB.dll), as 006_CLS's CLSdriver and Hidapi call them.
-   Eight hoppers and a cashbox; coins inserted during an acceptance are read from a file. */
+   Eight hoppers and a cashbox; coins inserted during an acceptance, and coins jammed in a
+   hopper during a payout, are read from files. */
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -238,37 +239,55 @@ int getFirmwareVersions(char *out)
     return RET_SUCCESS;
 }
 
-/* Pays coins[i] from hopper i (at most its level) at once; the events follow over two polls:
-   the working state with one dispenser event per hopper used, then READY and the completion. */
-static int pay(const uint8_t *coins, int toBox, uint8_t working)
+/* Coins jammed in their hopper: each value listed in the file named by CLS_STANDIN_JAMS_FILE
+   (default cls_jams.txt in the working folder), e.g. "20", keeps one coin of it from a payout. */
+static void read_jams(int *stuck)
+{
+    const char *path = getenv("CLS_STANDIN_JAMS_FILE");
+    FILE *f = fopen(path ? path : "cls_jams.txt", "r");
+    long v;
+    while (f && fscanf(f, " %ld ,", &v) == 1)
+        for (int i = 0; i < HOPPERS; i++)
+            if (values[i] == v) stuck[i]++;
+    if (f) fclose(f);
+}
+
+/* Pays coins[i] from hopper i (at most its level, less its jammed coins) at once; the events
+   follow over two polls: the working state with one dispenser event per hopper used, then READY
+   and the completion. With accept_first the device answers as it accepts the command, with the
+   working state, and the dispenser events follow a poll later, READY one more after them. */
+static int pay(const uint8_t *coins, int toBox, uint8_t working, int accept_first)
 {
     if (planned != ST_READY) {
         int id = new_id();
         complete(next_slot(), id, RET_ERROR_DEVICE_NOT_IN_READY_STATE);
         return id;
     }
-    int id = new_id(), short_paid = 0;
-    unsigned long t = next_slot();
+    int id = new_id(), short_paid = 0, stuck[HOPPERS] = { 0 };
+    unsigned long t = next_slot(), p = accept_first ? t + 1 : t;
+    read_jams(stuck);
     dispensed = 0;
     push_state(t, working);
+    if (accept_first) complete(t, id, RET_SUCCESS);
     for (int i = 0; i < HOPPERS; i++) {
-        int n = coins[i] > level[i] ? level[i] : coins[i];
+        int have = level[i] > stuck[i] ? level[i] - stuck[i] : 0;
+        int n = coins[i] > have ? have : coins[i];
         if (n < coins[i]) short_paid = 1;
         if (n == 0) continue;
         level[i] -= n;
         if (toBox) cashbox[i] += n;
         else dispensed += (unsigned long)n * values[i];
-        push(&qdisp, t, ((unsigned long)(i + 1) << 12) | (unsigned)n); /* hopper i+1 paid n */
+        push(&qdisp, p, ((unsigned long)(i + 1) << 12) | (unsigned)n); /* hopper i+1 paid n */
     }
-    push_state(t + 1, ST_READY);
-    complete(t + 1, id, short_paid ? RET_ERROR_WHILE_DISPENSING_COINS : RET_SUCCESS);
+    push_state(p + 1, ST_READY);
+    if (!accept_first) complete(p + 1, id, short_paid ? RET_ERROR_WHILE_DISPENSING_COINS : RET_SUCCESS);
     return id;
 }
 
 int dispenseFromHoppers(const uint8_t *coins)
 {
     API_GUARD(-1)
-    int id = pay(coins, 0, ST_DISPENSE);
+    int id = pay(coins, 0, ST_DISPENSE, 0);
     pthread_mutex_unlock(&mx);
     return id;
 }
@@ -276,7 +295,7 @@ int dispenseFromHoppers(const uint8_t *coins)
 int dispenseToExternalOverflow(const uint8_t *coins)
 {
     API_GUARD(-1)
-    int id = pay(coins, 1, ST_DISPENSE);
+    int id = pay(coins, 1, ST_DISPENSE, 0);
     pthread_mutex_unlock(&mx);
     return id;
 }
@@ -285,7 +304,7 @@ static int empty(uint8_t mask, int toBox)
 {
     uint8_t coins[HOPPERS];
     for (int i = 0; i < HOPPERS; i++) coins[i] = (mask >> i) & 1 ? (uint8_t)(level[i] > 255 ? 255 : level[i]) : 0;
-    return pay(coins, toBox, ST_EMPTY_HOPPER);
+    return pay(coins, toBox, ST_EMPTY_HOPPER, 0);
 }
 
 int emptyHoppers(uint8_t mask)
@@ -305,7 +324,7 @@ int emptyToExternalOverflow(uint8_t mask)
 }
 
 /* The device splits the amount itself, largest coins first; an amount it cannot pay exactly
-   is refused and nothing is paid. */
+   is refused and nothing is paid, else it answers on accepting it and pays afterwards. */
 int dispenseAmount(unsigned long amount)
 {
     API_GUARD(-1)
@@ -324,7 +343,7 @@ int dispenseAmount(unsigned long amount)
         dispensed = 0;
         complete(next_slot(), id, RET_ERROR_DISPENSE_REQUEST_FAILED);
     } else {
-        id = pay(coins, 0, ST_DISPENSE);
+        id = pay(coins, 0, ST_DISPENSE, 1);
     }
     pthread_mutex_unlock(&mx);
     return id;
