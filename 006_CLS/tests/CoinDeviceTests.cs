@@ -12,7 +12,8 @@ namespace CLS.Tests
 {
     /// <summary>
     /// The coin device as the device manager builds it (config.json "COIN"), on the stand-in of the
-    /// native coin API (stubs/cls: 8 hoppers of 20 coins, values 1..200, coins fed from cls_coins.txt).
+    /// native coin API (stubs/cls: 8 hoppers of 20 coins, values 1..200, coins fed from cls_coins.txt,
+    /// coins jammed by cls_jams.txt).
     /// The tests share one device and its stock, so they run in order.
     /// </summary>
     [TestFixture]
@@ -20,7 +21,7 @@ namespace CLS.Tests
     {
         private static readonly int[] Values = { 1, 2, 5, 10, 20, 50, 100, 200 };
         private CoinDevice _device;
-        private string _coins, _store;
+        private string _coins, _jams, _store;
         private readonly List<object> _events = new List<object>();
 
         [OneTimeSetUp]
@@ -29,6 +30,7 @@ namespace CLS.Tests
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
             _coins = Path.Combine(AppContext.BaseDirectory, "cls_coins.txt");
             File.Delete(_coins);
+            _jams = Path.Combine(AppContext.BaseDirectory, "cls_jams.txt");
             var settings = ConfigurationManager.Load("config.json")["COIN"];
             _store = Path.Combine(Path.GetTempPath(), "cls-tests-" + Guid.NewGuid().ToString("N"));
             settings.MiscSettings["persistence_path"] = _store;
@@ -194,6 +196,19 @@ namespace CLS.Tests
             Assert.AreEqual(stock - 37, Stock());
         }
 
+        [Test, Order(7)]
+        public void DispenseSmart_PaysOnceWhatTheDeviceAcceptedAndPaysLater()
+        {
+            int stock = Stock(), rest;
+
+            _device.Settings.MiscSettings["DISPENSINGMODE"] = "SMART_MODE";
+            try { _device.Dispense(37, "EUR", out rest); }
+            finally { _device.Settings.MiscSettings["DISPENSINGMODE"] = "MIN_BILLS"; }
+
+            Assert.AreEqual(0, rest);
+            Assert.AreEqual(stock - 37, Stock());
+        }
+
         [Test, Order(8)]
         public void RoutesAndLevels_AreKeptByTheDevice()
         {
@@ -265,6 +280,20 @@ namespace CLS.Tests
         }
 
         [Test, Order(13)]
+        public void DispenseAmount_ReportsWhatAJammedHopperKeptBesidesWhatStockLacks()
+        {
+            Assume.That(Level(20), Is.GreaterThan(0));
+            int stock = Stock(), rest;
+
+            File.WriteAllText(_jams, "20");
+            try { _device.Dispense(stock + 30, "EUR", out rest); }
+            finally { File.Delete(_jams); }
+
+            Assert.AreEqual(1, Level(20));
+            Assert.AreEqual(30 + 20, rest);
+        }
+
+        [Test, Order(14)]
         public void DispenseAmount_ReportsTheRestWhenStockIsShort()
         {
             int stock = Stock(), rest;
@@ -275,7 +304,7 @@ namespace CLS.Tests
             Assert.AreEqual(0, Stock());
         }
 
-        [Test, Order(14)]
+        [Test, Order(15)]
         public void ResetInventory_ClearsTheCashboxCounts()
         {
             Assume.That(Values.Sum(Box), Is.GreaterThan(0));

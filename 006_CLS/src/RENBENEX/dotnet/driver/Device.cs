@@ -454,16 +454,16 @@ namespace CLS.dotnet.driver
                 Log.WriteLine("INFO - the Rollback readyState timeout");
             }
 
-            _autoResetCompleteEvent.Reset();
+            _autoResetReadyEvent.Reset();
 
-            _driver.Dispense(amount);
-            // The payout may take up to 100 seconds. Completion is signalled from
-            // PollingOccured_Event by any OperationEventArgs.
-            if (!_autoResetCompleteEvent.WaitOne(100000))
+            // The device answers once it has accepted the amount, and pays it afterwards. The
+            // payout, which may take up to 100 seconds, has ended when the device is back in a
+            // stable state.
+            if (_driver.Dispense(amount) && !_autoResetReadyEvent.WaitOne(100000))
             {
                 throw new Exception(string.Format("ERROR - the DISPENSE ROLLBACK process on RENBENEX, has timed out!"));
             }
-            // Dispensed is read after the completion event, so it reflects this payout. The result
+            // Dispensed is read after the payout has ended, so it reflects this payout. The result
             // is the money amount still owed.
             notDispensed = amount - _driver.Dispensed;
             Log.WriteLine("INFO - the DISPENSE ROLLBACK process of {0} has been completed ;)", amount);
@@ -529,9 +529,10 @@ namespace CLS.dotnet.driver
 
                         if ((notDispensable != null) && notDispensable.ToList().Count > 0)
                         {
-                            // The undispensed part is recomputed as a money value. For example, 3
-                            // coins of value 50 plus 1 coin of value 200 gives 350.
-                            notDispensedPart = notDispensable.Sum(e => (e.Count * e.Denomination.Value));
+                            // The coins the hoppers failed to pay are added as a money value to the
+                            // part the optimizer could not cover. For example, 3 coins of value 50
+                            // plus 1 coin of value 200 add 350.
+                            notDispensedPart += notDispensable.Sum(e => (e.Count * e.Denomination.Value));
                             Log.WriteLine("ERROR - Not dispensed {0} - payoutList [{1}], ", notDispensed, Helper.ToCashCountList(notDispensable.ToList()));
                         }
                     }
@@ -570,12 +571,13 @@ namespace CLS.dotnet.driver
 
             notDispensed = 0;
             int attemps = 30;
-            bool res;
+            bool res = false;
             var am = amount - notDispensed;
             try
             {
                 do
                 {
+                    _autoResetReadyEvent.Reset();
                     res = _driver.Dispense(am);
                     if (!res)
                         System.Threading.Thread.Sleep(500);
@@ -583,6 +585,13 @@ namespace CLS.dotnet.driver
                 } while ((attemps-- > 0) && !res);
             }
             catch { }
+
+            // The device answers once it has accepted the amount, and pays it afterwards, so
+            // Dispensed holds this payout only when the device is back in a stable state.
+            if (res && !_autoResetReadyEvent.WaitOne(100000))
+            {
+                throw new Exception(string.Format("ERROR - the DISPENSE process on RENBENEX, has timed out!"));
+            }
 
             // The not-dispensed amount comes from the driver's Dispensed total, even if every
             // attempt failed or threw. In that case it reflects whatever Dispensed last held.
@@ -774,14 +783,11 @@ namespace CLS.dotnet.driver
                 _driver.Empty(denominations);
             }
 
-            // The wait happens only if the last completed operation ended in Success. After a
-            // failed or still-pending command, the method carries on immediately.
-            if (_lastCommandResult == ErrorCode.Success)
+            // The wait ends when the device is back in a stable state, or at once on a failed
+            // result while it is already stable, whatever an earlier command left as last result.
+            if (!_autoResetReadyEvent.WaitOne(100000))
             {
-                if (!_autoResetReadyEvent.WaitOne(100000))
-                {
-                    throw new Exception("ERROR - the EMPTY process has timed out!");
-                }
+                throw new Exception("ERROR - the EMPTY process has timed out!");
             }
             // notDispensed is true only for empty-to-float. It is passed to the driver's cashbox
             // bookkeeping.
@@ -809,9 +815,9 @@ namespace CLS.dotnet.driver
             {
                 Log.WriteLine("Perform reset device");
                 _driver.Reset();
-                    // As in Empty, the ready wait is skipped unless the last operation result was
-                    // Success.
-                    if ((_lastCommandResult == ErrorCode.Success) && (!_autoResetReadyEvent.WaitOne(60000)))
+                    // As in Empty, the ready wait runs whatever an earlier command left as last
+                    // result.
+                    if (!_autoResetReadyEvent.WaitOne(60000))
                     {
                         throw new Exception("ERROR - the Reset process has timed out!");
                     }
@@ -850,7 +856,8 @@ namespace CLS.dotnet.driver
                 }
                 else if (e.StatusChanged == StatusChanged.DriverStatus && e.Data is CLS_State)
                 {
-                    // Reaching a stable state releases anyone waiting in Close, Empty or Reset.
+                    // Reaching a stable state releases anyone waiting in Close, Empty, Reset or a
+                    // dispense that the device splits itself.
                     if (_driver.IsInStableState())
                     {
                         _autoResetReadyEvent.Set();
@@ -926,13 +933,12 @@ namespace CLS.dotnet.driver
             {
                 OperationEventArgs opEvent = (OperationEventArgs)evArgs;
                 // Any event that is not a Release, and any deposit request, is forwarded as
-                // intermediate. It also signals completion, which ends the dispense waits.
+                // intermediate. It does not signal completion, so the dispense waits go on.
                 if (opEvent.IntermediateEvent != IntermediateEvent.Released || opEvent.OperationType == OperationType.DepositRequest)
                 {
                     Log.WriteLine("PollingOccured_Event, sending OperationEventArgs " + opEvent);
                     OnIntermediateOccuredEvent(opEvent, _cashUnitType);
                     _lastCommandResult = ErrorCode.Pending;
-                    _autoResetCompleteEvent.Set();
                 }
                 else
                 {
