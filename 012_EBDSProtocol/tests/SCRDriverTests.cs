@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using BRITEVEX.dotnet.device;
 using NUnit.Framework;
 using SCRLib;
@@ -186,6 +187,35 @@ namespace EBDSProtocol.Tests
             Driver.SetMinLevel(new[] { Level(1000, 20) });
             Assert.That((Note(1000).FloatLevel, Note(1000).MaxLevel), Is.EqualTo((20, 40)));
         }
+    }
+
+    /// <summary>Parts of the library that need no device.</summary>
+    public class HelperTests
+    {
+        [StructLayout(LayoutKind.Sequential)]
+        private struct Named
+        {
+            [MarshalAs(UnmanagedType.LPStr)] public string Name;
+            public int Id;
+        }
+
+        [Test]
+        public void StructureWithString_IsSerializedOnFreshMemory()
+        {
+            // the second call gets reused memory: nothing in it may be freed as an old string
+            for (int i = 0; i < 2; i++)
+                Assert.That(BitConverter.ToInt32(SCRLib.Helpers.StructureToByteArray(new Named { Name = "x", Id = 7 }), IntPtr.Size), Is.EqualTo(7));
+        }
+
+        [Test]
+        public void NoteClone_KeepsRouteAndFull()
+        {
+            var clone = (NoteData)new NoteData { Route = CashUnitKind.BNA, Full = 3 }.Clone();
+            Assert.That((clone.Route, clone.Full), Is.EqualTo((CashUnitKind.BNA, 3)));
+        }
+
+        [Test]
+        public void Driver_WithDefaultPath_HasTheDefaultTable() => Assert.That(new SCRDriver().NoteTable.Count, Is.EqualTo(7));
     }
 
     public class CommunicationLossTests : DriverFixture

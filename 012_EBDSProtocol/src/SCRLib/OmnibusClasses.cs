@@ -108,9 +108,9 @@ namespace SCRLib
             int len = Marshal.SizeOf(obj);
             byte[] arr = new byte[len];
             IntPtr ptr = Marshal.AllocHGlobal(len);
-            // The last argument asks the marshaler to clean up the buffer's prior contents, which
-            // was just allocated uninitialized.
-            Marshal.StructureToPtr(obj, ptr, true);
+            // The buffer was just allocated uninitialized, so the marshaler must not clean up its
+            // prior contents.
+            Marshal.StructureToPtr(obj, ptr, false);
             Marshal.Copy(ptr, arr, 0, len);
             Marshal.FreeHGlobal(ptr);
             return arr;
@@ -120,12 +120,17 @@ namespace SCRLib
         {
             int size = Marshal.SizeOf(typeof(T));
             IntPtr ptr = Marshal.AllocHGlobal(size);
-            // bytes must hold at least SizeOf(T) bytes, or Marshal.Copy throws; the unmanaged
-            // buffer then leaks since there is no try/finally.
-            Marshal.Copy(bytes, 0, ptr, size);
-            var result = (T)Marshal.PtrToStructure(ptr, typeof(T));
-            Marshal.FreeHGlobal(ptr);
-            return result;
+            try
+            {
+                // bytes must hold at least SizeOf(T) bytes, or Marshal.Copy throws; the unmanaged
+                // buffer is freed either way.
+                Marshal.Copy(bytes, 0, ptr, size);
+                return (T)Marshal.PtrToStructure(ptr, typeof(T));
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(ptr);
+            }
         }
     }
 
@@ -180,7 +185,6 @@ namespace SCRLib
 
         public object Clone()
         {
-            // Route and Full are not copied, so the clone gets the constructor defaults for both.
             return new NoteData
             {
                 Channel = Channel,
@@ -192,6 +196,8 @@ namespace SCRLib
                 Value = Value,
                 Cashbox = Cashbox,
                 ISOCode = ISOCode,
+                Route = Route,
+                Full = Full,
             };
         }
     }

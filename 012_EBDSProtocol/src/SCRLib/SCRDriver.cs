@@ -95,8 +95,9 @@ namespace SCRLib
         #region Main app flow
         public SCRDriver(string persistentDataPath = null)
         {
-            // The note table is persisted in a file named "SCRDataList" under the given directory.
-            this.StorageInstance.Load(System.IO.Path.Combine(persistentDataPath, "SCRDataList"));
+            // The note table is persisted in a file named "SCRDataList" under the given directory,
+            // or else under a Resources folder next to this assembly.
+            this.StorageInstance.Load(System.IO.Path.Combine(persistentDataPath ?? System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(SCRDriver).Assembly.Location), "Resources"), "SCRDataList"));
 
 
 
@@ -463,7 +464,7 @@ namespace SCRLib
                 {
                     int denomination = Helpers.GetDenomination(this._noteDatas, i + 1);
                     if (noteMissing[i] > 0)
-                        fullNoteList.Add(new NoteData { Channel = i, Level = noteMissing[i], Value = denomination });
+                        fullNoteList.Add(new NoteData { Channel = i + 1, Level = noteMissing[i], Value = denomination });
                     global::Helpers.Log.Log.WriteLine(string.Format("MissingNoteReport [index:{0} count:{1}, denomination:{2}]", i + 1, noteMissing[i], denomination));
                 }
             }
@@ -923,7 +924,7 @@ namespace SCRLib
 
                         if (result == true)
                         {
-                            if (txData.Equals(rxData))
+                            if (txData.SequenceEqual(rxData))
                             {
                                 global::Helpers.Log.Log.WriteLine("Loopback Error condition");
                                 result = false;
@@ -1523,8 +1524,9 @@ new byte[] { (byte)option, data }), out rxData);
             byte[] rxData;
 
             bool result = this.LastCashMovementSummary(out rxData);
-            // The summary structure starts at offset 8 of the reply. The result flag is not
-            // checked before reading it.
+            if (result == false)
+                throw new Exception("Unable to get LastCashMovementSummary");
+            // The summary structure starts at offset 8 of the reply.
             return Helpers.ByteArrayToStructure<LastCashMovementMovementSummaryReport>(rxData.Skip(8).ToArray());
         }
 
