@@ -142,8 +142,8 @@ namespace RALTAVIK.dotnet.driver
 
             if (_device.IsBusy())
             {
-                _cancelRequest = true;
                 _cancelCompletedEvent.Reset();
+                _cancelRequest = true;
                 if (!_cancelCompletedEvent.WaitOne(TimeoutOperationTable[OperationType.CANCEL_CMD]))
                 {
                     Log.Log.WriteLine("INFO - the CANCEL process has aborted");
@@ -181,6 +181,7 @@ namespace RALTAVIK.dotnet.driver
         {
             _device.Close();
             StopThreadDevice();
+            _isOpened = false;
         }
 
         /// <summary>
@@ -250,8 +251,8 @@ namespace RALTAVIK.dotnet.driver
                 // (zero) entry.
                 foreach (var note in toDispense.Where(x => x.Count > 0).OrderByDescending(x => x.Denomination.Value))
                 {
-                    _device.DispenseBills(note.Denomination.Value, note.Count);
                     _operationCompletedEvent.Reset();
+                    _device.DispenseBills(note.Denomination.Value, note.Count);
                     // This waits for IDLING from the device event handler for up to 120000
                     // ms. A timeout or a pending cancel stops the dispense on the device and ends
                     // the loop after this denomination's count is updated.
@@ -327,8 +328,8 @@ namespace RALTAVIK.dotnet.driver
 
             foreach (var note in floadCashUnits.Where(x => x.FloatLevel > x.Min || (!toFloat && x.FloatLevel > 0)))
             {
-                _device.FloatBills(note.Denomination.Amount, (toFloat ? (note.FloatLevel - note.Min) : 127));
                 _operationCompletedEvent.Reset();
+                _device.FloatBills(note.Denomination.Amount, (toFloat ? (note.FloatLevel - note.Min) : 127));
                 if (!_operationCompletedEvent.WaitOne(TimeoutOperationTable[_operationType]) || _cancelRequest)
                 {
                     Log.Log.WriteLine("_operationCompletedEvent TIMEOUT");
@@ -374,11 +375,14 @@ namespace RALTAVIK.dotnet.driver
         }
         /// <summary>
         /// The state must be changed before Set. Otherwise the worker would wake, see Running, and
-        /// open the device again. The join waits at most 2000 ms.
+        /// open the device again. The join waits at most 2000 ms. With no worker running, nothing is
+        /// done, so a later Open still starts one.
         /// </summary>
         private void StopThreadDevice()
         {
             Log.Log.WriteLine("INFO - StopThreadDevice");
+            if (_threadDeviceState == ThreadState.Stopped)
+                return;
             _threadDeviceState = ThreadState.StopRequested;
             _resumeThreadDevice.Set();
             _threadDevice.Join(2000);
@@ -530,7 +534,7 @@ namespace RALTAVIK.dotnet.driver
 
             _device = new SCRDriver(workingDir);
             // These events are declared on SCRDriver and not on the instance, so every Device
-            // constructed adds its own handlers.
+            // constructed adds its own handlers; Dispose removes them.
             SCRDriver.StatusOccuredEvent += StatusOccured_Event; ;
             SCRDriver.IntermediateOccuredEvent += IntermediateOccured_Event;
             _status = new DeviceStatus() { Status = DeviceStatusCode.UNAVAILABLE };
@@ -664,11 +668,13 @@ namespace RALTAVIK.dotnet.driver
                 {
                     try
                     {
-                        _device.Close();
+                        Close();
                     }
                     catch
                     {
                     }
+                    SCRDriver.StatusOccuredEvent -= StatusOccured_Event;
+                    SCRDriver.IntermediateOccuredEvent -= IntermediateOccured_Event;
 
                 }
 

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using BRITEVEX.dotnet.device;
 using BRITEVEX.dotnet.device.Configuration;
 using EBDSProtocol.Tests;
@@ -155,6 +157,15 @@ namespace RALTAVIK.Tests
 
             _device.CounterReset(null);
             Assert.That(_device.CashUnits.Where(u => u.Name.StartsWith("CB")).Sum(u => u.FloatLevel), Is.Zero);
+        }
+
+        [Test, Order(10)]
+        public void Dispose_WithoutClose_EndsTheDeviceThread()
+        {
+            var worker = (Thread)_device.GetType().GetField("_threadDevice", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_device);
+            _device.Dispose();
+            Assert.That(worker.Join(5000), Is.True);
+            Assert.That(_device.IsOpened, Is.False);
         }
     }
 }
