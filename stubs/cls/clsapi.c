@@ -1,6 +1,8 @@
 /* Stand-in for the coin system's native libraries: the CLS coin API (CLSAPI.dll) and its
    ccTalk link over USB-HID (HIDUSB.dll), as 006_CLS's CLSdriver and Hidapi call them.
-   Eight hoppers and a cashbox; coins inserted during an acceptance are read from a file. */
+   Eight hoppers and a cashbox; coins inserted during an acceptance are read from a file. Two test
+   controls, no part of the device's API, take hoppers offline (standinSetOnline, on the coin API)
+   and make the device refuse inhibit-mask writes (standinRefuseInhibitMask, on the HID link). */
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -40,12 +42,14 @@ static uint8_t planned = ST_NONE;    /* after every queued event */
 static unsigned long tick, last_due;
 static uint16_t last_id;
 static unsigned long dispensed;
+static uint8_t online = 0xFF;        /* hoppers online: bit i = hopper i+1 */
 static queue_t qapi, qacc, qdisp, qsys;
 
 /* ccTalk side */
 static int hid_open;
 static uint8_t eeprom[256];
 static uint16_t inhibit_mask = 0xFF00;
+static int refuse_mask;              /* inhibit-mask writes still to refuse */
 static uint16_t thresholds[HOPPERS][3]; /* float, max, full */
 static uint8_t reply[128];
 static int reply_ready;
@@ -189,7 +193,7 @@ int pollSystemEvents(uint16_t *n, uint16_t *ev) { return poll16(&qsys, n, ev); }
 int getOnlineHoppers(uint8_t *mask)
 {
     API_GUARD(RET_ERROR_API_NOT_STARTED)
-    mask[0] = 0xFF;
+    mask[0] = online;
     pthread_mutex_unlock(&mx);
     return RET_SUCCESS;
 }
@@ -252,7 +256,7 @@ static int pay(const uint8_t *coins, int toBox, uint8_t working)
     dispensed = 0;
     push_state(t, working);
     for (int i = 0; i < HOPPERS; i++) {
-        int n = coins[i] > level[i] ? level[i] : coins[i];
+        int n = !(online >> i & 1) ? 0 : coins[i] > level[i] ? level[i] : coins[i];
         if (n < coins[i]) short_paid = 1;
         if (n == 0) continue;
         level[i] -= n;
@@ -355,6 +359,10 @@ int acceptAmount(uint32_t amount)
             if (values[i] == v) ct = i;
         if (ct < 0) {
             push(&qacc, ++t, 0xC0C2); /* UNKNOWN_COIN, UNEXPECTED_SHAPE */
+            continue;
+        }
+        if (!(online >> ct & 1)) { /* its hopper is offline */
+            push(&qacc, ++t, ((unsigned long)(0x80 | ct) << 8) | 0x81); /* COIN_REJECTED, INHIBIT_OR_HOPPER_FULL */
             continue;
         }
         taken += (unsigned long)v;
@@ -472,8 +480,9 @@ uint32_t u32WriteUSB(uint32_t timeout, uint32_t count, const uint8_t *buf, uint3
         out[1] = inhibit_mask & 0xFF;
         answer(out, 2);
         break;
-    case 33: /* write inhibit mask: 2, hi, lo */
-        if (n >= 3) { inhibit_mask = (uint16_t)(d[1] << 8 | d[2]); answer(out, 0); }
+    case 33: /* write inhibit mask: 2, hi, lo; a refused write gets no answer */
+        if (refuse_mask > 0) refuse_mask--;
+        else if (n >= 3) { inhibit_mask = (uint16_t)(d[1] << 8 | d[2]); answer(out, 0); }
         break;
     case 79: /* acceptor serial number, 18 BCD digits */
         {
@@ -511,4 +520,18 @@ uint32_t u32ReadUSB(uint32_t timeout, uint8_t *buf, uint32_t *count, uint8_t ign
     }
     pthread_mutex_unlock(&mx);
     return ok ? 0 : 1; /* no answer: timeout */
+}
+
+void standinSetOnline(uint8_t mask)
+{
+    pthread_mutex_lock(&mx);
+    online = mask;
+    pthread_mutex_unlock(&mx);
+}
+
+void standinRefuseInhibitMask(int n)
+{
+    pthread_mutex_lock(&mx);
+    refuse_mask = n;
+    pthread_mutex_unlock(&mx);
 }

@@ -84,7 +84,8 @@ namespace CLS.dotnet.driver
         [SecurityPermissionAttribute(SecurityAction.Demand, ControlThread = true)]
         public void Stop(bool waitforstop = true)
         {
-            if (_pollingThread.ThreadState != ThreadState.Stopped)
+            // Only a started worker that has not ended is stopped: Join throws on an unstarted thread.
+            if (_pollingThread.IsAlive)
             {
                 terminate = true;
                 if (waitforstop)
@@ -126,11 +127,12 @@ namespace CLS.dotnet.driver
             Thread.Sleep(1000);
         }
         /// <summary>
-        /// This method requests the suspension of the polling thread when it is running.
+        /// This method requests the suspension of the polling thread when it is running, that is
+        /// started and not ended (it is mostly sleeping between polls, and it is a background thread).
         /// </summary>
         public void Suspend()
         {
-            if (_pollingThread.ThreadState == ThreadState.Running)
+            if (_pollingThread.IsAlive)
             {
                 setThreadState(ThreadState.SuspendRequested);
             }

@@ -657,7 +657,10 @@ namespace CLS.dotnet.driver
                         continue; //Error on read hoppers data!
                     }
 
-                    int ch = _hopperDatas.First(x => x.Value == d[0]).channel;
+                    // A coin type whose value no online hopper holds (its hopper is offline) stays
+                    // mapped to no hopper.
+                    int ch = _hopperDatas.FindIndex(x => x.Value == d[0]);
+                    if (ch < 0) continue;
 
                     _hopperDatas[ch].coinType = i;
 
@@ -846,8 +849,8 @@ namespace CLS.dotnet.driver
         }
 
         /// <summary>
-        /// Clears one denomination's hopper. Here the completion event is reset after the native
-        /// call, so a completion that arrives in between is lost and the wait times out.
+        /// Clears one denomination's hopper. The completion event is reset before the native call,
+        /// so a completion that arrives quickly is not lost.
         /// </summary>
         internal void ClearCashboxLevel(int value)
         {
@@ -855,8 +858,8 @@ namespace CLS.dotnet.driver
             {
                 byte channel = (byte)_hopperDatas.Where(x => x.Value == value).First().channel;
                 _operationType = OperationType.Clear;
-                _operation.Id = CLS_api.setHopperInventory((byte)(channel + 1), 0);
                 _operationCompleteEvent.Reset();
+                _operation.Id = CLS_api.setHopperInventory((byte)(channel + 1), 0);
 
                 if (!_operationCompleteEvent.WaitOne(CLS_VERY_SHORT_TIMEOUT))
                 {
@@ -913,10 +916,11 @@ namespace CLS.dotnet.driver
         /// Starts from 0xFF00, so coin types 0..7 are enabled unless a route sets their bit. The
         /// mask is then written and read back over the HID link with the API closed, and the
         /// device's value replaces the local one. Routes are saved only if the API reopens;
-        /// otherwise this throws before saving.
+        /// otherwise this throws before saving. The locks are taken in Poll's order, channel first.
         /// </summary>
         internal void SetDenominationRoute(CashRoute[] denominationsRoute)
         {
+            lock (channelLock)
             lock (instanceDataLock)
             {
                 _inhibit_mask = 0xFF00;
@@ -935,6 +939,7 @@ namespace CLS.dotnet.driver
                         {
                             Log.Log.WriteLine("cannot set inhibitmask !!!");
                             hidapi.Close();
+                            CLS_api.openApi();
 
                             throw new Exception("Error during cctalk_set_inhibitmask executing command");
                         }
@@ -1042,8 +1047,7 @@ namespace CLS.dotnet.driver
         /// <summary>
         /// Greedy check from the largest denomination down, returning the amount left unpaid (0 if
         /// fully payable). For example, with 200 and 100 coins, 2 of each, an amount of 500 leaves
-        /// 100. Offline hoppers have value 0, and dividing by 0 throws, so all 8 hoppers must
-        /// report a value.
+        /// 100. Offline hoppers have value 0 and are skipped.
         /// </summary>
         internal int Denominate(int amount)
         {
@@ -1061,6 +1065,7 @@ namespace CLS.dotnet.driver
 
             foreach (int d in denomination)
             {
+                if (d == 0) continue;
                 a = amount / d;
                 a -= Denominate(d, a);
                 amount -= a * d;
@@ -1097,6 +1102,7 @@ namespace CLS.dotnet.driver
 
             foreach (int d in denomination)
             {
+                if (d == 0) continue;
                 a = amount / d;
                 a -= (Denominate(d, a));
                 if (a > 0)
@@ -1341,7 +1347,8 @@ namespace CLS.dotnet.driver
 
         /// <summary>
         /// Moves every hopper's stock above FloatLevel out, e.g. level 80 with float 50 moves 30.
-        /// It goes to the box if one is present, otherwise it is paid out.
+        /// It goes to the box if one is present, otherwise it is paid out. A command carries at most
+        /// 255 coins a hopper, so a larger count goes out in several commands.
         /// </summary>
         internal void EmptyToFloat()
         {
@@ -1365,14 +1372,19 @@ namespace CLS.dotnet.driver
                 }
             }
 
-            if (Settings.HasCashbox)
+            do
             {
-                DispenseToBox(denomination.ToArray(), count.ToArray());
-            }
-            else
-            {
-                Dispense(denomination.ToArray(), count.ToArray());
-            }
+                int[] part = count.Select(x => Math.Min(x, 255)).ToArray();
+                count = count.Select(x => x - Math.Min(x, 255)).ToList();
+                if (Settings.HasCashbox)
+                {
+                    DispenseToBox(denomination.ToArray(), part);
+                }
+                else
+                {
+                    Dispense(denomination.ToArray(), part);
+                }
+            } while (count.Any(x => x > 0));
         }
 
         internal void Close()
@@ -1546,7 +1558,8 @@ namespace CLS.dotnet.driver
             OperationEventArgs e;
 
             // Coin-in raises the level of the hopper mapped to this coin type. FindIndex returns
-            // -1 if no hopper has that coin type, and indexing with -1 then throws.
+            // -1 if no hopper has that coin type (its hopper is offline): no level is raised and the
+            // coin's value comes from the device.
             if ((hopperNumberWithType & 0xF0) == 0x40)
             { //CLS_IE_COIN_IN
                 int coinType = (int)hopperNumberWithType & 0x0F;
@@ -1555,17 +1568,23 @@ namespace CLS.dotnet.driver
                 {
                     throw new Exception("CLS hopper state event: invalid path number");
                 }
+                ushort[] value = new ushort[1];
+                if (index < 0) CLS_api.getDenominationFromCoinType((byte)coinType, new char[3], value, new char[1]);
                 lock (instanceDataLock)
                 {
-                    _hopperDatas[index].Level++;
+                    if (index >= 0)
+                    {
+                        _hopperDatas[index].Level++;
+                        value[0] = (ushort)_hopperDatas[index].Value;
+                    }
                     c = new CashOrder
                     {
                         Currency = new Currency("EUR", 0),
-                        Denomination = new Denomination(_hopperDatas[index].Value, 0,
+                        Denomination = new Denomination(value[0], 0,
                                 new DenominationItem[] { new DenominationItem(1, index) })
                     };
                 }
-                Log.Log.WriteLine($"Device CLS cash in: {(_hopperDatas[index].Value / 100f).ToString("0.00")}, level {_hopperDatas[index].Level:d} path: {pathOrCode}");
+                Log.Log.WriteLine($"Device CLS cash in: {(value[0] / 100f).ToString("0.00")}, level {(index < 0 ? 0 : _hopperDatas[index].Level):d} path: {pathOrCode}");
                 onPollingOccurredEvent(c);
                 e = new OperationEventArgs(_operation.Id, OperationType.CashIn, IntermediateEvent.CashIn,
                             (ErrorCode)(-1), c);
@@ -1585,8 +1604,9 @@ namespace CLS.dotnet.driver
                 {
                     aeEf = (ErrorCode)CashInDeviceEvents.Notsorted;
                     int coinType = (int)hopperNumberWithType & 0x0F;
-                    coinValue = _hopperDatas.Find(obj => obj.coinType == coinType).Value;
-                    codeS = ((float)(coinValue / 100.0)).ToString("0.00");
+                    // No value is known for a coin type mapped to no hopper.
+                    coinValue = _hopperDatas.Find(obj => obj.coinType == coinType)?.Value;
+                    codeS = ((float?)(coinValue / 100.0))?.ToString("0.00");
                     Log.Log.WriteLine($"{aeMsg} rejected: [{codeS}] {(CLS_CoinRejectCode)pathOrCode}");
                 }
 
@@ -1595,7 +1615,7 @@ namespace CLS.dotnet.driver
             } else if ((hopperNumberWithType & 0xF0) == 0x70 || (hopperNumberWithType & 0xF0) == 0x90) {
                 //transitional events
                 int coinType = (int)hopperNumberWithType & 0x0F;
-                int index1 = _hopperDatas.Find(obj => obj.coinType == coinType).Value;
+                int index1 = _hopperDatas.Find(obj => obj.coinType == coinType)?.Value ?? 0;
                 var coinTypeS = ((float)(index1 / 100.0)).ToString("0.00");
                 Log.Log.WriteLine($"AcceptorEvent: 0x{data:X} {(CLS_AcceptorEvent)(hopperNumberWithType & 0xF0)}-[{coinTypeS}] n={pathOrCode}");
                 e = null;

@@ -12,9 +12,6 @@ namespace CLS.dotnet.driver.helpers
 			switch (ret)
 			{
 				case CLS_eventCode.RET_SUCCESS:
-				// An unexpected state during pay-in is deliberately reported as SUCCESS, not as an
-				// error.
-				case CLS_eventCode.RET_ERROR_UNEXPECTED_STATE_DURING_PAY_IN:
 					return BRITEVEX.dotnet.device.ErrorCode.SUCCESS;
 				case CLS_eventCode.RET_ERROR_OTHER_REQUEST_CURRENTLY_ACTIVE:
 				case CLS_eventCode.RET_ERROR_DEVICE_NOT_IN_READY_STATE:
@@ -32,6 +29,7 @@ namespace CLS.dotnet.driver.helpers
 					return BRITEVEX.dotnet.device.ErrorCode.DEVICE_ERROR;
 				case CLS_eventCode.RET_ERROR_DISPENSE_REQUEST_FAILED:
 					return BRITEVEX.dotnet.device.ErrorCode.DISPENSE_FAILED;
+				case CLS_eventCode.RET_ERROR_UNEXPECTED_STATE_DURING_PAY_IN:
 				case CLS_eventCode.RET_ERROR_UNEXPECTED_STATE_DURING_PAY_OUT:
 				case CLS_eventCode.RET_ERROR_WHILE_DISPENSING_COINS:
 					return BRITEVEX.dotnet.device.ErrorCode.DEVICE_ERROR;
