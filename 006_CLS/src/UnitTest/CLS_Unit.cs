@@ -141,10 +141,11 @@ namespace UnitTest
             {
 
                 // Takes the first unit whose denomination, currency and route all match; a
-                // denomination with no recyclable-routed unit is skipped.
+                // denomination with no recyclable-routed unit, or one already added (two units of
+                // one denomination), is skipped, and a unit under its float gives none.
                 CashUnit c = cashUnits.Where(x => x.Denomination.Amount == denomination.Value && x.Currency.CurrencyCode == denomination.CurrencyCode && x.Route == CashUnitKind.Recyclable).FirstOrDefault();
-                if (c != null)
-                    dispense.Add(new CashCount(denomination, c.Denomination.Items.Where(x => x.Count > 0).Sum(x => x.Count) - (toFloat ? c.Threshold.Low : 0)));
+                if (c != null && !dispense.Any(x => x.Denomination.Value == denomination.Value))
+                    dispense.Add(new CashCount(denomination, Math.Max(0, c.Denomination.Items.Where(x => x.Count > 0).Sum(x => x.Count) - (toFloat ? c.Threshold.Low : 0))));
             }
 
             _device.Dispense(dispense.ToArray(), out toDispense);
@@ -408,8 +409,12 @@ namespace UnitTest
             {
                 Log.WriteLine("ERROR - {0}", ex.ToString());
                 // Rethrows so the failure fails the test; with throw ex the stack trace starts
-                // here. These two tests have no finally, so the device is left open.
+                // here.
                 throw ex;
+            }
+            finally
+            {
+                _device.Close();
             }
 
         }
@@ -445,6 +450,10 @@ namespace UnitTest
             {
                 Log.WriteLine("ERROR - {0}", ex.ToString());
                 throw ex;
+            }
+            finally
+            {
+                _device.Close();
             }
 
         }

@@ -1558,8 +1558,8 @@ namespace CLS.dotnet.driver
             OperationEventArgs e;
 
             // Coin-in raises the level of the hopper mapped to this coin type. FindIndex returns
-            // -1 if no hopper has that coin type (its hopper is offline): no level is raised and the
-            // coin's value comes from the device.
+            // -1 if no hopper has that coin type (its hopper was offline when last read): no level is
+            // raised and the coin's value comes from the device.
             if ((hopperNumberWithType & 0xF0) == 0x40)
             { //CLS_IE_COIN_IN
                 int coinType = (int)hopperNumberWithType & 0x0F;
