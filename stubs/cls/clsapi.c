@@ -256,9 +256,9 @@ static void read_jams(int *stuck)
     if (f) fclose(f);
 }
 
-/* Pays coins[i] from hopper i (at most its level, less its jammed coins; none if offline) at once; the events
-   follow over two polls: the working state with one dispenser event per hopper used, then READY
-   and the completion. With accept_first the device answers as it accepts the command, with the
+/* Pays coins[i] from hopper i (at most its level, less its jammed coins; none if it is offline)
+   at once; the events follow over two polls: the working state with one dispenser event per
+   hopper used, then READY and the completion. With accept_first the device answers as it accepts the command, with the
    working state, and the dispenser events follow a poll later, READY one more after them. */
 static int pay(const uint8_t *coins, int toBox, uint8_t working, int accept_first)
 {
