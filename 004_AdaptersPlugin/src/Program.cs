@@ -36,7 +36,7 @@ namespace AdaptersPlugin
 		/// </summary>
 		private static void LoadPluginSettings()
 		{
-			foreach (var p in _app.Plugins ?? new())
+			foreach (var p in _app.Plugins)
 			{
 				var file = System.IO.Path.Combine(_pluginFolder, p.Metadata.PluginName + ".json");
 				if (System.IO.File.Exists(file))
