@@ -1,5 +1,5 @@
 /* Stand-in for the bill recycler's native driver library (libbnr.so, loaded by
- * 005_BNRNativeWrapper's NativeLibWrapper). It keeps recyclers, a loader and a cashbox with counts,
+ * BNRNativeWrapper's NativeLibWrapper). It keeps recyclers, a loader and a cashbox with counts,
  * runs the commands the wrapper calls on them and reports through the three callbacks of bnr_Open.
  * Notes a cash-in accepts come from the environment variable BNR_NOTES (comma separated values).
  * standin_Limit(notes, bundles), called by a test, makes a dispense jam (nothing moved) once it

@@ -1,5 +1,5 @@
 /* Stand-in for the coin system's native libraries: the CLS coin API (CLSAPI.dll) and its
-   ccTalk link over USB-HID (HIDUSB.dll), as 006_CLS's CLSdriver and Hidapi call them.
+   ccTalk link over USB-HID (HIDUSB.dll), as CLS's CLSdriver and Hidapi call them.
    Eight hoppers and a cashbox; coins inserted during an acceptance, and coins jammed in a
    hopper during a payout, are read from files. Two test controls, no part of the device's API,
    take hoppers offline (standinSetOnline, on the coin API) and make the device refuse
