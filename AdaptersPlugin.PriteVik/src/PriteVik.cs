@@ -201,7 +201,7 @@ namespace AdaptersPlugin.PriteVik
         public bool SetSettings(string parameters)
         {
             Settings s = JsonConvert.DeserializeObject<Settings>(parameters);
-            return SetSettings((ISetting)s);
+            return SetSettings(s);
         }
 
         public string GetLastErrorMessage()
