@@ -71,10 +71,10 @@ namespace AdaptersPlugin
 				if (settings.Enabled)
 					p.Value.Start();
 
-				var mi1 = p.Value.GetType().GetMethod("DoPairing");
+				var pairingMethod = p.Value.GetType().GetMethod("DoPairing");
 				try
 				{
-					var result = mi1?.Invoke(p.Value, null);
+					var result = pairingMethod?.Invoke(p.Value, null);
 					Console.WriteLine("Pairing: " + result);
 				}
 				catch (TargetInvocationException ex)
