@@ -126,7 +126,7 @@ namespace BRITEVEX.selftest
 			tests = new List<HwTestItem>();
 			// Only tests whose hw list contains the current model are returned; before
 			// WithModelName runs, none match.
-			tests = _testCatalog.Where(e => e.hw.Contains(_modelName)).Select(x => x).ToList();
+			tests = _testCatalog.Where(e => e.hw.Contains(_modelName)).ToList();
 			return true;
 		}
 

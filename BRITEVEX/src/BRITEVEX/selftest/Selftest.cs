@@ -25,7 +25,7 @@ namespace BRITEVEX.selftest
             {
 				if (Debugger.IsAttached)
 				{
-					processName = Path.Combine(new[] { @"C:\Program Files\PuTTY\plink.exe" });
+					processName = Path.Combine(@"C:\Program Files\PuTTY\plink.exe");
 					// The remote path is quoted as one argument so the remote shell gets the
 					// script and the test name together.
 					baseArguments = "-pw PASSWORD serviceuser@192.168.50.11 " + Quoted("/mnt/service/home/root/hwtest.sh {0}");
@@ -69,8 +69,7 @@ namespace BRITEVEX.selftest
 				process.Kill(true);
 				return false;
 			}
-			var retCode = process.ExitCode;
-			return (retCode == 0);
+			return process.ExitCode == 0;
 
 		}
 	}
