@@ -61,7 +61,7 @@ namespace BRITEVEX.selftest
 
 		private Selftest _hwSelfTest;
 		private List<HwTestItem> _testCatalog;
-		private Task _taskid;
+		private Task _runnerTask;
 		private string _modelName;
 		private CancellationTokenSource _cancellationToken;
 
@@ -135,7 +135,7 @@ namespace BRITEVEX.selftest
 			return _testCatalog.Where(e => e.hw.Contains(_modelName) && e.test == testname).ToList().Count > 0;
 		}
 
-		private void TestRunnner(int iterations,CancellationToken ct)
+		private void TestRunner(int iterations,CancellationToken ct)
 		{
 			if (_testList.Count == 0) return;
 			
@@ -175,7 +175,7 @@ namespace BRITEVEX.selftest
 			{
 				_cancellationToken.Cancel();
 				// This returns false if the runner does not finish within 5 seconds.
-				return _taskid.Wait(5000);
+				return _runnerTask.Wait(5000);
 			}
 
 			return false;
@@ -183,7 +183,7 @@ namespace BRITEVEX.selftest
 
 		public bool IsRunning()
         {
-			return (_taskid != null && !_taskid.IsCompleted);
+			return (_runnerTask != null && !_runnerTask.IsCompleted);
         }
 		public bool RunTest(List<string> testlist,int iteration,out string output)
         {
@@ -207,9 +207,9 @@ namespace BRITEVEX.selftest
 			
 			_cancellationToken = new CancellationTokenSource();
 
-			_taskid = Task.Run(() =>
+			_runnerTask = Task.Run(() =>
 			{
-				TestRunnner(iteration, _cancellationToken.Token);
+				TestRunner(iteration, _cancellationToken.Token);
 
 			}).ContinueWith(antecedent=> 
 			{
