@@ -30,7 +30,7 @@ namespace HWTest_Unit
 			selftest = new Selftest();
 		}
 		[Test]
-		public void testRAM()
+		public void testUSB()
 		{
 			string output;
 			Assert.IsTrue(selftest.RunTest("test_USB CLS", out output), output);
