@@ -51,13 +51,13 @@ namespace BNRNativeWrapper
         object details = null;
         if (data != IntPtr.Zero)
         {
-          if (status == 6167) {
+          if (status == (int)StatusChanged.DeviceStatus) {
             details = Marshal.ReadInt32(data);
           }
-          else if (status == 6162) {
+          else if (status == (int)StatusChanged.KeyPressed) {
             details = (StatusChanged) Marshal.ReadInt32(data);
           }
-          else if (status == 6192 || status == 6223)
+          else if (status == (int)StatusChanged.StatusBillTaken || status == (int)StatusChanged.StatusBillRetracted)
           {
             // The cash order is raised on CashOccuredEvent before StatusOccuredEvent fires, so
             // cash subscribers always see it first.
@@ -65,7 +65,7 @@ namespace BNRNativeWrapper
             raise_CashOccured(xfsCashOrder);
             details = xfsCashOrder;
           }
-          else if (status >= 6153 && status <= 6155) {
+          else if (status >= (int)StatusChanged.CashUnitStatusChanged && status <= (int)StatusChanged.BillStorageChanged) {
             details = new CashUnit.CashUnit(data);
           }
         }
@@ -104,14 +104,14 @@ namespace BNRNativeWrapper
       object details = null;
       if (data != IntPtr.Zero)
       {        
-          if ((operationId >= 6107 && operationId <= 6108) ||
-            (operationId >= 6122 && operationId <= 6126))
+          if ((operationId >= (int)OperationId.Dispense && operationId <= (int)OperationId.Denominate) ||
+            (operationId >= (int)OperationId.CashIn && operationId <= (int)OperationId.Retract))
           {
             var xfsCashOrder = new XfsCashOrder(data);
             raise_CashOccured(xfsCashOrder);
             details = xfsCashOrder;            
           }
-          else if (operationId == 6127 || operationId == 6128)
+          else if (operationId == (int)OperationId.Empty || operationId == 6128)
             details = new CashUnit.CashUnit(data);
       }
       raise_OperationComplete(identificationId, (OperationId)operationId, (BnrXfsErrorCode)result, (BnrXfsErrorCode)extendedResult, details);
@@ -147,7 +147,7 @@ namespace BNRNativeWrapper
       object details = null;
       if (data != IntPtr.Zero)
       {
-        if(operationId == 6122)
+        if(operationId == (int)OperationId.CashIn)
         {
           switch (reason)
           {
@@ -328,7 +328,7 @@ namespace BNRNativeWrapper
     public int Denominate(XfsDenominationItem[] items)
     {
       XfsDispenseRequest dr = new XfsDispenseRequest();
-      dr.MixNumber = 6043;
+      dr.MixNumber = (uint)ChangeAlgorithm.MixDenom;
       int numCopy = (20 <= items.GetLength(0)) ? 20 : items.GetLength(0);
       dr.Denomination.Size = (uint)numCopy;
       dr.Denomination.Items = new XfsDenominationItem[20];
@@ -395,7 +395,7 @@ namespace BNRNativeWrapper
     public int Dispense(XfsDenominationItem[] items)
     {
       XfsDispenseRequest dr = new XfsDispenseRequest();
-      dr.MixNumber = 6043;
+      dr.MixNumber = (uint)ChangeAlgorithm.MixDenom;
       int numCopy = (20 <= items.GetLength(0)) ? 20 : items.GetLength(0);
       dr.Denomination.Size = (uint)numCopy;
       dr.Denomination.Items = new XfsDenominationItem[20];
@@ -824,7 +824,7 @@ namespace BNRNativeWrapper
     {
       // Fixed module ids are used for singleton modules. The cast gives null when no module has
       // that id.
-      get { return (Bundler)GetModule(919040); }
+      get { return (Bundler)GetModule((uint)ModuleClass.BUNDLER_CLASS); }
     }
 
     #endregion
@@ -833,7 +833,7 @@ namespace BNRNativeWrapper
 
     public Cashbox Cashbox
     {
-      get { return (Cashbox)GetModule(918016); }
+      get { return (Cashbox)GetModule((uint)ModuleClass.CASHBOX_CLASS); }
     }
 
     #endregion
@@ -943,7 +943,7 @@ namespace BNRNativeWrapper
 
     public MainModule MainModule
     {
-      get { return (MainModule)GetModule(917504); }
+      get { return (MainModule)GetModule((uint)ModuleClass.MAIN_MODULE_CLASS); }
     }
 
     #endregion
@@ -982,7 +982,7 @@ namespace BNRNativeWrapper
 
     public Spine Spine 
     {
-      get { return (Spine)GetModule(917760); }
+      get { return (Spine)GetModule((uint)ModuleClass.SPINE_CLASS); }
     }
 
     #endregion
