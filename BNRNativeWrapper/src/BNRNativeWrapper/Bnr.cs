@@ -304,10 +304,10 @@ namespace BNRNativeWrapper
     {
       IntPtr pCashUnit = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(XfsCashUnit)));
       cashUnit.ToUnmanagedStruct(pCashUnit);
-      int offset = 4;
-      int offset2 = (int)Marshal.OffsetOf(typeof(XfsCashUnit), "PhysicalCashUnitList");
+      int logicalListOffset = 4;
+      int physicalListOffset = (int)Marshal.OffsetOf(typeof(XfsCashUnit), "PhysicalCashUnitList");
 
-      int result = NativeLibWrapper.bnr_ConfigureCashUnit((uint)cashUnit.TransportCount, pCashUnit + offset, pCashUnit + offset2);
+      int result = NativeLibWrapper.bnr_ConfigureCashUnit((uint)cashUnit.TransportCount, pCashUnit + logicalListOffset, pCashUnit + physicalListOffset);
 
       if (result != 0)
       {
@@ -604,9 +604,9 @@ namespace BNRNativeWrapper
     {
       IntPtr pCashUnit = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(XfsCashUnit)));
       cashUnit.ToUnmanagedStruct(pCashUnit);
-      int offset = 4;
-      int offset2 = (int)Marshal.OffsetOf(typeof(XfsCashUnit), "PhysicalCashUnitList");
-      int result = NativeLibWrapper.bnr_UpdateCashUnit((uint)cashUnit.TransportCount, pCashUnit + offset, pCashUnit + offset2);
+      int logicalListOffset = 4;
+      int physicalListOffset = (int)Marshal.OffsetOf(typeof(XfsCashUnit), "PhysicalCashUnitList");
+      int result = NativeLibWrapper.bnr_UpdateCashUnit((uint)cashUnit.TransportCount, pCashUnit + logicalListOffset, pCashUnit + physicalListOffset);
       Marshal.FreeHGlobal(pCashUnit);
 
       if (result != 0)
@@ -693,14 +693,14 @@ namespace BNRNativeWrapper
     /// Returns one entry per reported module id, in the device's order. Unknown ids and the barcode
     /// reader leave a null entry, so callers must allow for nulls.
     /// </summary>
-    Module.Module[] CreateModuleArray(ModuleIdListStruct _struct)
+    Module.Module[] CreateModuleArray(ModuleIdListStruct moduleIdList)
     {
-      Module.Module[] moduleArray = new Module.Module[_struct.Size];
+      Module.Module[] moduleArray = new Module.Module[moduleIdList.Size];
 
-      for (int i = 0; i < _struct.Size; i++)
+      for (int i = 0; i < moduleIdList.Size; i++)
       {
         Module.Module m = null;
-        switch ((ModuleClass)_struct.Modules[i].ModuleId)
+        switch ((ModuleClass)moduleIdList.Modules[i].ModuleId)
         {
           case ModuleClass.MAIN_MODULE_CLASS:
             m = new MainModule();
@@ -725,10 +725,10 @@ namespace BNRNativeWrapper
           default:                        
             // Recycler ids lie in the range above 918272 up to 918527. Loader ids lie in the range
             // above 918528 up to 918783. Each constructor receives the full id.
-            if ((int)_struct.Modules[i].ModuleId <= 918527 && (int)_struct.Modules[i].ModuleId > 918272)
-              m = new BNRNativeWrapper.Module.Recycler.Recycler((uint)_struct.Modules[i].ModuleId);            
-            else if ((int)_struct.Modules[i].ModuleId <= 918783 && (int)_struct.Modules[i].ModuleId > 918528)
-              m = new BNRNativeWrapper.Module.Loader.Loader((uint)_struct.Modules[i].ModuleId);            
+            if ((int)moduleIdList.Modules[i].ModuleId <= 918527 && (int)moduleIdList.Modules[i].ModuleId > (int)ModuleClass.RECYCLER_CLASS)
+              m = new BNRNativeWrapper.Module.Recycler.Recycler(moduleIdList.Modules[i].ModuleId);            
+            else if ((int)moduleIdList.Modules[i].ModuleId <= 918783 && (int)moduleIdList.Modules[i].ModuleId > (int)ModuleClass.LOADER_CLASS)
+              m = new BNRNativeWrapper.Module.Loader.Loader(moduleIdList.Modules[i].ModuleId);            
           break;
         }
 
@@ -928,13 +928,13 @@ namespace BNRNativeWrapper
 
         denominationList = (XfsDenominationList)Marshal.PtrToStructure(pDenominationList, typeof(XfsDenominationList));
         Marshal.FreeHGlobal(pDenominationList);
-        XfsDenominationInfo[] denominationList1 = new XfsDenominationInfo[denominationList.Size];
+        XfsDenominationInfo[] denominations = new XfsDenominationInfo[denominationList.Size];
         for (int i = 0; i < denominationList.Size; i++)
         {
-          denominationList1[i] = new XfsDenominationInfo(ref denominationList.Items[i]);
+          denominations[i] = new XfsDenominationInfo(ref denominationList.Items[i]);
         }
 
-        return denominationList1;
+        return denominations;
       }
     }
     #endregion
@@ -969,10 +969,10 @@ namespace BNRNativeWrapper
           throw BnrExceptionFactory.CreateException(-status);
         }
 
-        ModuleIdListStruct _struct = (ModuleIdListStruct)Marshal.PtrToStructure(pModuleList, typeof(ModuleIdListStruct));
+        ModuleIdListStruct moduleIdList = (ModuleIdListStruct)Marshal.PtrToStructure(pModuleList, typeof(ModuleIdListStruct));
         Marshal.FreeHGlobal(pModuleList);
 
-        return CreateModuleArray(_struct);
+        return CreateModuleArray(moduleIdList);
       }
     }
 
@@ -1076,7 +1076,7 @@ namespace BNRNativeWrapper
         if (size != 540)
         {
           Console.WriteLine("Fatal Error: SystemStatusOverview size mistmatch {0}!=540", size);
-          throw BnrExceptionFactory.CreateException(-0);
+          throw BnrExceptionFactory.CreateException(0);
         }
         IntPtr pStatus = Marshal.AllocHGlobal(size);
         UnsafeMethods.memset(pStatus, 0, (uint)size);
