@@ -158,8 +158,7 @@ struct XfsCashType
     {
         get
         {
-            var currency = new String(_currencyCode).Trim('\0').Replace('\0', ' ');
-            return currency;
+            return new String(_currencyCode).Trim('\0').Replace('\0', ' ');
         }
         set
         {
@@ -181,8 +180,7 @@ struct XfsCashType
     {
         get
         {
-            var variant = System.Text.Encoding.ASCII.GetString(new byte[] { _variant2, _variant1 });
-            return variant;
+            return System.Text.Encoding.ASCII.GetString(new byte[] { _variant2, _variant1 });
         }
         set
         {
@@ -246,8 +244,7 @@ public struct XfsCurrency
     /// </summary>
     public string CurrencyCode {
         get {
-            var currencyCode = new String(this.currencyCode).Trim('\0').Replace('\0', ' ');
-            return currencyCode;
+            return new String(currencyCode).Trim('\0').Replace('\0', ' ');
         } 
 
         set {
@@ -305,8 +302,7 @@ struct XfsLogicalCashUnit
     {
         get
         { 
-            var current = new String(unitId).Trim('\0').Replace('\0',' ');
-            return current;
+            return new String(unitId).Trim('\0').Replace('\0',' ');
         }
         set
         {
@@ -367,8 +363,7 @@ struct XfsPhysicalCashUnit
     {
         get
         {
-            var name = new String(this.name).Trim('\0').Replace('\0', ' ');
-            return name;
+            return new String(name).Trim('\0').Replace('\0', ' ');
         }
         set
         {
@@ -379,8 +374,7 @@ struct XfsPhysicalCashUnit
     {
         get
         {
-            var unitId = new String(this.unitId).Trim('\0').Replace('\0', ' ');
-            return unitId;
+            return new String(unitId).Trim('\0').Replace('\0', ' ');
         }
         set
         {
@@ -486,8 +480,7 @@ struct SimplifiedPcu
     {
         get
         {
-            var name = new String(this.name).Trim('\0').Replace('\0', ' ');
-            return name;
+            return new String(name).Trim('\0').Replace('\0', ' ');
         }
     }
 
