@@ -11,7 +11,7 @@ namespace BNRNativeWrapper.Module.Loader
     /// <summary>
     /// ・－／取扱履歴（４８)
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, Size = (int)6)]
+    [StructLayout(LayoutKind.Sequential, Size = 6)]
     struct LoaderTransportErrorDetailsStruct
     {
         /// <summary>
@@ -78,7 +78,7 @@ namespace BNRNativeWrapper.Module.Loader
         /// <summary>
         /// ・－／Ｕ内部情報状態（２３８ｂｙｔｅｓ）
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)26, ArraySubType = UnmanagedType.Struct)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 26, ArraySubType = UnmanagedType.Struct)]
         public LoaderElementStatusItemStruct[] Items;
     };
     #endregion

@@ -19,7 +19,7 @@ namespace BNRNativeWrapper.Module.MainModule
     /// 20 bytes. Size = 20 fixes the stride of each item in a native array, so it must match the
     /// driver's item size.
     /// </summary>
-    [StructLayout(LayoutKind.Explicit, Pack = 1, Size = (int)20)]
+    [StructLayout(LayoutKind.Explicit, Pack = 1, Size = 20)]
     unsafe struct MainModuleElementStatusItemStruct
     {
         /// <summary>
@@ -82,14 +82,14 @@ namespace BNRNativeWrapper.Module.MainModule
         /// 鈔票搬送状態詳細
         /// Persistence.cssのMainModuleStatus構造体に対応
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)26, ArraySubType = UnmanagedType.Struct)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 26, ArraySubType = UnmanagedType.Struct)]
         public MainModuleStatusItem[] Items;
     };
 
     /// <summary>
     /// ・－／取扱履歴（４８)
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, Pack = 2, Size = (int)22)]
+    [StructLayout(LayoutKind.Sequential, Pack = 2, Size = 22)]
     unsafe struct MainModuleUseHistoryStruct
     {
         /// <summary>

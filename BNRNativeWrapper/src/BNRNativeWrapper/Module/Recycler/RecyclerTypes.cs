@@ -34,14 +34,14 @@ namespace BNRNativeWrapper.Module.Recycler
     /// The status item is kept as 16 opaque bytes. Size = 16 matches SizeConst, so each of the 26
     /// items occupies exactly 16 bytes when marshalled.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, Pack = 2, Size = (int)16)]
+    [StructLayout(LayoutKind.Sequential, Pack = 2, Size = 16)]
     unsafe struct RecyclerElementStatusItemStruct
     {
         /// <summary>
         /// ByValArray copies the bytes inline instead of passing a pointer. The managed array must
         /// have exactly 16 elements when marshalled back.
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)16)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
         public byte[] data;
     }
 
@@ -95,7 +95,7 @@ namespace BNRNativeWrapper.Module.Recycler
         /// <summary>
         /// ・－／Ｕ内部情報状態（２３８ｂｙｔｅｓ）
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)26, ArraySubType = UnmanagedType.Struct)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 26, ArraySubType = UnmanagedType.Struct)]
         public RecyclerElementStatusItemStruct[] Items;
     };
 }

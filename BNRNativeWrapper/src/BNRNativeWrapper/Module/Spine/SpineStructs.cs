@@ -20,10 +20,10 @@ namespace BNRNativeWrapper.Module.Spine
     /// This has the same 16-byte opaque layout as the recycler item. Any change must keep Size,
     /// Pack and SizeConst consistent with the native record.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, Pack = 2, Size = (int)16)]
+    [StructLayout(LayoutKind.Sequential, Pack = 2, Size = 16)]
     unsafe struct SpineElementStatusItemStruct
     {
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)16)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
         public byte[] data;
     }
 
@@ -59,7 +59,7 @@ namespace BNRNativeWrapper.Module.Spine
         /// <summary>
         /// ・－／Ｕ内部情報状態（２３８ｂｙｔｅｓ）
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)26, ArraySubType = UnmanagedType.Struct)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 26, ArraySubType = UnmanagedType.Struct)]
         public SpineElementStatusItemStruct[] Items;
     };
 }
