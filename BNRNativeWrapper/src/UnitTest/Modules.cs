@@ -32,10 +32,10 @@ namespace UnitTest
         public void ModuleStatusStructs()
         {
             Log.Log.WriteLine("Checking ModuleStatus structs");
-            int expected = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.Loader.LoaderStatusStruct));
-            int expected2 = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.ModuleStatusStruct));
-            Assert.AreEqual(444, expected);
-            Assert.AreEqual(544, expected2);
+            int loaderStatusSize = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.Loader.LoaderStatusStruct));
+            int moduleStatusSize = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.ModuleStatusStruct));
+            Assert.AreEqual(444, loaderStatusSize);
+            Assert.AreEqual(544, moduleStatusSize);
         }
 
       [Test]
@@ -104,26 +104,26 @@ namespace UnitTest
         public void ReadModuleStructs()
         {
             Log.Log.WriteLine("Checking Module structs");
-            int expected = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.ModuleIdListStruct));
-            int expected2 = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.BillCassetteExchangeHistoryStruct));
-            int expected3 = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.ModuleFailureHistoryStruct));
-            int expected4 = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.ModuleIdentificationStruct));
-            int expected5 = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.ComponentStruct));
-            int expected6 = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.FullVersionStruct));
-            int expected7 = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.VersionRequirementStruct));
-            int expected8 = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.ModuleRestartHistoryStruct));
-            int expected9 = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.CashboxFailureHistoryStruct));
-            int expected10 = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.CashboxExchangeHistoryStruct));
-            Assert.AreEqual(68, expected);
-            Assert.AreEqual(12, expected2);
-            Assert.AreEqual(16, expected3);
-            Assert.AreEqual(16, expected7);
-            Assert.AreEqual(18, expected6);
-            Assert.AreEqual(350, expected5);
-            Assert.AreEqual(7330, expected4);
-            Assert.AreEqual(4, expected8);
-            Assert.AreEqual(10, expected9);
-            Assert.AreEqual(8, expected10);
+            int moduleIdListSize = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.ModuleIdListStruct));
+            int exchangeHistorySize = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.BillCassetteExchangeHistoryStruct));
+            int failureHistorySize = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.ModuleFailureHistoryStruct));
+            int identificationSize = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.ModuleIdentificationStruct));
+            int componentSize = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.ComponentStruct));
+            int fullVersionSize = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.FullVersionStruct));
+            int versionRequirementSize = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.VersionRequirementStruct));
+            int restartHistorySize = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.ModuleRestartHistoryStruct));
+            int cashboxFailureHistorySize = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.CashboxFailureHistoryStruct));
+            int cashboxExchangeHistorySize = Marshal.SizeOf(typeof(BNRNativeWrapper.Module.CashboxExchangeHistoryStruct));
+            Assert.AreEqual(68, moduleIdListSize);
+            Assert.AreEqual(12, exchangeHistorySize);
+            Assert.AreEqual(16, failureHistorySize);
+            Assert.AreEqual(16, versionRequirementSize);
+            Assert.AreEqual(18, fullVersionSize);
+            Assert.AreEqual(350, componentSize);
+            Assert.AreEqual(7330, identificationSize);
+            Assert.AreEqual(4, restartHistorySize);
+            Assert.AreEqual(10, cashboxFailureHistorySize);
+            Assert.AreEqual(8, cashboxExchangeHistorySize);
         }
     }
 }
