@@ -51,13 +51,13 @@ namespace BNRNativeWrapper
         object details = null;
         if (data != IntPtr.Zero)
         {
-          if (status == 6167) {
+          if (status == (int)StatusChanged.DeviceStatus) {
             details = Marshal.ReadInt32(data);
           }
-          else if (status == 6162) {
+          else if (status == (int)StatusChanged.KeyPressed) {
             details = (StatusChanged) Marshal.ReadInt32(data);
           }
-          else if (status == 6192 || status == 6223)
+          else if (status == (int)StatusChanged.StatusBillTaken || status == (int)StatusChanged.StatusBillRetracted)
           {
             // The cash order is raised on CashOccuredEvent before StatusOccuredEvent fires, so
             // cash subscribers always see it first.
@@ -65,7 +65,7 @@ namespace BNRNativeWrapper
             raise_CashOccured(xfsCashOrder);
             details = xfsCashOrder;
           }
-          else if (status >= 6153 && status <= 6155) {
+          else if (status >= (int)StatusChanged.CashUnitStatusChanged && status <= (int)StatusChanged.BillStorageChanged) {
             details = new CashUnit.CashUnit(data);
           }
         }
@@ -104,14 +104,14 @@ namespace BNRNativeWrapper
       object details = null;
       if (data != IntPtr.Zero)
       {        
-          if ((operationId >= 6107 && operationId <= 6108) ||
-            (operationId >= 6122 && operationId <= 6126))
+          if ((operationId >= (int)OperationId.Dispense && operationId <= (int)OperationId.Denominate) ||
+            (operationId >= (int)OperationId.CashIn && operationId <= (int)OperationId.Retract))
           {
             var xfsCashOrder = new XfsCashOrder(data);
             raise_CashOccured(xfsCashOrder);
             details = xfsCashOrder;            
           }
-          else if (operationId == 6127 || operationId == 6128)
+          else if (operationId == (int)OperationId.Empty || operationId == 6128)
             details = new CashUnit.CashUnit(data);
       }
       raise_OperationComplete(identificationId, (OperationId)operationId, (BnrXfsErrorCode)result, (BnrXfsErrorCode)extendedResult, details);
@@ -147,7 +147,7 @@ namespace BNRNativeWrapper
       object details = null;
       if (data != IntPtr.Zero)
       {
-        if(operationId == 6122)
+        if(operationId == (int)OperationId.CashIn)
         {
           switch (reason)
           {
@@ -304,10 +304,10 @@ namespace BNRNativeWrapper
     {
       IntPtr pCashUnit = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(XfsCashUnit)));
       cashUnit.ToUnmanagedStruct(pCashUnit);
-      int offset = 4;
-      int offset2 = (int)Marshal.OffsetOf(typeof(XfsCashUnit), "PhysicalCashUnitList");
+      int logicalListOffset = 4;
+      int physicalListOffset = (int)Marshal.OffsetOf(typeof(XfsCashUnit), "PhysicalCashUnitList");
 
-      int result = NativeLibWrapper.bnr_ConfigureCashUnit((uint)cashUnit.TransportCount, pCashUnit + offset, pCashUnit + offset2);
+      int result = NativeLibWrapper.bnr_ConfigureCashUnit((uint)cashUnit.TransportCount, pCashUnit + logicalListOffset, pCashUnit + physicalListOffset);
 
       if (result != 0)
       {
@@ -328,7 +328,7 @@ namespace BNRNativeWrapper
     public int Denominate(XfsDenominationItem[] items)
     {
       XfsDispenseRequest dr = new XfsDispenseRequest();
-      dr.MixNumber = 6043;
+      dr.MixNumber = (uint)ChangeAlgorithm.MixDenom;
       int numCopy = (20 <= items.GetLength(0)) ? 20 : items.GetLength(0);
       dr.Denomination.Size = (uint)numCopy;
       dr.Denomination.Items = new XfsDenominationItem[20];
@@ -395,7 +395,7 @@ namespace BNRNativeWrapper
     public int Dispense(XfsDenominationItem[] items)
     {
       XfsDispenseRequest dr = new XfsDispenseRequest();
-      dr.MixNumber = 6043;
+      dr.MixNumber = (uint)ChangeAlgorithm.MixDenom;
       int numCopy = (20 <= items.GetLength(0)) ? 20 : items.GetLength(0);
       dr.Denomination.Size = (uint)numCopy;
       dr.Denomination.Items = new XfsDenominationItem[20];
@@ -604,9 +604,9 @@ namespace BNRNativeWrapper
     {
       IntPtr pCashUnit = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(XfsCashUnit)));
       cashUnit.ToUnmanagedStruct(pCashUnit);
-      int offset = 4;
-      int offset2 = (int)Marshal.OffsetOf(typeof(XfsCashUnit), "PhysicalCashUnitList");
-      int result = NativeLibWrapper.bnr_UpdateCashUnit((uint)cashUnit.TransportCount, pCashUnit + offset, pCashUnit + offset2);
+      int logicalListOffset = 4;
+      int physicalListOffset = (int)Marshal.OffsetOf(typeof(XfsCashUnit), "PhysicalCashUnitList");
+      int result = NativeLibWrapper.bnr_UpdateCashUnit((uint)cashUnit.TransportCount, pCashUnit + logicalListOffset, pCashUnit + physicalListOffset);
       Marshal.FreeHGlobal(pCashUnit);
 
       if (result != 0)
@@ -693,14 +693,14 @@ namespace BNRNativeWrapper
     /// Returns one entry per reported module id, in the device's order. Unknown ids and the barcode
     /// reader leave a null entry, so callers must allow for nulls.
     /// </summary>
-    Module.Module[] CreateModuleArray(ModuleIdListStruct _struct)
+    Module.Module[] CreateModuleArray(ModuleIdListStruct moduleIdList)
     {
-      Module.Module[] moduleArray = new Module.Module[_struct.Size];
+      Module.Module[] moduleArray = new Module.Module[moduleIdList.Size];
 
-      for (int i = 0; i < _struct.Size; i++)
+      for (int i = 0; i < moduleIdList.Size; i++)
       {
         Module.Module m = null;
-        switch ((ModuleClass)_struct.Modules[i].ModuleId)
+        switch ((ModuleClass)moduleIdList.Modules[i].ModuleId)
         {
           case ModuleClass.MAIN_MODULE_CLASS:
             m = new MainModule();
@@ -725,10 +725,10 @@ namespace BNRNativeWrapper
           default:                        
             // Recycler ids lie in the range above 918272 up to 918527. Loader ids lie in the range
             // above 918528 up to 918783. Each constructor receives the full id.
-            if ((int)_struct.Modules[i].ModuleId <= 918527 && (int)_struct.Modules[i].ModuleId > 918272)
-              m = new BNRNativeWrapper.Module.Recycler.Recycler((uint)_struct.Modules[i].ModuleId);            
-            else if ((int)_struct.Modules[i].ModuleId <= 918783 && (int)_struct.Modules[i].ModuleId > 918528)
-              m = new BNRNativeWrapper.Module.Loader.Loader((uint)_struct.Modules[i].ModuleId);            
+            if ((int)moduleIdList.Modules[i].ModuleId <= 918527 && (int)moduleIdList.Modules[i].ModuleId > (int)ModuleClass.RECYCLER_CLASS)
+              m = new BNRNativeWrapper.Module.Recycler.Recycler(moduleIdList.Modules[i].ModuleId);            
+            else if ((int)moduleIdList.Modules[i].ModuleId <= 918783 && (int)moduleIdList.Modules[i].ModuleId > (int)ModuleClass.LOADER_CLASS)
+              m = new BNRNativeWrapper.Module.Loader.Loader(moduleIdList.Modules[i].ModuleId);            
           break;
         }
 
@@ -824,7 +824,7 @@ namespace BNRNativeWrapper
     {
       // Fixed module ids are used for singleton modules. The cast gives null when no module has
       // that id.
-      get { return (Bundler)GetModule(919040); }
+      get { return (Bundler)GetModule((uint)ModuleClass.BUNDLER_CLASS); }
     }
 
     #endregion
@@ -833,7 +833,7 @@ namespace BNRNativeWrapper
 
     public Cashbox Cashbox
     {
-      get { return (Cashbox)GetModule(918016); }
+      get { return (Cashbox)GetModule((uint)ModuleClass.CASHBOX_CLASS); }
     }
 
     #endregion
@@ -928,13 +928,13 @@ namespace BNRNativeWrapper
 
         denominationList = (XfsDenominationList)Marshal.PtrToStructure(pDenominationList, typeof(XfsDenominationList));
         Marshal.FreeHGlobal(pDenominationList);
-        XfsDenominationInfo[] denominationList1 = new XfsDenominationInfo[denominationList.Size];
+        XfsDenominationInfo[] denominations = new XfsDenominationInfo[denominationList.Size];
         for (int i = 0; i < denominationList.Size; i++)
         {
-          denominationList1[i] = new XfsDenominationInfo(ref denominationList.Items[i]);
+          denominations[i] = new XfsDenominationInfo(ref denominationList.Items[i]);
         }
 
-        return denominationList1;
+        return denominations;
       }
     }
     #endregion
@@ -943,7 +943,7 @@ namespace BNRNativeWrapper
 
     public MainModule MainModule
     {
-      get { return (MainModule)GetModule(917504); }
+      get { return (MainModule)GetModule((uint)ModuleClass.MAIN_MODULE_CLASS); }
     }
 
     #endregion
@@ -969,10 +969,10 @@ namespace BNRNativeWrapper
           throw BnrExceptionFactory.CreateException(-status);
         }
 
-        ModuleIdListStruct _struct = (ModuleIdListStruct)Marshal.PtrToStructure(pModuleList, typeof(ModuleIdListStruct));
+        ModuleIdListStruct moduleIdList = (ModuleIdListStruct)Marshal.PtrToStructure(pModuleList, typeof(ModuleIdListStruct));
         Marshal.FreeHGlobal(pModuleList);
 
-        return CreateModuleArray(_struct);
+        return CreateModuleArray(moduleIdList);
       }
     }
 
@@ -982,7 +982,7 @@ namespace BNRNativeWrapper
 
     public Spine Spine 
     {
-      get { return (Spine)GetModule(917760); }
+      get { return (Spine)GetModule((uint)ModuleClass.SPINE_CLASS); }
     }
 
     #endregion
@@ -1076,7 +1076,7 @@ namespace BNRNativeWrapper
         if (size != 540)
         {
           Console.WriteLine("Fatal Error: SystemStatusOverview size mistmatch {0}!=540", size);
-          throw BnrExceptionFactory.CreateException(-0);
+          throw BnrExceptionFactory.CreateException(0);
         }
         IntPtr pStatus = Marshal.AllocHGlobal(size);
         UnsafeMethods.memset(pStatus, 0, (uint)size);
