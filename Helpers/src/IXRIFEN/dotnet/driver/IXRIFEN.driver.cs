@@ -460,7 +460,7 @@ namespace IXRIFEN.dotnet.driver
             else
             {
                 _autoResetEvent.Reset();
-                _operationCompletedResult = (BnrXfsErrorCode)(-1);
+                _operationCompletedResult = BnrXfsErrorCode.NotUsed;
 
                 _device.Cancel();
                 // The wait only happens when a transaction was running, because an idle device may
@@ -483,7 +483,7 @@ namespace IXRIFEN.dotnet.driver
 
             BillsError15 = false;
             _autoResetEvent.Reset();
-            _operationCompletedResult = (BnrXfsErrorCode)(-1);            
+            _operationCompletedResult = BnrXfsErrorCode.NotUsed;            
             _device.CashIn(0, null);
 
             Helpers.Log.Log.WriteLine("INFO - the CASHIN process has been completed ;)");
@@ -498,7 +498,7 @@ namespace IXRIFEN.dotnet.driver
 
             // Atempting to retrieve the process response event
             _autoResetEvent.Reset();
-            _operationCompletedResult = (BnrXfsErrorCode)(-1);
+            _operationCompletedResult = BnrXfsErrorCode.NotUsed;
 
             // On an idle device the end command is skipped. Unlike the other commands, a failure
             // here is only logged and not thrown.
@@ -523,7 +523,7 @@ namespace IXRIFEN.dotnet.driver
             Helpers.Log.Log.WriteLine("INFO - the CASHIN_ROLLBACK process has begun...");
 
             _autoResetEvent.Reset();
-            _operationCompletedResult = (BnrXfsErrorCode)(-1);
+            _operationCompletedResult = BnrXfsErrorCode.NotUsed;
             _device.CashInRollback();
 
             if (!_autoResetEvent.WaitOne(100000) || _operationCompletedResult != BnrXfsErrorCode.WFS_SUCCESS)
@@ -539,7 +539,7 @@ namespace IXRIFEN.dotnet.driver
             Helpers.Log.Log.WriteLine("INFO - the CASHIN_START process has begun...");
 
             _autoResetEvent.Reset();
-            _operationCompletedResult = (BnrXfsErrorCode)(-1);
+            _operationCompletedResult = BnrXfsErrorCode.NotUsed;
             _device.CashInStart();
 
             if (!_autoResetEvent.WaitOne(100000) || _operationCompletedResult != BnrXfsErrorCode.WFS_SUCCESS)
@@ -704,7 +704,7 @@ namespace IXRIFEN.dotnet.driver
                 _retractAmount = 0;
 
                 _autoResetEvent.Reset();
-                _operationCompletedResult = (BnrXfsErrorCode)(-1);
+                _operationCompletedResult = BnrXfsErrorCode.NotUsed;
 
                 Helpers.Log.Log.WriteLine("INFO - the DENOMINATE Dispensing BNR");
                 _device.Dispense(amount, currency, mode);
@@ -828,7 +828,7 @@ namespace IXRIFEN.dotnet.driver
                     if (!string.IsNullOrEmpty(pcuName))
                     {
                         _autoResetEvent.Reset();
-                        _operationCompletedResult = (BnrXfsErrorCode)(-1);
+                        _operationCompletedResult = BnrXfsErrorCode.NotUsed;
 
                         _device.Empty(pcuName, toFloat);
 
@@ -853,7 +853,7 @@ namespace IXRIFEN.dotnet.driver
             Helpers.Log.Log.WriteLine("INFO - the OPEN process has begun...");
 
             _autoResetEvent.Reset();
-            _operationCompletedResult = (BnrXfsErrorCode)(-1);            
+            _operationCompletedResult = BnrXfsErrorCode.NotUsed;            
 
             try
             {
@@ -940,7 +940,7 @@ namespace IXRIFEN.dotnet.driver
 
             // Atempting to retrieve the process response event
             _autoResetEvent.Reset();
-            _operationCompletedResult = (BnrXfsErrorCode)(-1);
+            _operationCompletedResult = BnrXfsErrorCode.NotUsed;
 
             // The device reports a status set here before the park completes, and the refresh in
             // DeviceStatusUpdate can overwrite it.
@@ -960,7 +960,7 @@ namespace IXRIFEN.dotnet.driver
             Helpers.Log.Log.WriteLine("INFO - the RESET process has begun...");
 
             _autoResetEvent.Reset();
-            _operationCompletedResult = (BnrXfsErrorCode)(-1);
+            _operationCompletedResult = BnrXfsErrorCode.NotUsed;
 
             _device.Reset();
 
@@ -1365,7 +1365,7 @@ namespace IXRIFEN.dotnet.driver
                         if (thenDispense)
                         {
                             _autoResetEvent.Reset();
-                            _operationCompletedResult = (BnrXfsErrorCode)(-1);
+                            _operationCompletedResult = BnrXfsErrorCode.NotUsed;
 
                             Helpers.Log.Log.WriteLine("INFO - the DENOMINATE Dispensing BNR");
                             _device.Dispense(currentAmount, currency, mode);
@@ -1528,7 +1528,7 @@ namespace IXRIFEN.dotnet.driver
                 foreach (List<XfsDenominationItem> list in subDenominationsList)
                 {
                     _autoResetEvent.Reset();
-                    _operationCompletedResult = (BnrXfsErrorCode)(-1);
+                    _operationCompletedResult = BnrXfsErrorCode.NotUsed;
 
                     _device.Denominate(list.ToArray());
 
@@ -1538,7 +1538,7 @@ namespace IXRIFEN.dotnet.driver
                     }
 
                     _autoResetEvent.Reset();
-                    _operationCompletedResult = (BnrXfsErrorCode)(-1);
+                    _operationCompletedResult = BnrXfsErrorCode.NotUsed;
 
                     _device.Dispense(list.ToArray());
 
@@ -1937,7 +1937,7 @@ namespace IXRIFEN.dotnet.driver
 
             Helpers.Log.Log.WriteLine("INFO - the PRESENT (then RETRACT) process has invoked...");
             _autoResetEvent.Reset();
-            _operationCompletedResult = (BnrXfsErrorCode)(-1);
+            _operationCompletedResult = BnrXfsErrorCode.NotUsed;
             // Both events are reset before the Present call, so a leftover signal from an earlier
             // transaction cannot end the wait at once.
             _cashAvailabelEvent.Reset();
@@ -1962,7 +1962,7 @@ namespace IXRIFEN.dotnet.driver
                     Helpers.Log.Log.WriteLine(string.Format("ERROR - the PRESENT process has been aborted due to an error [{0}]", _operationCompletedResult));
 
                     _autoResetEvent.Reset();
-                    _operationCompletedResult = (BnrXfsErrorCode)(-1);
+                    _operationCompletedResult = BnrXfsErrorCode.NotUsed;
                     // The wait for cash taken is cancelled first, because the device has to stop
                     // waiting for the customer before the notes can be pulled back.
                     _device.CancelWaitingCashTaken();
@@ -1973,7 +1973,7 @@ namespace IXRIFEN.dotnet.driver
                     }
 
                     _autoResetEvent.Reset();
-                    _operationCompletedResult = (BnrXfsErrorCode)(-1);
+                    _operationCompletedResult = BnrXfsErrorCode.NotUsed;
                     // Each recovery step only logs its failure and goes on, so the retract and the
                     // reject are both still tried even after a failed cancel.
                     _device.Retract();
@@ -1984,7 +1984,7 @@ namespace IXRIFEN.dotnet.driver
                     }
 
                     _autoResetEvent.Reset();
-                    _operationCompletedResult = (BnrXfsErrorCode)(-1);
+                    _operationCompletedResult = BnrXfsErrorCode.NotUsed;
                     _device.Reject();
                     
                     if (!_autoResetEvent.WaitOne(100000) || _operationCompletedResult != BnrXfsErrorCode.WFS_SUCCESS)
