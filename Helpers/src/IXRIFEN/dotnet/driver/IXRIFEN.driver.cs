@@ -1697,7 +1697,7 @@ namespace IXRIFEN.dotnet.driver
 
                             // The loader index in the part name is derived from lsov.Id by
                             // subtracting a fixed base.
-                            string loaderDesc = string.Format("LOADER{0}", lsov.Id - 0xE0400);
+                            string loaderDesc = string.Format("LOADER{0}", lsov.Id - (uint)BnrModules.ModuleClass.LOADER_CLASS);
 
                             if (lsov.errorCode != BnrModuleErrorCode.WFS_SUCCESS)
                             {
@@ -1764,7 +1764,7 @@ namespace IXRIFEN.dotnet.driver
                             BnrModules.RecyclerStatusOverview rsov = (BnrModules.RecyclerStatusOverview)obj;
                             Helpers.Log.Log.WriteLine("INFO - RecyclerStatusOverview<{0}>: {1}", rsov.GetType(), Helpers.Serializer.SerializerHelper.ToJSON(rsov));
 
-                            string recyclerDesc = string.Format("RECYCLER{0}", rsov.Id - 0xE0300);
+                            string recyclerDesc = string.Format("RECYCLER{0}", rsov.Id - (uint)BnrModules.ModuleClass.RECYCLER_CLASS);
                             if (rsov.errorCode != BnrModuleErrorCode.WFS_SUCCESS)
                             {
                                 _status.DevicePartStatusList.Add(new DevicePart("MODULE_STATUS", rsov.errorCode.ToString(), (rsov.errorCode != BnrModuleErrorCode.WFS_SUCCESS), _cashUnitType, recyclerDesc));
