@@ -215,7 +215,7 @@ namespace IXRIFEN.dotnet.driver
 
                         BnrModules.Identification identification = bnrModule.Identification;
                         module.Identification = new Identification(identification.Description.Replace(' ', '_'), identification.Name);
-                        module.Status = new BRITEVEX.dotnet.device.Status(0, Helpers.ToType.Helper.ToLanviLinType(((BnrModules.StatusOverview)bnrModule.Status).OperationalStatus));
+                        module.Status = new BRITEVEX.dotnet.device.Status(0, Helpers.ToType.Helper.ToLanviLinType(bnrModule.Status.OperationalStatus));
                         modules[i] = module;
                     }
 
@@ -375,7 +375,7 @@ namespace IXRIFEN.dotnet.driver
                         _retractAmount += xfsCashOrder.Denomination.Amount;
                     }
 
-                    safeData = Helpers.ToType.Helper.ToLanviLinType((XfsCashOrder)data);
+                    safeData = Helpers.ToType.Helper.ToLanviLinType(xfsCashOrder);
                 }
                 else
                 {
@@ -435,7 +435,7 @@ namespace IXRIFEN.dotnet.driver
                         Helpers.Log.Log.WriteLine("StatusOverview Exception [{0}]", ex.Message);
                     }
 
-                    safeData = (object)_status;
+                    safeData = _status;
                 }
             }
 
@@ -757,7 +757,7 @@ namespace IXRIFEN.dotnet.driver
             {
                 // Notes already taken, e.g. earlier batches of the too-many-items fallback, stay paid.
                 notDispensed = amount - _dispensedAmount;
-                Helpers.Log.Log.WriteLine("INFO - the DISPENSE process error {0}", ex.Message.ToString());
+                Helpers.Log.Log.WriteLine("INFO - the DISPENSE process error {0}", ex.Message);
             }
 
             Helpers.Log.Log.WriteLine("INFO - the DISPENSE process has been completed ;)");
@@ -930,7 +930,7 @@ namespace IXRIFEN.dotnet.driver
             }
             catch(Exception ex)
             {
-                Helpers.Log.Log.WriteLine("Exception [{0}]", ex.Message.ToString());
+                Helpers.Log.Log.WriteLine("Exception [{0}]", ex.Message);
             }
         }
 
@@ -1278,7 +1278,7 @@ namespace IXRIFEN.dotnet.driver
         {
             List<CashLevel> result = new List<CashLevel>();
 
-            List<CashUnit> cuRejects = ((SingleDevice)this).CashUnits.Where(x => x.Route == CashUnitKind.REJECT).OrderByDescending(x => x.Denomination.Amount).ToList();
+            List<CashUnit> cuRejects = CashUnits.Where(x => x.Route == CashUnitKind.REJECT).OrderByDescending(x => x.Denomination.Amount).ToList();
 
             // manage specific case when to be dispensed amount is less than minimal denomination value
             if (cuRejects.Count > 0 && amount < cuRejects[cuRejects.Count - 1].Denomination.Amount)
