@@ -1178,8 +1178,7 @@ namespace IXRIFEN.dotnet.driver
 
             if (cUChanges)
             {
-                string aaa = Helpers.Serializer.SerializerHelper.ToJSON(cuClone);
-                Helpers.Log.Log.WriteLine("cuClone before ROUTE: " + aaa);
+                Helpers.Log.Log.WriteLine("cuClone before ROUTE: " + Helpers.Serializer.SerializerHelper.ToJSON(cuClone));
                 _device.ConfigureCashUnit(cuClone);
                 _deviceCashUnits = cuClone;
             }
@@ -1257,8 +1256,7 @@ namespace IXRIFEN.dotnet.driver
             if (hasChanges)
             {
 
-                string aaa = Helpers.Serializer.SerializerHelper.ToJSON(cuClone);
-                Helpers.Log.Log.WriteLine("cuClone before ROUTE: " + aaa);
+                Helpers.Log.Log.WriteLine("cuClone before ROUTE: " + Helpers.Serializer.SerializerHelper.ToJSON(cuClone));
 
                 _device.ConfigureCashUnit(cuClone);
                 _deviceCashUnits = cuClone;
@@ -2050,7 +2048,7 @@ namespace IXRIFEN.dotnet.driver
             }
 
             // Read for Rejects, Recyclers
-            CashUnit[] cashUnit = cashUnits.LogicalCashUnits.
+            return cashUnits.LogicalCashUnits.
                 Where(x => x.CuType == CashUnitInfoType.WFS_INFO_CASH_CU_LOGICAL).
                 OrderBy(x => x.CashType.Variant).
                 Select(x => new CashUnit()
@@ -2068,8 +2066,6 @@ namespace IXRIFEN.dotnet.driver
                 }).Concat(result).
                 OrderBy(x => x.Kind).
                 ThenBy(x => x.Denomination.Amount).ToArray();
-
-            return cashUnit;
         }
 
         /// <summary>
