@@ -215,7 +215,7 @@ namespace IXRIFEN.dotnet.driver
 
                         BnrModules.Identification identification = bnrModule.Identification;
                         module.Identification = new Identification(identification.Description.Replace(' ', '_'), identification.Name);
-                        module.Status = new BRITEVEX.dotnet.device.Status(0, Helpers.ToType.Helper.ToLanviLinType(((BnrModules.StatusOverview)bnrModule.Status).OperationalStatus));
+                        module.Status = new BRITEVEX.dotnet.device.Status(0, Helpers.ToType.Helper.ToLanviLinType(bnrModule.Status.OperationalStatus));
                         modules[i] = module;
                     }
 
@@ -375,7 +375,7 @@ namespace IXRIFEN.dotnet.driver
                         _retractAmount += xfsCashOrder.Denomination.Amount;
                     }
 
-                    safeData = Helpers.ToType.Helper.ToLanviLinType((XfsCashOrder)data);
+                    safeData = Helpers.ToType.Helper.ToLanviLinType(xfsCashOrder);
                 }
                 else
                 {
@@ -435,7 +435,7 @@ namespace IXRIFEN.dotnet.driver
                         Helpers.Log.Log.WriteLine("StatusOverview Exception [{0}]", ex.Message);
                     }
 
-                    safeData = (object)_status;
+                    safeData = _status;
                 }
             }
 
@@ -460,7 +460,7 @@ namespace IXRIFEN.dotnet.driver
             else
             {
                 _autoResetEvent.Reset();
-                _operationCompletedResult = (BnrXfsErrorCode)(-1);
+                _operationCompletedResult = BnrXfsErrorCode.NotUsed;
 
                 _device.Cancel();
                 // The wait only happens when a transaction was running, because an idle device may
@@ -483,7 +483,7 @@ namespace IXRIFEN.dotnet.driver
 
             BillsError15 = false;
             _autoResetEvent.Reset();
-            _operationCompletedResult = (BnrXfsErrorCode)(-1);            
+            _operationCompletedResult = BnrXfsErrorCode.NotUsed;            
             _device.CashIn(0, null);
 
             Helpers.Log.Log.WriteLine("INFO - the CASHIN process has been completed ;)");
@@ -498,7 +498,7 @@ namespace IXRIFEN.dotnet.driver
 
             // Atempting to retrieve the process response event
             _autoResetEvent.Reset();
-            _operationCompletedResult = (BnrXfsErrorCode)(-1);
+            _operationCompletedResult = BnrXfsErrorCode.NotUsed;
 
             // On an idle device the end command is skipped. Unlike the other commands, a failure
             // here is only logged and not thrown.
@@ -523,7 +523,7 @@ namespace IXRIFEN.dotnet.driver
             Helpers.Log.Log.WriteLine("INFO - the CASHIN_ROLLBACK process has begun...");
 
             _autoResetEvent.Reset();
-            _operationCompletedResult = (BnrXfsErrorCode)(-1);
+            _operationCompletedResult = BnrXfsErrorCode.NotUsed;
             _device.CashInRollback();
 
             if (!_autoResetEvent.WaitOne(100000) || _operationCompletedResult != BnrXfsErrorCode.WFS_SUCCESS)
@@ -539,7 +539,7 @@ namespace IXRIFEN.dotnet.driver
             Helpers.Log.Log.WriteLine("INFO - the CASHIN_START process has begun...");
 
             _autoResetEvent.Reset();
-            _operationCompletedResult = (BnrXfsErrorCode)(-1);
+            _operationCompletedResult = BnrXfsErrorCode.NotUsed;
             _device.CashInStart();
 
             if (!_autoResetEvent.WaitOne(100000) || _operationCompletedResult != BnrXfsErrorCode.WFS_SUCCESS)
@@ -704,7 +704,7 @@ namespace IXRIFEN.dotnet.driver
                 _retractAmount = 0;
 
                 _autoResetEvent.Reset();
-                _operationCompletedResult = (BnrXfsErrorCode)(-1);
+                _operationCompletedResult = BnrXfsErrorCode.NotUsed;
 
                 Helpers.Log.Log.WriteLine("INFO - the DENOMINATE Dispensing BNR");
                 _device.Dispense(amount, currency, mode);
@@ -757,7 +757,7 @@ namespace IXRIFEN.dotnet.driver
             {
                 // Notes already taken, e.g. earlier batches of the too-many-items fallback, stay paid.
                 notDispensed = amount - _dispensedAmount;
-                Helpers.Log.Log.WriteLine("INFO - the DISPENSE process error {0}", ex.Message.ToString());
+                Helpers.Log.Log.WriteLine("INFO - the DISPENSE process error {0}", ex.Message);
             }
 
             Helpers.Log.Log.WriteLine("INFO - the DISPENSE process has been completed ;)");
@@ -828,7 +828,7 @@ namespace IXRIFEN.dotnet.driver
                     if (!string.IsNullOrEmpty(pcuName))
                     {
                         _autoResetEvent.Reset();
-                        _operationCompletedResult = (BnrXfsErrorCode)(-1);
+                        _operationCompletedResult = BnrXfsErrorCode.NotUsed;
 
                         _device.Empty(pcuName, toFloat);
 
@@ -853,7 +853,7 @@ namespace IXRIFEN.dotnet.driver
             Helpers.Log.Log.WriteLine("INFO - the OPEN process has begun...");
 
             _autoResetEvent.Reset();
-            _operationCompletedResult = (BnrXfsErrorCode)(-1);            
+            _operationCompletedResult = BnrXfsErrorCode.NotUsed;            
 
             try
             {
@@ -930,7 +930,7 @@ namespace IXRIFEN.dotnet.driver
             }
             catch(Exception ex)
             {
-                Helpers.Log.Log.WriteLine("Exception [{0}]", ex.Message.ToString());
+                Helpers.Log.Log.WriteLine("Exception [{0}]", ex.Message);
             }
         }
 
@@ -940,7 +940,7 @@ namespace IXRIFEN.dotnet.driver
 
             // Atempting to retrieve the process response event
             _autoResetEvent.Reset();
-            _operationCompletedResult = (BnrXfsErrorCode)(-1);
+            _operationCompletedResult = BnrXfsErrorCode.NotUsed;
 
             // The device reports a status set here before the park completes, and the refresh in
             // DeviceStatusUpdate can overwrite it.
@@ -960,7 +960,7 @@ namespace IXRIFEN.dotnet.driver
             Helpers.Log.Log.WriteLine("INFO - the RESET process has begun...");
 
             _autoResetEvent.Reset();
-            _operationCompletedResult = (BnrXfsErrorCode)(-1);
+            _operationCompletedResult = BnrXfsErrorCode.NotUsed;
 
             _device.Reset();
 
@@ -1178,8 +1178,7 @@ namespace IXRIFEN.dotnet.driver
 
             if (cUChanges)
             {
-                string aaa = Helpers.Serializer.SerializerHelper.ToJSON(cuClone);
-                Helpers.Log.Log.WriteLine("cuClone before ROUTE: " + aaa);
+                Helpers.Log.Log.WriteLine("cuClone before ROUTE: " + Helpers.Serializer.SerializerHelper.ToJSON(cuClone));
                 _device.ConfigureCashUnit(cuClone);
                 _deviceCashUnits = cuClone;
             }
@@ -1257,8 +1256,7 @@ namespace IXRIFEN.dotnet.driver
             if (hasChanges)
             {
 
-                string aaa = Helpers.Serializer.SerializerHelper.ToJSON(cuClone);
-                Helpers.Log.Log.WriteLine("cuClone before ROUTE: " + aaa);
+                Helpers.Log.Log.WriteLine("cuClone before ROUTE: " + Helpers.Serializer.SerializerHelper.ToJSON(cuClone));
 
                 _device.ConfigureCashUnit(cuClone);
                 _deviceCashUnits = cuClone;
@@ -1278,7 +1276,7 @@ namespace IXRIFEN.dotnet.driver
         {
             List<CashLevel> result = new List<CashLevel>();
 
-            List<CashUnit> cuRejects = ((SingleDevice)this).CashUnits.Where(x => x.Route == CashUnitKind.REJECT).OrderByDescending(x => x.Denomination.Amount).ToList();
+            List<CashUnit> cuRejects = CashUnits.Where(x => x.Route == CashUnitKind.REJECT).OrderByDescending(x => x.Denomination.Amount).ToList();
 
             // manage specific case when to be dispensed amount is less than minimal denomination value
             if (cuRejects.Count > 0 && amount < cuRejects[cuRejects.Count - 1].Denomination.Amount)
@@ -1365,7 +1363,7 @@ namespace IXRIFEN.dotnet.driver
                         if (thenDispense)
                         {
                             _autoResetEvent.Reset();
-                            _operationCompletedResult = (BnrXfsErrorCode)(-1);
+                            _operationCompletedResult = BnrXfsErrorCode.NotUsed;
 
                             Helpers.Log.Log.WriteLine("INFO - the DENOMINATE Dispensing BNR");
                             _device.Dispense(currentAmount, currency, mode);
@@ -1528,7 +1526,7 @@ namespace IXRIFEN.dotnet.driver
                 foreach (List<XfsDenominationItem> list in subDenominationsList)
                 {
                     _autoResetEvent.Reset();
-                    _operationCompletedResult = (BnrXfsErrorCode)(-1);
+                    _operationCompletedResult = BnrXfsErrorCode.NotUsed;
 
                     _device.Denominate(list.ToArray());
 
@@ -1538,7 +1536,7 @@ namespace IXRIFEN.dotnet.driver
                     }
 
                     _autoResetEvent.Reset();
-                    _operationCompletedResult = (BnrXfsErrorCode)(-1);
+                    _operationCompletedResult = BnrXfsErrorCode.NotUsed;
 
                     _device.Dispense(list.ToArray());
 
@@ -1697,7 +1695,7 @@ namespace IXRIFEN.dotnet.driver
 
                             // The loader index in the part name is derived from lsov.Id by
                             // subtracting a fixed base.
-                            string loaderDesc = string.Format("LOADER{0}", lsov.Id - 0xE0400);
+                            string loaderDesc = string.Format("LOADER{0}", lsov.Id - (uint)BnrModules.ModuleClass.LOADER_CLASS);
 
                             if (lsov.errorCode != BnrModuleErrorCode.WFS_SUCCESS)
                             {
@@ -1764,7 +1762,7 @@ namespace IXRIFEN.dotnet.driver
                             BnrModules.RecyclerStatusOverview rsov = (BnrModules.RecyclerStatusOverview)obj;
                             Helpers.Log.Log.WriteLine("INFO - RecyclerStatusOverview<{0}>: {1}", rsov.GetType(), Helpers.Serializer.SerializerHelper.ToJSON(rsov));
 
-                            string recyclerDesc = string.Format("RECYCLER{0}", rsov.Id - 0xE0300);
+                            string recyclerDesc = string.Format("RECYCLER{0}", rsov.Id - (uint)BnrModules.ModuleClass.RECYCLER_CLASS);
                             if (rsov.errorCode != BnrModuleErrorCode.WFS_SUCCESS)
                             {
                                 _status.DevicePartStatusList.Add(new DevicePart("MODULE_STATUS", rsov.errorCode.ToString(), (rsov.errorCode != BnrModuleErrorCode.WFS_SUCCESS), _cashUnitType, recyclerDesc));
@@ -1937,7 +1935,7 @@ namespace IXRIFEN.dotnet.driver
 
             Helpers.Log.Log.WriteLine("INFO - the PRESENT (then RETRACT) process has invoked...");
             _autoResetEvent.Reset();
-            _operationCompletedResult = (BnrXfsErrorCode)(-1);
+            _operationCompletedResult = BnrXfsErrorCode.NotUsed;
             // Both events are reset before the Present call, so a leftover signal from an earlier
             // transaction cannot end the wait at once.
             _cashAvailabelEvent.Reset();
@@ -1962,7 +1960,7 @@ namespace IXRIFEN.dotnet.driver
                     Helpers.Log.Log.WriteLine(string.Format("ERROR - the PRESENT process has been aborted due to an error [{0}]", _operationCompletedResult));
 
                     _autoResetEvent.Reset();
-                    _operationCompletedResult = (BnrXfsErrorCode)(-1);
+                    _operationCompletedResult = BnrXfsErrorCode.NotUsed;
                     // The wait for cash taken is cancelled first, because the device has to stop
                     // waiting for the customer before the notes can be pulled back.
                     _device.CancelWaitingCashTaken();
@@ -1973,7 +1971,7 @@ namespace IXRIFEN.dotnet.driver
                     }
 
                     _autoResetEvent.Reset();
-                    _operationCompletedResult = (BnrXfsErrorCode)(-1);
+                    _operationCompletedResult = BnrXfsErrorCode.NotUsed;
                     // Each recovery step only logs its failure and goes on, so the retract and the
                     // reject are both still tried even after a failed cancel.
                     _device.Retract();
@@ -1984,7 +1982,7 @@ namespace IXRIFEN.dotnet.driver
                     }
 
                     _autoResetEvent.Reset();
-                    _operationCompletedResult = (BnrXfsErrorCode)(-1);
+                    _operationCompletedResult = BnrXfsErrorCode.NotUsed;
                     _device.Reject();
                     
                     if (!_autoResetEvent.WaitOne(100000) || _operationCompletedResult != BnrXfsErrorCode.WFS_SUCCESS)
@@ -2050,7 +2048,7 @@ namespace IXRIFEN.dotnet.driver
             }
 
             // Read for Rejects, Recyclers
-            CashUnit[] cashUnit = cashUnits.LogicalCashUnits.
+            return cashUnits.LogicalCashUnits.
                 Where(x => x.CuType == CashUnitInfoType.WFS_INFO_CASH_CU_LOGICAL).
                 OrderBy(x => x.CashType.Variant).
                 Select(x => new CashUnit()
@@ -2068,8 +2066,6 @@ namespace IXRIFEN.dotnet.driver
                 }).Concat(result).
                 OrderBy(x => x.Kind).
                 ThenBy(x => x.Denomination.Amount).ToArray();
-
-            return cashUnit;
         }
 
         /// <summary>
