@@ -145,42 +145,4 @@ namespace DWS
             return updated;
         }
     }
-
-    /// <summary>
-    /// Marks a request as coming from inside the process, so it has no remote endpoint.
-    /// </summary>
-    internal class InternalLanviLinDriverRequest : LanviLinDriverRequest
-    {
-        public InternalLanviLinDriverRequest(SMCommands command)
-        {
-            Command = command;
-            IsInternal = true;
-            RemoteEndpoint = null;
-        }
-    }
-
-    public class Oauth2Devices
-    {
-        public string devicecode;
-        public string catdevicetypecode;
-        public string vatnumber;
-
-        public Oauth2Devices()
-        {
-            devicecode = null;
-            catdevicetypecode = null;
-            // vatnumber starts as an empty string instead of null, so the null-ignoring serializer
-            // still sends it.
-            vatnumber = "";
-        }
-    }
-
-    public class Oauth2DevicesResponse
-    {
-        public string authDeviceKey;
-        public Oauth2DevicesResponse()
-        {
-
-        }
-    }
 }
