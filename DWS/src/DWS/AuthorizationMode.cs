@@ -1,7 +1,6 @@
 using Fennerex.Components.Diagnostics;
 using Fennerex.Utility.Platform;
 using MQTTnet;
-using MQTTnet;
 using Newtonsoft.Json;
 using System.Net.Http;
 using System.Net.Http.Headers;

@@ -10,7 +10,6 @@ using Fennerex.SairPro;
 using Fennerex.Utility.Platform;
 using System.Timers;
 using Fennerex.Utility;
-using MQTTnet;
 using Helpers;
 
 /// <summary>

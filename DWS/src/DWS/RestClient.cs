@@ -61,9 +61,9 @@ namespace DWS
                     using (Stream stream = httpResponse.GetResponseStream())
                     using (StreamReader reader = new StreamReader(stream))
                     {
-                        string tr = reader.ReadToEnd();
-                        Fennerex.Components.Diagnostics.Logger.WriteLine(string.Format("Post [request:{0} body: {1} response: {2}]", uri, body, tr));
-                        response = JsonConvert.DeserializeObject<T>(tr);
+                        string responseText = reader.ReadToEnd();
+                        Fennerex.Components.Diagnostics.Logger.WriteLine(string.Format("Post [request:{0} body: {1} response: {2}]", uri, body, responseText));
+                        response = JsonConvert.DeserializeObject<T>(responseText);
                         return httpResponse.StatusCode;
                     }
                 }
@@ -118,11 +118,11 @@ namespace DWS
                     using (Stream stream = httpResponse.GetResponseStream())
                     using (StreamReader reader = new StreamReader(stream))
                     {
-                        string tr = reader.ReadToEnd();
+                        string responseText = reader.ReadToEnd();
 
-                        Fennerex.Components.Diagnostics.Logger.WriteLine(string.Format("Get [request:{0} body: {1} response: {2}]", uri, body, tr));
+                        Fennerex.Components.Diagnostics.Logger.WriteLine(string.Format("Get [request:{0} body: {1} response: {2}]", uri, body, responseText));
 
-                        response = JsonConvert.DeserializeObject<T>(tr);
+                        response = JsonConvert.DeserializeObject<T>(responseText);
                         return httpResponse.StatusCode;
                     }
                 }

@@ -1,7 +1,6 @@
 using Fennerex.Components.Diagnostics;
 using Fennerex.Components.LanviLinManager;
 using MQTTnet;
-using MQTTnet;
 using Dws.Models;
 using Newtonsoft.Json;
 using BRITEVEX.dotnet.device;
@@ -176,17 +175,17 @@ namespace DWS
                             });
                             break;
                         case Commands.CD_DB_RESYNC:
-                            int no_of_doc_deleted = 0;
+                            int resynced = 0;
                             int errorCode = 0;
                             try
                             {
-                                no_of_doc_deleted = CloudDBSync.Instance.ResyncAll();
+                                resynced = CloudDBSync.Instance.ResyncAll();
                             }
                             catch (Exception)
                             {
                                 errorCode = 1;
                             }
-                            PublishAsync("feed", new Feed { TOKEN = cmd.TOKEN, VALUE = no_of_doc_deleted.ToString(), RESULT = errorCode });
+                            PublishAsync("feed", new Feed { TOKEN = cmd.TOKEN, VALUE = resynced.ToString(), RESULT = errorCode });
                             break;
                         default:
                             Logger.WriteLine("NOT_IMPLEMENTED:[{0}]", cmd.CODE);
@@ -220,23 +219,23 @@ namespace DWS
 
         private Task HandleGetModulesStatus(string token, String url)
         {
-            HttpResponse fResp = (HttpResponse)smDriver.RouteRequest(new InternalLanviLinDriverRequest(SMCommands.SM_COMMAND_MODULE_STATUS));
-            if (fResp.Status != System.Net.HttpStatusCode.OK) throw new Exception(fResp.Status.ToString());
-            return PostAsFile(token, new Uri(url), "modulesstatus.json", System.Text.Encoding.ASCII.GetBytes(fResp.Response));
+            HttpResponse response = (HttpResponse)smDriver.RouteRequest(new InternalLanviLinDriverRequest(SMCommands.SM_COMMAND_MODULE_STATUS));
+            if (response.Status != System.Net.HttpStatusCode.OK) throw new Exception(response.Status.ToString());
+            return PostAsFile(token, new Uri(url), "modulesstatus.json", System.Text.Encoding.ASCII.GetBytes(response.Response));
         }
 
         private Task HandleGetInventory(String token, String url)
         {
-            HttpResponse fResp = (HttpResponse)smDriver.RouteRequest(new InternalLanviLinDriverRequest(SMCommands.SM_COMMAND_GET_INVENTORY));
-            if (fResp.Status != System.Net.HttpStatusCode.OK) throw new Exception(fResp.Status.ToString());
-            return PostAsFile(token, new Uri(url), "getinventory.json", System.Text.Encoding.ASCII.GetBytes(fResp.Response));
+            HttpResponse response = (HttpResponse)smDriver.RouteRequest(new InternalLanviLinDriverRequest(SMCommands.SM_COMMAND_GET_INVENTORY));
+            if (response.Status != System.Net.HttpStatusCode.OK) throw new Exception(response.Status.ToString());
+            return PostAsFile(token, new Uri(url), "getinventory.json", System.Text.Encoding.ASCII.GetBytes(response.Response));
         }
 
 
         private void HandleFirmwareDownload(string token, string url)
         {
             string downloadFileName = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "lanvilin.bin");
-            var t = DownloadFileAsync(token, new Uri(url), downloadFileName).ContinueWith((e) =>
+            DownloadFileAsync(token, new Uri(url), downloadFileName).ContinueWith((e) =>
             {
                 ProcessFirmwareUpdate(downloadFileName);
             }, TaskContinuationOptions.OnlyOnRanToCompletion
@@ -311,7 +310,7 @@ namespace DWS
             }
             catch (Exception ex)
             {
-                Logger.WriteLine("LOGUploadError {0}", ex.Message.ToString());
+                Logger.WriteLine("LOGUploadError {0}", ex.Message);
                 PublishAsync("feed", new Feed { TOKEN = token, VALUE = "", RESULT = 1 });
                 if (System.IO.File.Exists(zipFileName))
                 {
@@ -351,7 +350,7 @@ namespace DWS
             }
             catch (Exception ex)
             {
-                Logger.WriteLine("Exception on SendIdentity [{0}] ", ex.Message.ToString());
+                Logger.WriteLine("Exception on SendIdentity [{0}] ", ex.Message);
                 throw;
             }
 
@@ -359,7 +358,7 @@ namespace DWS
 
         private DeviceInfo GetDeviceInfo()
         {
-            HttpResponse response = (HttpResponse)smDriver.RouteRequest(new InternalLanviLinDriverRequest(SMCommands.SM_COMMAND_GET_DEVICE_INFO)); ;
+            HttpResponse response = (HttpResponse)smDriver.RouteRequest(new InternalLanviLinDriverRequest(SMCommands.SM_COMMAND_GET_DEVICE_INFO));
             return JsonConvert.DeserializeObject<DeviceInfo>(response.Response);
         }
 
@@ -416,7 +415,7 @@ namespace DWS
             if (arg.Reason != MqttClientDisconnectReason.NormalDisconnection)
             {
                 clientState = ClientState.Error;
-                if (arg.Exception != null) SetUserMessage(arg.Exception?.Message.ToString());
+                if (arg.Exception != null) SetUserMessage(arg.Exception?.Message);
             }
             else
             {

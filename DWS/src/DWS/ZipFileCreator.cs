@@ -43,13 +43,13 @@ namespace DWS
                         }
                         catch (Exception ex)
                         {
-                            Logger.WriteLine("CreateZipFile exception on file {0}: {1}", file, ex.Message.ToString());
+                            Logger.WriteLine("CreateZipFile exception on file {0}: {1}", file, ex.Message);
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    Logger.WriteLine("CreateZipFile exception on file {0}: {1}", fileName, ex.Message.ToString());
+                    Logger.WriteLine("CreateZipFile exception on file {0}: {1}", fileName, ex.Message);
                     archive.Dispose();
                     throw ex;
                 }
