@@ -175,7 +175,7 @@ namespace AdapterPlugin.Dws
                 UpdateSettingsChecker = new CancellationTokenSource();
                 // The task is not awaited; Stop ends the loop through the token, and the loop also
                 // ends itself when access is refused.
-                var task = StartUpdateExternalServicesChecker(UPDATESETTINGS_INTERVAL, UpdateSettingsChecker.Token);
+                StartUpdateExternalServicesChecker(UPDATESETTINGS_INTERVAL, UpdateSettingsChecker.Token);
 
                 // The state is Running even though the broker connection runs on its own;
                 // connection problems surface later through user messages.
@@ -186,7 +186,7 @@ namespace AdapterPlugin.Dws
                 // If the failure happens after the client was created, Stop still works on it,
                 // because the state is Error rather than Stopped.
                 pluginState = PluginState.Error;
-                Logger.WriteLine("Start error [{0}]", e.Message.ToString());
+                Logger.WriteLine("Start error [{0}]", e.Message);
                 return false;
             }
         }
@@ -199,10 +199,10 @@ namespace AdapterPlugin.Dws
             {
                 while (true)
                 {
-                    var topState = UpdateExternalServices(intervalSeconds);
+                    var statusCode = UpdateExternalServices(intervalSeconds);
                     // A refused token stops the whole plugin; the user must pair again before it
                     // can run.
-                    if (topState == HttpStatusCode.Unauthorized)
+                    if (statusCode == HttpStatusCode.Unauthorized)
                     {
                         Stop();
                         break;
@@ -361,9 +361,9 @@ namespace AdapterPlugin.Dws
             try
             {
                 dynamic update;
-                HttpStatusCode topState = dwsClient.GetExternalServices(out update);
+                HttpStatusCode statusCode = dwsClient.GetExternalServices(out update);
 
-                if (topState == HttpStatusCode.OK)
+                if (statusCode == HttpStatusCode.OK)
                 {
                     // Only an entry named GENERICSETTINGS, in any letter case, is used; if several
                     // match, the last one wins.
@@ -394,7 +394,7 @@ namespace AdapterPlugin.Dws
                     // A successful check clears any earlier error shown to the user.
                     dwsClient.SetUserMessage(null);
                 }
-                else if (topState == HttpStatusCode.Unauthorized)
+                else if (statusCode == HttpStatusCode.Unauthorized)
                 {
                     // A refused token disables the plugin and tells the host to save that, before
                     // the checker stops the plugin.
@@ -402,12 +402,12 @@ namespace AdapterPlugin.Dws
                     pluginStatusOccuredEvent?.Invoke(this, new AdaptersPluginMef.Contract.PluginStatusEventArgs("DWS", AdaptersPluginMef.Contract.PluginStatusEventType.SETTINGS_CHANGED));
                 }
 
-                return topState;
+                return statusCode;
             }
             catch (Exception e)
             {
-                Logger.WriteLine("UpdateExternalServices exception: {0}", e.Message.ToString());
-                dwsClient.SetUserMessage(e.Message.ToString());
+                Logger.WriteLine("UpdateExternalServices exception: {0}", e.Message);
+                dwsClient.SetUserMessage(e.Message);
                 // Any exception, including a malformed response, counts as a server error, so the
                 // checker keeps running and tries again next cycle.
                 return HttpStatusCode.InternalServerError;
