@@ -130,14 +130,14 @@ namespace SCRLib
 
                     // The device value is turned into minor units. For example, base "5" and
                     // exponent "1" give 5 * 10 * 100 = 5000.
-                    int baseValueBD = (int)(Convert.ToInt32(noteTable.BaseValue) * Math.Pow(10, Convert.ToInt32(noteTable.Exponent)) * 100);
+                    int amount = (int)(Convert.ToInt32(noteTable.BaseValue) * Math.Pow(10, Convert.ToInt32(noteTable.Exponent)) * 100);
                     currentNote.Level = noteTable.CurrentFillCount;
                     currentNote.IsRecycling = noteTable.RecyclerEnabled;
                     currentNote.ISOCode = noteTable.ISOCode;
                     // The channel is overwritten with the table index the device reports for this
                     // channel.
                     currentNote.Channel = noteTable.Index;
-                    currentNote.Value = baseValueBD;
+                    currentNote.Value = amount;
 
                 }
             }
@@ -192,8 +192,8 @@ namespace SCRLib
                     portList.Insert(0, preferredCom);
 
                 string avalablePort = "";
-                foreach (var va in portList)
-                    avalablePort += " " + va;
+                foreach (var portName in portList)
+                    avalablePort += " " + portName;
 
                 // Once a port has worked, later discoveries try only that port.
                 if (_previousPortName == null)
@@ -773,20 +773,20 @@ namespace SCRLib
                     global::Helpers.Log.Log.WriteLine("Error OnStatusOccuredEvent: Bad type data");
                     return;
                 }
-                UInt32 bezelStatus = ((StatusData)(data)).Status;
-                if (Helpers.HasStatus(bezelStatus, StatusFlags.IDLING))
+                UInt32 status = ((StatusData)(data)).Status;
+                if (Helpers.HasStatus(status, StatusFlags.IDLING))
                 {
-                    if (Helpers.HasStatus(bezelStatus, StatusFlags.STACKED))
+                    if (Helpers.HasStatus(status, StatusFlags.STACKED))
                     {
                     }
-                    else if (Helpers.HasStatus(bezelStatus, StatusFlags.REJECTED))
+                    else if (Helpers.HasStatus(status, StatusFlags.REJECTED))
                     {
                         // A rejected note returns early, so the IDLING handling below and the
                         // external status event are skipped for this update.
                         this.OnIntermediateOccuredEvent(EventCode.REJECT_UNKNOWN, data);
                         return;
                     }
-                    else if (Helpers.HasStatus(bezelStatus, StatusFlags.RETURNED))
+                    else if (Helpers.HasStatus(status, StatusFlags.RETURNED))
                     {
                         // A return after an INHIBIT or FULL decision is reported as REJECT_FULL
                         // with the stored denomination text. A return with code NONE raises no
@@ -804,7 +804,7 @@ namespace SCRLib
 
                     // Idle only counts when acceptance is not disabled. This is what clears busy,
                     // resets the return counter and releases SetupDevice's wait.
-                    if (!Helpers.HasStatus(bezelStatus, StatusFlags.DISABLED))
+                    if (!Helpers.HasStatus(status, StatusFlags.DISABLED))
                     {
                         this.OnIntermediateOccuredEvent(EventCode.IDLING, data);
                         this._isBusy = false;
@@ -1434,13 +1434,13 @@ new byte[] { (byte)option, data }), out rxData);
                 return false;
             try
             {
-                var note = Helpers.GetIndex(this._noteDatas, denomination);
+                var channel = Helpers.GetIndex(this._noteDatas, denomination);
 
                 OmnibusHeader omnibusHeader = new OmnibusHeader();
                 Buffer.BlockCopy(_omnibusHeader.data, 0, omnibusHeader.data, 0, 3);
                 byte[] rxData;
                 result = SendAndReceive(
-                    EBDSExtendedCommands.DispenseBills(EBDSprotocol.DEVICETYPE.BILL_RECYCLER, omnibusHeader, note, count), out rxData);
+                    EBDSExtendedCommands.DispenseBills(EBDSprotocol.DEVICETYPE.BILL_RECYCLER, omnibusHeader, channel, count), out rxData);
             }
             catch (Exception ex)
             {
@@ -1461,13 +1461,13 @@ new byte[] { (byte)option, data }), out rxData);
             {
                 // 126 and 127 are passed on as raw targets. Any other value is mapped to its
                 // channel index.
-                var note = denomination == 126 || denomination == 127 ? denomination : Helpers.GetIndex(this._noteDatas, denomination);
+                var channel = denomination == 126 || denomination == 127 ? denomination : Helpers.GetIndex(this._noteDatas, denomination);
 
                 OmnibusHeader omnibusHeader = new OmnibusHeader();
                 Buffer.BlockCopy(_omnibusHeader.data, 0, omnibusHeader.data, 0, 3);
                 byte[] rxData;
                 result = SendAndReceive(
-                    EBDSExtendedCommands.FloatBills(EBDSprotocol.DEVICETYPE.BILL_RECYCLER, omnibusHeader, note, count), out rxData);
+                    EBDSExtendedCommands.FloatBills(EBDSprotocol.DEVICETYPE.BILL_RECYCLER, omnibusHeader, channel, count), out rxData);
             }
             catch (Exception ex)
             {

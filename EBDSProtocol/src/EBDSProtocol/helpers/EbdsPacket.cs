@@ -41,9 +41,9 @@ namespace EBDSprotocol.helpers
             return packet;
         }
 
-        public static string ToHexString(this byte[] hash)
+        public static string ToHexString(this byte[] data)
         {
-            return hash == null ? "" : BitConverter.ToString(hash).Replace("-", "").ToUpper();
+            return data == null ? "" : BitConverter.ToString(data).Replace("-", "").ToUpper();
         }
 
         public static bool IsResponseType(this byte[] rawdata, MessageType ctrl, Subtypes subtype)
