@@ -754,7 +754,7 @@ namespace SCRLib
             {
                 // Bits are read from the low end. Only bits inside MASK_STATUS_BITS are logged,
                 // with their new value.
-                if ((changedBit & 1) > 0 && ((UInt32)MASK_STATUS_BITS & (1 << bitPosition)) > 0)
+                if ((changedBit & 1) > 0 && (MASK_STATUS_BITS & (1 << bitPosition)) > 0)
                 {
                     global::Helpers.Log.Log.WriteLine("Status changed {0}={1}", ((StatusFlags)(1 << bitPosition)).ToString(), (((UInt64)newStatus & (1UL << bitPosition)) > 0) ? "1" : "0");
                 }
@@ -866,7 +866,7 @@ namespace SCRLib
                                  ).ToArray());
             }
 
-            byte recyclerMask = (byte)Helpers.GetRecyclerEnablesMask(this._noteDatas);
+            byte recyclerMask = Helpers.GetRecyclerEnablesMask(this._noteDatas);
             global::Helpers.Log.Log.WriteLine("Wait for idling...");
             // _idlingEvent is set only when an omnibus reply shows the device idle and enabled.
             // Some polling or omnibus exchange must therefore take place within these 10 s.
@@ -935,7 +935,7 @@ namespace SCRLib
                         {
                             // A reply counts as valid only when its low bit echoes the toggle that
                             // was sent. Otherwise the message is resent, up to 3 tries.
-                            result = result && ((byte)(rxData[0] & 0x01) == this._acknak);
+                            result = result && ((rxData[0] & 0x01) == this._acknak);
                             if (result == false)
                             {
                                 global::Helpers.Log.Log.WriteLine("Response is NAK (retry sending message [{0}]", retries);
@@ -1304,7 +1304,7 @@ new byte[] { (byte)option, data }), out rxData);
                 note.Route = denomination.Route;
             }
 
-            byte recyleMask = (byte)Helpers.GetRecyclerEnablesMask(newNoteDatasCopy);
+            byte recyleMask = Helpers.GetRecyclerEnablesMask(newNoteDatasCopy);
             if (SetRecylerNoteValueEnables(recyleMask) == false)
                 return false;
 
@@ -1359,8 +1359,7 @@ new byte[] { (byte)option, data }), out rxData);
                 this._noteDatas = newNoteDatasCopy;
                 StorageInstance.Save(this._noteDatas);
             }
-            bool result = true;
-            return result;
+            return true;
         }
         private int GetCapacityLevelFromDefault(int denomination)
         {
@@ -1422,8 +1421,7 @@ new byte[] { (byte)option, data }), out rxData);
                 this._noteDatas = newNoteDatasCopy;
                 this.SaveData();
             }
-            bool result = true;
-            return result;
+            return true;
         }
 
         public bool DispenseBills(int denomination, int count)
@@ -1551,8 +1549,7 @@ new byte[] { (byte)option, data }), out rxData);
 
         public int GetIndexNote(int amount)
         {
-            int denomination = Helpers.GetIndex(this._noteDatas, amount);
-            return denomination;
+            return Helpers.GetIndex(this._noteDatas, amount);
         }
 
         public bool IsBusy()
