@@ -24,9 +24,7 @@ namespace SCRLib
         internal List<NoteData> _noteDatas;
         const int POLLING_INTERVAL = 100;
         /// <summary>
-        /// Also used as the default FloatLevel for the recycling channels in
-        /// SetDefaultNoteDataValues. At 100 ms per poll, 30 polls is at least 3 s before
-        /// REMOVE_FROM_INLET fires.
+        /// At 100 ms per poll, 30 polls is at least 3 s before REMOVE_FROM_INLET fires.
         /// </summary>
         const int NUM_OF_TICKS_REMOVE_FROM_INLET = 30;
         private bool _forceStatusChanged = false;
@@ -150,8 +148,8 @@ namespace SCRLib
         private void SetDefaultNoteDataValues()
         {
             _noteDatas = new List<NoteData>() {
-                new NoteData() { Value = 500,  IsRecycling = true, Route = BRITEVEX.dotnet.device.CashUnitKind.REC, Channel = 1, IsInhibit = false,FloatLevel = NUM_OF_TICKS_REMOVE_FROM_INLET, MaxLevel = 0 },
-                new NoteData() { Value = 1000, IsRecycling = true, Route = BRITEVEX.dotnet.device.CashUnitKind.REC, Channel = 2 , IsInhibit = false, FloatLevel  = NUM_OF_TICKS_REMOVE_FROM_INLET, MaxLevel = 0},
+                new NoteData() { Value = 500,  IsRecycling = true, Route = BRITEVEX.dotnet.device.CashUnitKind.REC, Channel = 1, IsInhibit = false,FloatLevel = 30, MaxLevel = 0 },
+                new NoteData() { Value = 1000, IsRecycling = true, Route = BRITEVEX.dotnet.device.CashUnitKind.REC, Channel = 2 , IsInhibit = false, FloatLevel  = 30, MaxLevel = 0},
                 new NoteData() { Value = 2000, IsRecycling = false, Route = BRITEVEX.dotnet.device.CashUnitKind.BNA, Channel = 3, IsInhibit = false },
                 new NoteData() { Value = 5000, IsRecycling = false, Route = BRITEVEX.dotnet.device.CashUnitKind.BNA, Channel = 4, IsInhibit = false },
                 new NoteData() { Value = 10000,IsRecycling = false, Route = BRITEVEX.dotnet.device.CashUnitKind.BNA, Channel = 5, IsInhibit = false },
