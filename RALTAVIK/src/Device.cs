@@ -150,7 +150,7 @@ namespace RALTAVIK.dotnet.driver
                 }
             }
 
-            var b = _device.DeviceDisable();
+            _device.DeviceDisable();
             _cancelRequest = false;
             Log.Log.WriteLine("INFO - the CANCEL process has been completed ;)");
         }
@@ -263,14 +263,14 @@ namespace RALTAVIK.dotnet.driver
                         cancelRequested = true;
                     }
 
-                    var r = _device.GetLastCashMovementSummartReport();
+                    var summary = _device.GetLastCashMovementSummartReport();
                     // GetIndexNote is 1-based, while recyclerNoteValueCount is indexed from 0.
                     int index = _device.GetIndexNote(note.Denomination.Value) - 1;
                     CashCount toRemove = tmpNotDispensed.Find(x => x.Denomination == note.Denomination);
                     tmpNotDispensed.Remove(toRemove);
                     // The entry for this denomination is replaced with the count the device did
                     // not pay. For example, requesting 4 when the report shows 3 paid leaves 1.
-                    tmpNotDispensed.Add(new CashCount(note.Denomination, note.Count - r.recyclerNoteValueCount[index]));
+                    tmpNotDispensed.Add(new CashCount(note.Denomination, note.Count - summary.recyclerNoteValueCount[index]));
 
                     if (cancelRequested)
                     {
@@ -435,9 +435,9 @@ namespace RALTAVIK.dotnet.driver
 
                 // On Linux the fixed device node is used, and on other platforms the fixed COM7
                 // port.
-                var t = Info.IsLinux ? _device.DeviceDiscovery("/dev/RALTAVIK", true) : _device.DeviceDiscovery("COM7", false);
+                var found = Info.IsLinux ? _device.DeviceDiscovery("/dev/RALTAVIK", true) : _device.DeviceDiscovery("COM7", false);
 
-                if (t)
+                if (found)
                 {
                     // Polling is started before the setup command, and the note table is read
                     // after setup. Only then are CLOSED removed and OK reported, so the host sees
