@@ -24,9 +24,7 @@ namespace SCRLib
         internal List<NoteData> _noteDatas;
         const int POLLING_INTERVAL = 100;
         /// <summary>
-        /// Also used as the default FloatLevel for the recycling channels in
-        /// SetDefaultNoteDataValues. At 100 ms per poll, 30 polls is at least 3 s before
-        /// REMOVE_FROM_INLET fires.
+        /// At 100 ms per poll, 30 polls is at least 3 s before REMOVE_FROM_INLET fires.
         /// </summary>
         const int NUM_OF_TICKS_REMOVE_FROM_INLET = 30;
         private bool _forceStatusChanged = false;
@@ -130,14 +128,14 @@ namespace SCRLib
 
                     // The device value is turned into minor units. For example, base "5" and
                     // exponent "1" give 5 * 10 * 100 = 5000.
-                    int baseValueBD = (int)(Convert.ToInt32(noteTable.BaseValue) * Math.Pow(10, Convert.ToInt32(noteTable.Exponent)) * 100);
+                    int amount = (int)(Convert.ToInt32(noteTable.BaseValue) * Math.Pow(10, Convert.ToInt32(noteTable.Exponent)) * 100);
                     currentNote.Level = noteTable.CurrentFillCount;
                     currentNote.IsRecycling = noteTable.RecyclerEnabled;
                     currentNote.ISOCode = noteTable.ISOCode;
                     // The channel is overwritten with the table index the device reports for this
                     // channel.
                     currentNote.Channel = noteTable.Index;
-                    currentNote.Value = baseValueBD;
+                    currentNote.Value = amount;
 
                 }
             }
@@ -150,8 +148,8 @@ namespace SCRLib
         private void SetDefaultNoteDataValues()
         {
             _noteDatas = new List<NoteData>() {
-                new NoteData() { Value = 500,  IsRecycling = true, Route = BRITEVEX.dotnet.device.CashUnitKind.REC, Channel = 1, IsInhibit = false,FloatLevel = NUM_OF_TICKS_REMOVE_FROM_INLET, MaxLevel = 0 },
-                new NoteData() { Value = 1000, IsRecycling = true, Route = BRITEVEX.dotnet.device.CashUnitKind.REC, Channel = 2 , IsInhibit = false, FloatLevel  = NUM_OF_TICKS_REMOVE_FROM_INLET, MaxLevel = 0},
+                new NoteData() { Value = 500,  IsRecycling = true, Route = BRITEVEX.dotnet.device.CashUnitKind.REC, Channel = 1, IsInhibit = false,FloatLevel = 30, MaxLevel = 0 },
+                new NoteData() { Value = 1000, IsRecycling = true, Route = BRITEVEX.dotnet.device.CashUnitKind.REC, Channel = 2 , IsInhibit = false, FloatLevel  = 30, MaxLevel = 0},
                 new NoteData() { Value = 2000, IsRecycling = false, Route = BRITEVEX.dotnet.device.CashUnitKind.BNA, Channel = 3, IsInhibit = false },
                 new NoteData() { Value = 5000, IsRecycling = false, Route = BRITEVEX.dotnet.device.CashUnitKind.BNA, Channel = 4, IsInhibit = false },
                 new NoteData() { Value = 10000,IsRecycling = false, Route = BRITEVEX.dotnet.device.CashUnitKind.BNA, Channel = 5, IsInhibit = false },
@@ -192,8 +190,8 @@ namespace SCRLib
                     portList.Insert(0, preferredCom);
 
                 string avalablePort = "";
-                foreach (var va in portList)
-                    avalablePort += " " + va;
+                foreach (var portName in portList)
+                    avalablePort += " " + portName;
 
                 // Once a port has worked, later discoveries try only that port.
                 if (_previousPortName == null)
@@ -754,7 +752,7 @@ namespace SCRLib
             {
                 // Bits are read from the low end. Only bits inside MASK_STATUS_BITS are logged,
                 // with their new value.
-                if ((changedBit & 1) > 0 && ((UInt32)MASK_STATUS_BITS & (1 << bitPosition)) > 0)
+                if ((changedBit & 1) > 0 && (MASK_STATUS_BITS & (1 << bitPosition)) > 0)
                 {
                     global::Helpers.Log.Log.WriteLine("Status changed {0}={1}", ((StatusFlags)(1 << bitPosition)).ToString(), (((UInt64)newStatus & (1UL << bitPosition)) > 0) ? "1" : "0");
                 }
@@ -773,20 +771,20 @@ namespace SCRLib
                     global::Helpers.Log.Log.WriteLine("Error OnStatusOccuredEvent: Bad type data");
                     return;
                 }
-                UInt32 bezelStatus = ((StatusData)(data)).Status;
-                if (Helpers.HasStatus(bezelStatus, StatusFlags.IDLING))
+                UInt32 status = ((StatusData)(data)).Status;
+                if (Helpers.HasStatus(status, StatusFlags.IDLING))
                 {
-                    if (Helpers.HasStatus(bezelStatus, StatusFlags.STACKED))
+                    if (Helpers.HasStatus(status, StatusFlags.STACKED))
                     {
                     }
-                    else if (Helpers.HasStatus(bezelStatus, StatusFlags.REJECTED))
+                    else if (Helpers.HasStatus(status, StatusFlags.REJECTED))
                     {
                         // A rejected note returns early, so the IDLING handling below and the
                         // external status event are skipped for this update.
                         this.OnIntermediateOccuredEvent(EventCode.REJECT_UNKNOWN, data);
                         return;
                     }
-                    else if (Helpers.HasStatus(bezelStatus, StatusFlags.RETURNED))
+                    else if (Helpers.HasStatus(status, StatusFlags.RETURNED))
                     {
                         // A return after an INHIBIT or FULL decision is reported as REJECT_FULL
                         // with the stored denomination text. A return with code NONE raises no
@@ -804,7 +802,7 @@ namespace SCRLib
 
                     // Idle only counts when acceptance is not disabled. This is what clears busy,
                     // resets the return counter and releases SetupDevice's wait.
-                    if (!Helpers.HasStatus(bezelStatus, StatusFlags.DISABLED))
+                    if (!Helpers.HasStatus(status, StatusFlags.DISABLED))
                     {
                         this.OnIntermediateOccuredEvent(EventCode.IDLING, data);
                         this._isBusy = false;
@@ -866,7 +864,7 @@ namespace SCRLib
                                  ).ToArray());
             }
 
-            byte recyclerMask = (byte)Helpers.GetRecyclerEnablesMask(this._noteDatas);
+            byte recyclerMask = Helpers.GetRecyclerEnablesMask(this._noteDatas);
             global::Helpers.Log.Log.WriteLine("Wait for idling...");
             // _idlingEvent is set only when an omnibus reply shows the device idle and enabled.
             // Some polling or omnibus exchange must therefore take place within these 10 s.
@@ -935,7 +933,7 @@ namespace SCRLib
                         {
                             // A reply counts as valid only when its low bit echoes the toggle that
                             // was sent. Otherwise the message is resent, up to 3 tries.
-                            result = result && ((byte)(rxData[0] & 0x01) == this._acknak);
+                            result = result && ((rxData[0] & 0x01) == this._acknak);
                             if (result == false)
                             {
                                 global::Helpers.Log.Log.WriteLine("Response is NAK (retry sending message [{0}]", retries);
@@ -1304,7 +1302,7 @@ new byte[] { (byte)option, data }), out rxData);
                 note.Route = denomination.Route;
             }
 
-            byte recyleMask = (byte)Helpers.GetRecyclerEnablesMask(newNoteDatasCopy);
+            byte recyleMask = Helpers.GetRecyclerEnablesMask(newNoteDatasCopy);
             if (SetRecylerNoteValueEnables(recyleMask) == false)
                 return false;
 
@@ -1359,8 +1357,7 @@ new byte[] { (byte)option, data }), out rxData);
                 this._noteDatas = newNoteDatasCopy;
                 StorageInstance.Save(this._noteDatas);
             }
-            bool result = true;
-            return result;
+            return true;
         }
         private int GetCapacityLevelFromDefault(int denomination)
         {
@@ -1422,8 +1419,7 @@ new byte[] { (byte)option, data }), out rxData);
                 this._noteDatas = newNoteDatasCopy;
                 this.SaveData();
             }
-            bool result = true;
-            return result;
+            return true;
         }
 
         public bool DispenseBills(int denomination, int count)
@@ -1434,13 +1430,13 @@ new byte[] { (byte)option, data }), out rxData);
                 return false;
             try
             {
-                var note = Helpers.GetIndex(this._noteDatas, denomination);
+                var channel = Helpers.GetIndex(this._noteDatas, denomination);
 
                 OmnibusHeader omnibusHeader = new OmnibusHeader();
                 Buffer.BlockCopy(_omnibusHeader.data, 0, omnibusHeader.data, 0, 3);
                 byte[] rxData;
                 result = SendAndReceive(
-                    EBDSExtendedCommands.DispenseBills(EBDSprotocol.DEVICETYPE.BILL_RECYCLER, omnibusHeader, note, count), out rxData);
+                    EBDSExtendedCommands.DispenseBills(EBDSprotocol.DEVICETYPE.BILL_RECYCLER, omnibusHeader, channel, count), out rxData);
             }
             catch (Exception ex)
             {
@@ -1461,13 +1457,13 @@ new byte[] { (byte)option, data }), out rxData);
             {
                 // 126 and 127 are passed on as raw targets. Any other value is mapped to its
                 // channel index.
-                var note = denomination == 126 || denomination == 127 ? denomination : Helpers.GetIndex(this._noteDatas, denomination);
+                var channel = denomination == 126 || denomination == 127 ? denomination : Helpers.GetIndex(this._noteDatas, denomination);
 
                 OmnibusHeader omnibusHeader = new OmnibusHeader();
                 Buffer.BlockCopy(_omnibusHeader.data, 0, omnibusHeader.data, 0, 3);
                 byte[] rxData;
                 result = SendAndReceive(
-                    EBDSExtendedCommands.FloatBills(EBDSprotocol.DEVICETYPE.BILL_RECYCLER, omnibusHeader, note, count), out rxData);
+                    EBDSExtendedCommands.FloatBills(EBDSprotocol.DEVICETYPE.BILL_RECYCLER, omnibusHeader, channel, count), out rxData);
             }
             catch (Exception ex)
             {
@@ -1551,8 +1547,7 @@ new byte[] { (byte)option, data }), out rxData);
 
         public int GetIndexNote(int amount)
         {
-            int denomination = Helpers.GetIndex(this._noteDatas, amount);
-            return denomination;
+            return Helpers.GetIndex(this._noteDatas, amount);
         }
 
         public bool IsBusy()
