@@ -381,7 +381,7 @@ namespace CLS.dotnet.driver
             lock (instanceDataLock)
             {
                 //mem
-                byte tmp = 0xFF;
+                byte readBack = 0xFF;
 
                 //hidap
                 CLS_api.closeApi();
@@ -395,7 +395,7 @@ namespace CLS.dotnet.driver
                         hidapi.cctalk_EnterSetupState() == 0 &&
                         hidapi.cctalk_EEPromWriteByte(0, 121, (byte)newEnableEvenDepletion) == 0 &&
                         hidapi.cctalk_ExitSetupState() == 0 &&
-                        hidapi.cctalk_EEPromReadByte(0, 121, out tmp) == 0)
+                        hidapi.cctalk_EEPromReadByte(0, 121, out readBack) == 0)
                     {
                     }
                 }
@@ -406,11 +406,11 @@ namespace CLS.dotnet.driver
                 hidapi.Close();
                 CLS_api.openApi();
 
-                // tmp starts at 0xFF, so a failed open or read only passes verification when the
+                // readBack starts at 0xFF, so a failed open or read only passes verification when the
                 // requested value is itself 0xFF.
-                if (tmp != (byte)newEnableEvenDepletion)
+                if (readBack != (byte)newEnableEvenDepletion)
                 {
-                    var msg = $"SetEnableDepletion verify error new:{newEnableEvenDepletion}, verify:{tmp}";
+                    var msg = $"SetEnableDepletion verify error new:{newEnableEvenDepletion}, verify:{readBack}";
                     Log.Log.WriteLine(msg);
                     throw new Exception(msg);
                 }
@@ -550,8 +550,8 @@ namespace CLS.dotnet.driver
         internal CLS_eventCode UpdateUnitData()
         {
             char[] isocode = new char[3];
-            ushort[] d = new ushort[1];
-            char[] m = new char[1];
+            ushort[] denomination = new ushort[1];
+            char[] mint = new char[1];
             CLS_eventCode ret;
             byte[] onlineMask = new byte[1];
             bool anError = false;
@@ -605,7 +605,7 @@ namespace CLS.dotnet.driver
                     {
                         if (j > 0) Log.Log.WriteLine($"updateunitdata hopper {i} retry {j}");
 
-                        if ((sys_ret = CLS_api.getDenominationFromHopperNo((byte)(i + 1), isocode, d, m)) != 0)
+                        if ((sys_ret = CLS_api.getDenominationFromHopperNo((byte)(i + 1), isocode, denomination, mint)) != 0)
                         {
                             Log.Log.WriteLine($"getDenominationFromHopperNo error {ret:X}");
                             _hopperDatas[i].IsOnline = false;
@@ -613,7 +613,7 @@ namespace CLS.dotnet.driver
                         }
                         else
                         {
-                            _hopperDatas[i].Value = d[0];
+                            _hopperDatas[i].Value = denomination[0];
                             Log.Log.WriteLine($"updateunitdata _hopperDatas[{i}] IsOnline={_hopperDatas[i].IsOnline} Value={_hopperDatas[i].Value} Level={_hopperDatas[i].Level}");
 
                             if (!_hopperDatas[i].IsOnline || _hopperDatas[i].Value != 0) break;
@@ -651,15 +651,15 @@ namespace CLS.dotnet.driver
                 //fix channel for hopper
                 for (byte i = 0; i < hoppers_no; i++)
                 {
-                    int result1 = CLS_api.getDenominationFromCoinType(i, isocode, d, m);
-                    if (result1 != 0 || d[0] == 0)
+                    int result = CLS_api.getDenominationFromCoinType(i, isocode, denomination, mint);
+                    if (result != 0 || denomination[0] == 0)
                     {
                         continue; //Error on read hoppers data!
                     }
 
                     // A coin type whose value no online hopper holds (its hopper is offline) stays
                     // mapped to no hopper.
-                    int ch = _hopperDatas.FindIndex(x => x.Value == d[0]);
+                    int ch = _hopperDatas.FindIndex(x => x.Value == denomination[0]);
                     if (ch < 0) continue;
 
                     _hopperDatas[ch].coinType = i;
@@ -1051,7 +1051,7 @@ namespace CLS.dotnet.driver
         /// </summary>
         internal int Denominate(int amount)
         {
-            int a;
+            int count;
             int[] denomination = new int[hoppers_no];
 
             UpdateUnitData();
@@ -1066,9 +1066,9 @@ namespace CLS.dotnet.driver
             foreach (int d in denomination)
             {
                 if (d == 0) continue;
-                a = amount / d;
-                a -= Denominate(d, a);
-                amount -= a * d;
+                count = amount / d;
+                count -= Denominate(d, count);
+                amount -= count * d;
                 if (amount <= 0)
                 {
                     return 0;
@@ -1084,9 +1084,9 @@ namespace CLS.dotnet.driver
         /// </summary>
         internal int CustomDispense(int amount)
         {
-            int a;
+            int count;
             int[] denomination = new int[hoppers_no];
-            List<int> dd, aa;
+            List<int> values, counts;
 
             UpdateUnitData();
 
@@ -1097,29 +1097,29 @@ namespace CLS.dotnet.driver
             Array.Sort(denomination);
             Array.Reverse(denomination);
 
-            dd = new List<int>();
-            aa = new List<int>();
+            values = new List<int>();
+            counts = new List<int>();
 
             foreach (int d in denomination)
             {
                 if (d == 0) continue;
-                a = amount / d;
-                a -= (Denominate(d, a));
-                if (a > 0)
+                count = amount / d;
+                count -= (Denominate(d, count));
+                if (count > 0)
                 {
-                    aa.Add(a);
-                    dd.Add(d);
+                    counts.Add(count);
+                    values.Add(d);
                 }
-                amount -= a * d;
+                amount -= count * d;
                 if (amount <= 0)
                 {
                     break;
                 }
             }
 
-            if (dd.Count() > 0)
+            if (values.Count() > 0)
             {
-                Dispense(dd.ToArray(), aa.ToArray());
+                Dispense(values.ToArray(), counts.ToArray());
             }
             else
             {
@@ -1321,20 +1321,20 @@ namespace CLS.dotnet.driver
                 }
                 else
                 {
-                    byte c = 0x00;
+                    byte hoppersFlags = 0x00;
                     foreach (CashType d in denomination)
                     {
                         for (int i = 0; i < hoppers_no; i++)
                         {
                             if (_hopperDatas[i].Value == d.Value)
                             {
-                                c |= (byte)(1 << i);
+                                hoppersFlags |= (byte)(1 << i);
                                 break;
                             }
                         }
                     }
 
-                    emptyHoppers(c);
+                    emptyHoppers(hoppersFlags);
                 }
 
                 if (!_operationCompleteEvent.WaitOne(CLS_LONG_TIMEOUT))
@@ -1591,18 +1591,18 @@ namespace CLS.dotnet.driver
             } else if((hopperNumberWithType & 0xF0) == 0xC0 || (hopperNumberWithType & 0xF0) == 0x80) {
                 //Acceptor - Unknown or rejected or unsorted coin 
                 string aeMsg = $"AcceptorEvent: 0x{data:X} {(CLS_AcceptorEvent)(hopperNumberWithType & 0xF0)}";
-                ErrorCode aeEf;
+                ErrorCode aeErrorCode;
                 float? coinValue; 
                 string codeS;
                 if ((hopperNumberWithType & 0xF0) == 0xC0)
                 {
                     Log.Log.WriteLine($"{aeMsg} {(CLS_UnknownCoinCode)pathOrCode}");
-                    aeEf = (ErrorCode)CashInDeviceEvents.InvalidCurrency;
+                    aeErrorCode = (ErrorCode)CashInDeviceEvents.InvalidCurrency;
                     codeS = null;
                 }
                 else
                 {
-                    aeEf = (ErrorCode)CashInDeviceEvents.Notsorted;
+                    aeErrorCode = (ErrorCode)CashInDeviceEvents.Notsorted;
                     int coinType = (int)hopperNumberWithType & 0x0F;
                     // No value is known for a coin type mapped to no hopper.
                     coinValue = _hopperDatas.Find(obj => obj.coinType == coinType)?.Value;
@@ -1611,12 +1611,12 @@ namespace CLS.dotnet.driver
                 }
 
                 e = new OperationEventArgs(_operation.Id, _operationType,
-                            IntermediateEvent.ChunkInfo, aeEf, codeS);
+                            IntermediateEvent.ChunkInfo, aeErrorCode, codeS);
             } else if ((hopperNumberWithType & 0xF0) == 0x70 || (hopperNumberWithType & 0xF0) == 0x90) {
                 //transitional events
                 int coinType = (int)hopperNumberWithType & 0x0F;
-                int index1 = _hopperDatas.Find(obj => obj.coinType == coinType)?.Value ?? 0;
-                var coinTypeS = ((float)(index1 / 100.0)).ToString("0.00");
+                int coinValue = _hopperDatas.Find(obj => obj.coinType == coinType)?.Value ?? 0;
+                var coinTypeS = ((float)(coinValue / 100.0)).ToString("0.00");
                 Log.Log.WriteLine($"AcceptorEvent: 0x{data:X} {(CLS_AcceptorEvent)(hopperNumberWithType & 0xF0)}-[{coinTypeS}] n={pathOrCode}");
                 e = null;
             } else {

@@ -546,12 +546,12 @@ namespace CLS.dotnet.driver
 
         private bool HopperInSoftError()
         {
-            var linq = CashUnits;
+            var cashUnits = CashUnits;
 
             // A hopper counts as being in soft error when any cash unit is UNDEFINED. This
             // includes hoppers that are offline or have route None, not just hoppers with a faulty
             // status.
-            return (linq != null) && linq.Where(x => (x.Status == CashUnitStatus.UNDEFINED)).Count() > 0;
+            return (cashUnits != null) && cashUnits.Where(x => (x.Status == CashUnitStatus.UNDEFINED)).Count() > 0;
         }
 
         private List<CashLevel> evaluateDispenseComputed(int amount, string currency, out int notDispensable)
