@@ -393,9 +393,9 @@ namespace CLS.dotnet.driver
                     // back. The chain stops at the first nonzero return code.
                     if (
                         hidapi.cctalk_EnterSetupState() == 0 &&
-                        hidapi.cctalk_EEPromWriteByte(0, 121, (byte)newEnableEvenDepletion) == 0 &&
+                        hidapi.cctalk_EEPromWriteByte(0, (int)classes.Hidapi.EEPROM_PARAMETER.ENABLE_EVEN_DEPLETION, (byte)newEnableEvenDepletion) == 0 &&
                         hidapi.cctalk_ExitSetupState() == 0 &&
-                        hidapi.cctalk_EEPromReadByte(0, 121, out readBack) == 0)
+                        hidapi.cctalk_EEPromReadByte(0, (int)classes.Hidapi.EEPROM_PARAMETER.ENABLE_EVEN_DEPLETION, out readBack) == 0)
                     {
                     }
                 }
@@ -500,7 +500,7 @@ namespace CLS.dotnet.driver
 
                     // The return code is only logged. On a failed read EnableEvenDepletion keeps
                     // whatever the out parameter received.
-                    uint ret = hidapi.cctalk_EEPromReadByte(0, 121, out EnableEvenDepletion);
+                    uint ret = hidapi.cctalk_EEPromReadByte(0, (int)classes.Hidapi.EEPROM_PARAMETER.ENABLE_EVEN_DEPLETION, out EnableEvenDepletion);
                     Log.Log.WriteLine($"Read EEPROM Parameter (retcode {ret}) ENABLE_EVEN_DEPLETION={EnableEvenDepletion}");
 
                     // Called while the HID link is already open, so ReadThresholdData is not asked
@@ -750,7 +750,7 @@ namespace CLS.dotnet.driver
                 if (hidapi.Open() == 0)
                 {
                     ushort[] thresholds = new ushort[3];
-                    for (byte i = 0; i < 8; i++)
+                    for (byte i = 0; i < hoppers_no; i++)
                     {
                         thresholds[0] = (ushort)_hopperDatas[i].FloatLevel;
                         thresholds[1] = (ushort)_hopperDatas[i].MaxLevel;
@@ -823,7 +823,7 @@ namespace CLS.dotnet.driver
                 }
             }
 
-            for (byte i = 0x0; i < 8; i++)
+            for (byte i = 0x0; i < hoppers_no; i++)
             {
                 _hopperDatas[i].FloatLevel = 0;
                 _hopperDatas[i].MaxLevel = 0;
@@ -1731,7 +1731,7 @@ namespace CLS.dotnet.driver
                             }
                             else
                             { // multiple operation started 
-                                if ((id != _operation.Id) && (_operation.Id != -1))
+                                if ((id != _operation.Id) && (_operation.Id != Operation.NO_OPERATION))
                                 {
                                     Log.Log.WriteLine("CLS: Multiple operation has been initiated simultaneously! (wait for " + _operation.Id.ToString() + ")");
                                     throw new Exception("CLS: Multiple operation has been initiated simultaneously! (wait for " + _operation.Id.ToString() + ")");
