@@ -393,7 +393,7 @@ namespace CLS.dotnet.driver
                     // back. The chain stops at the first nonzero return code.
                     if (
                         hidapi.cctalk_EnterSetupState() == 0 &&
-                        hidapi.cctalk_EEPromWriteByte(0, (int)classes.Hidapi.EEPROM_PARAMETER.ENABLE_EVEN_DEPLETION, (byte)newEnableEvenDepletion) == 0 &&
+                        hidapi.cctalk_EEPromWriteByte(0, (int)classes.Hidapi.EEPROM_PARAMETER.ENABLE_EVEN_DEPLETION, newEnableEvenDepletion) == 0 &&
                         hidapi.cctalk_ExitSetupState() == 0 &&
                         hidapi.cctalk_EEPromReadByte(0, (int)classes.Hidapi.EEPROM_PARAMETER.ENABLE_EVEN_DEPLETION, out readBack) == 0)
                     {
@@ -408,7 +408,7 @@ namespace CLS.dotnet.driver
 
                 // readBack starts at 0xFF, so a failed open or read only passes verification when the
                 // requested value is itself 0xFF.
-                if (readBack != (byte)newEnableEvenDepletion)
+                if (readBack != newEnableEvenDepletion)
                 {
                     var msg = $"SetEnableDepletion verify error new:{newEnableEvenDepletion}, verify:{readBack}";
                     Log.Log.WriteLine(msg);
@@ -457,13 +457,12 @@ namespace CLS.dotnet.driver
                 SerialNumber = "";
                 if (DeviceIsConnected() && hidapi.Open() == 0)
                 {
-                    uint tmp;
                     // The inhibit mask is rebuilt from the persisted routes, so stored routing is
                     // applied to the device before the API takes over.
                     _inhibit_mask = Helper.ExtractInhibitMask(_hopperDatas);
 
                     Log.Log.WriteLine($"set _inhibit_mask from storage data: {_inhibit_mask.ToString("X4")}");
-                    if ((tmp = hidapi.cctalk_set_inhibitmask(_inhibit_mask)) != 0)
+                    if (hidapi.cctalk_set_inhibitmask(_inhibit_mask) != 0)
                     {
                         Log.Log.WriteLine("cannot set _inhibit_mask ");
                         hidapi.Close();
@@ -645,8 +644,7 @@ namespace CLS.dotnet.driver
 
                 if (anError)
                 {
-                    ret = CLS_eventCode.RET_ERROR_DEVICE_OFFLINE;
-                    return ret; //Error on read hoppers data!
+                    return CLS_eventCode.RET_ERROR_DEVICE_OFFLINE; //Error on read hoppers data!
                 }
                 //fix channel for hopper
                 for (byte i = 0; i < hoppers_no; i++)
@@ -685,9 +683,7 @@ namespace CLS.dotnet.driver
 
                 StorageInstance.Save(_hopperDatas);
             }
-            ret = CLS_eventCode.RET_SUCCESS;
-
-            return ret;
+            return CLS_eventCode.RET_SUCCESS;
         }
 
         /// <summary>
@@ -755,7 +751,7 @@ namespace CLS.dotnet.driver
                         thresholds[0] = (ushort)_hopperDatas[i].FloatLevel;
                         thresholds[1] = (ushort)_hopperDatas[i].MaxLevel;
                         thresholds[2] = (ushort)_hopperDatas[i].Full;
-                        uint response = hidapi.cctalk_writeHopperThreshold((byte)(i + 1), thresholds);
+                        hidapi.cctalk_writeHopperThreshold(i + 1, thresholds);
                     }
                     hidapi.Close();
                 }
@@ -830,7 +826,7 @@ namespace CLS.dotnet.driver
                 _hopperDatas[i].Full = 0;
                 uint response = 0;
                 ushort[] thresholds = default;
-                response = hidapi.cctalk_readHopperThreshold((byte)(i + 1), out thresholds);
+                response = hidapi.cctalk_readHopperThreshold(i + 1, out thresholds);
                 if (response == 0)
                 {
                     _hopperDatas[i].FloatLevel = thresholds[0];
@@ -1562,7 +1558,7 @@ namespace CLS.dotnet.driver
             // raised and the coin's value comes from the device.
             if ((hopperNumberWithType & 0xF0) == 0x40)
             { //CLS_IE_COIN_IN
-                int coinType = (int)hopperNumberWithType & 0x0F;
+                int coinType = hopperNumberWithType & 0x0F;
                 index = _hopperDatas.FindIndex(obj => obj.coinType == coinType);
                 if (pathOrCode > hoppers_no || pathOrCode < 1)
                 {
@@ -1603,7 +1599,7 @@ namespace CLS.dotnet.driver
                 else
                 {
                     aeErrorCode = (ErrorCode)CashInDeviceEvents.Notsorted;
-                    int coinType = (int)hopperNumberWithType & 0x0F;
+                    int coinType = hopperNumberWithType & 0x0F;
                     // No value is known for a coin type mapped to no hopper.
                     coinValue = _hopperDatas.Find(obj => obj.coinType == coinType)?.Value;
                     codeS = ((float?)(coinValue / 100.0))?.ToString("0.00");
@@ -1614,7 +1610,7 @@ namespace CLS.dotnet.driver
                             IntermediateEvent.ChunkInfo, aeErrorCode, codeS);
             } else if ((hopperNumberWithType & 0xF0) == 0x70 || (hopperNumberWithType & 0xF0) == 0x90) {
                 //transitional events
-                int coinType = (int)hopperNumberWithType & 0x0F;
+                int coinType = hopperNumberWithType & 0x0F;
                 int coinValue = _hopperDatas.Find(obj => obj.coinType == coinType)?.Value ?? 0;
                 var coinTypeS = ((float)(coinValue / 100.0)).ToString("0.00");
                 Log.Log.WriteLine($"AcceptorEvent: 0x{data:X} {(CLS_AcceptorEvent)(hopperNumberWithType & 0xF0)}-[{coinTypeS}] n={pathOrCode}");

@@ -240,9 +240,7 @@ namespace CLS.dotnet.driver.classes
 		   cmd[6] = (byte)(thresholdValues[2]>>8);
 		   cmd[7] = (byte)(thresholdValues[2] & 0x00ff);
 
-		   UInt32 res = cctalk_send((byte)CCTALK_CMD.WRITE_HOPPER_THRESHOLD, cmd, 8, response);
-
-		   return res;
+		   return cctalk_send((byte)CCTALK_CMD.WRITE_HOPPER_THRESHOLD, cmd, 8, response);
 		}
 
 		public UInt32 cctalk_EEPromReadByte(int p1, int p2, out byte responseData)
@@ -256,7 +254,7 @@ namespace CLS.dotnet.driver.classes
 		   res = this.cctalk_EEPromRead(p1, p2, out response);
 		   if (res == 0 && response.Length == 1)
 		   {
-			   responseData = (byte)response[0];
+			   responseData = response[0];
 		   }
 		   else
 		       return 1;
@@ -300,7 +298,7 @@ namespace CLS.dotnet.driver.classes
 		   command[0]		= 0x01;				// option
 		   command[1]		= (byte)p1;			// p1
 		   command[2]		= (byte)p2;			// p2
-		   command[3]		= (byte)dataByte;	// DATA
+		   command[3]		= dataByte;	// DATA
 
 		   // The reply payload is copied into a local buffer that is not returned, so only the
 		   // status reaches the caller.
@@ -330,9 +328,7 @@ namespace CLS.dotnet.driver.classes
 		   command[1]		= 0x0F;
 		   command[2]		= 0x71;
 
-		   UInt32 res		= cctalk_send((byte)CCTALK_CMD.ENTER_SETUP_STATE, command, 3, data);
-
-		   return res;
+		   return cctalk_send((byte)CCTALK_CMD.ENTER_SETUP_STATE, command, 3, data);
 		}
 		public  UInt32 cctalk_ExitSetupState()
 		{
@@ -342,9 +338,7 @@ namespace CLS.dotnet.driver.classes
 		   command[1]		= 0x2D;
 		   command[2]		= 0x53;
 
-		   UInt32 res		= cctalk_send((byte)CCTALK_CMD.EXIT_SETUP_STATE, command, 3, data);
-
-		   return res;
+		   return cctalk_send((byte)CCTALK_CMD.EXIT_SETUP_STATE, command, 3, data);
 		}
 	}
 }

@@ -55,13 +55,12 @@ namespace CLS.dotnet.driver.helpers
 			UInt16 mask = 0xFF00;
 			foreach (var h in _hopperDatas)
 			{
-				byte ct = h.coinType;
 				// A hopper routed to Stacker or Cashbox keeps its coins and contributes nothing;
 				// any other route sets bit coinType, which the driver reads back as Overflow.
 				// A coinType of 8 or more lands in the preset high byte, and a shift of 16 or more
 				// is lost in the UInt16 cast. Example: hoppers with coin types 0 and 2, both
 				// routed to Overflow, give 0xFF05.
-				mask |= (UInt16)((h.Route == BRITEVEX.dotnet.device.CashUnitKind.Stacker || h.Route == BRITEVEX.dotnet.device.CashUnitKind.Cashbox ? 0 : 1) << ct);
+				mask |= (UInt16)((h.Route == BRITEVEX.dotnet.device.CashUnitKind.Stacker || h.Route == BRITEVEX.dotnet.device.CashUnitKind.Cashbox ? 0 : 1) << h.coinType);
 			}
 			return mask;
 		}
