@@ -381,7 +381,7 @@ namespace CLS.dotnet.driver
             lock (instanceDataLock)
             {
                 //mem
-                byte tmp = 0xFF;
+                byte readBack = 0xFF;
 
                 //hidap
                 CLS_api.closeApi();
@@ -393,9 +393,9 @@ namespace CLS.dotnet.driver
                     // back. The chain stops at the first nonzero return code.
                     if (
                         hidapi.cctalk_EnterSetupState() == 0 &&
-                        hidapi.cctalk_EEPromWriteByte(0, 121, (byte)newEnableEvenDepletion) == 0 &&
+                        hidapi.cctalk_EEPromWriteByte(0, (int)classes.Hidapi.EEPROM_PARAMETER.ENABLE_EVEN_DEPLETION, newEnableEvenDepletion) == 0 &&
                         hidapi.cctalk_ExitSetupState() == 0 &&
-                        hidapi.cctalk_EEPromReadByte(0, 121, out tmp) == 0)
+                        hidapi.cctalk_EEPromReadByte(0, (int)classes.Hidapi.EEPROM_PARAMETER.ENABLE_EVEN_DEPLETION, out readBack) == 0)
                     {
                     }
                 }
@@ -406,11 +406,11 @@ namespace CLS.dotnet.driver
                 hidapi.Close();
                 CLS_api.openApi();
 
-                // tmp starts at 0xFF, so a failed open or read only passes verification when the
+                // readBack starts at 0xFF, so a failed open or read only passes verification when the
                 // requested value is itself 0xFF.
-                if (tmp != (byte)newEnableEvenDepletion)
+                if (readBack != newEnableEvenDepletion)
                 {
-                    var msg = $"SetEnableDepletion verify error new:{newEnableEvenDepletion}, verify:{tmp}";
+                    var msg = $"SetEnableDepletion verify error new:{newEnableEvenDepletion}, verify:{readBack}";
                     Log.Log.WriteLine(msg);
                     throw new Exception(msg);
                 }
@@ -457,13 +457,12 @@ namespace CLS.dotnet.driver
                 SerialNumber = "";
                 if (DeviceIsConnected() && hidapi.Open() == 0)
                 {
-                    uint tmp;
                     // The inhibit mask is rebuilt from the persisted routes, so stored routing is
                     // applied to the device before the API takes over.
                     _inhibit_mask = Helper.ExtractInhibitMask(_hopperDatas);
 
                     Log.Log.WriteLine($"set _inhibit_mask from storage data: {_inhibit_mask.ToString("X4")}");
-                    if ((tmp = hidapi.cctalk_set_inhibitmask(_inhibit_mask)) != 0)
+                    if (hidapi.cctalk_set_inhibitmask(_inhibit_mask) != 0)
                     {
                         Log.Log.WriteLine("cannot set _inhibit_mask ");
                         hidapi.Close();
@@ -500,7 +499,7 @@ namespace CLS.dotnet.driver
 
                     // The return code is only logged. On a failed read EnableEvenDepletion keeps
                     // whatever the out parameter received.
-                    uint ret = hidapi.cctalk_EEPromReadByte(0, 121, out EnableEvenDepletion);
+                    uint ret = hidapi.cctalk_EEPromReadByte(0, (int)classes.Hidapi.EEPROM_PARAMETER.ENABLE_EVEN_DEPLETION, out EnableEvenDepletion);
                     Log.Log.WriteLine($"Read EEPROM Parameter (retcode {ret}) ENABLE_EVEN_DEPLETION={EnableEvenDepletion}");
 
                     // Called while the HID link is already open, so ReadThresholdData is not asked
@@ -550,8 +549,8 @@ namespace CLS.dotnet.driver
         internal CLS_eventCode UpdateUnitData()
         {
             char[] isocode = new char[3];
-            ushort[] d = new ushort[1];
-            char[] m = new char[1];
+            ushort[] denomination = new ushort[1];
+            char[] mint = new char[1];
             CLS_eventCode ret;
             byte[] onlineMask = new byte[1];
             bool anError = false;
@@ -605,7 +604,7 @@ namespace CLS.dotnet.driver
                     {
                         if (j > 0) Log.Log.WriteLine($"updateunitdata hopper {i} retry {j}");
 
-                        if ((sys_ret = CLS_api.getDenominationFromHopperNo((byte)(i + 1), isocode, d, m)) != 0)
+                        if ((sys_ret = CLS_api.getDenominationFromHopperNo((byte)(i + 1), isocode, denomination, mint)) != 0)
                         {
                             Log.Log.WriteLine($"getDenominationFromHopperNo error {ret:X}");
                             _hopperDatas[i].IsOnline = false;
@@ -613,7 +612,7 @@ namespace CLS.dotnet.driver
                         }
                         else
                         {
-                            _hopperDatas[i].Value = d[0];
+                            _hopperDatas[i].Value = denomination[0];
                             Log.Log.WriteLine($"updateunitdata _hopperDatas[{i}] IsOnline={_hopperDatas[i].IsOnline} Value={_hopperDatas[i].Value} Level={_hopperDatas[i].Level}");
 
                             if (!_hopperDatas[i].IsOnline || _hopperDatas[i].Value != 0) break;
@@ -645,21 +644,20 @@ namespace CLS.dotnet.driver
 
                 if (anError)
                 {
-                    ret = CLS_eventCode.RET_ERROR_DEVICE_OFFLINE;
-                    return ret; //Error on read hoppers data!
+                    return CLS_eventCode.RET_ERROR_DEVICE_OFFLINE; //Error on read hoppers data!
                 }
                 //fix channel for hopper
                 for (byte i = 0; i < hoppers_no; i++)
                 {
-                    int result1 = CLS_api.getDenominationFromCoinType(i, isocode, d, m);
-                    if (result1 != 0 || d[0] == 0)
+                    int result = CLS_api.getDenominationFromCoinType(i, isocode, denomination, mint);
+                    if (result != 0 || denomination[0] == 0)
                     {
                         continue; //Error on read hoppers data!
                     }
 
                     // A coin type whose value no online hopper holds (its hopper is offline) stays
                     // mapped to no hopper.
-                    int ch = _hopperDatas.FindIndex(x => x.Value == d[0]);
+                    int ch = _hopperDatas.FindIndex(x => x.Value == denomination[0]);
                     if (ch < 0) continue;
 
                     _hopperDatas[ch].coinType = i;
@@ -685,9 +683,7 @@ namespace CLS.dotnet.driver
 
                 StorageInstance.Save(_hopperDatas);
             }
-            ret = CLS_eventCode.RET_SUCCESS;
-
-            return ret;
+            return CLS_eventCode.RET_SUCCESS;
         }
 
         /// <summary>
@@ -750,12 +746,12 @@ namespace CLS.dotnet.driver
                 if (hidapi.Open() == 0)
                 {
                     ushort[] thresholds = new ushort[3];
-                    for (byte i = 0; i < 8; i++)
+                    for (byte i = 0; i < hoppers_no; i++)
                     {
                         thresholds[0] = (ushort)_hopperDatas[i].FloatLevel;
                         thresholds[1] = (ushort)_hopperDatas[i].MaxLevel;
                         thresholds[2] = (ushort)_hopperDatas[i].Full;
-                        uint response = hidapi.cctalk_writeHopperThreshold((byte)(i + 1), thresholds);
+                        hidapi.cctalk_writeHopperThreshold(i + 1, thresholds);
                     }
                     hidapi.Close();
                 }
@@ -823,14 +819,14 @@ namespace CLS.dotnet.driver
                 }
             }
 
-            for (byte i = 0x0; i < 8; i++)
+            for (byte i = 0x0; i < hoppers_no; i++)
             {
                 _hopperDatas[i].FloatLevel = 0;
                 _hopperDatas[i].MaxLevel = 0;
                 _hopperDatas[i].Full = 0;
                 uint response = 0;
                 ushort[] thresholds = default;
-                response = hidapi.cctalk_readHopperThreshold((byte)(i + 1), out thresholds);
+                response = hidapi.cctalk_readHopperThreshold(i + 1, out thresholds);
                 if (response == 0)
                 {
                     _hopperDatas[i].FloatLevel = thresholds[0];
@@ -1051,7 +1047,7 @@ namespace CLS.dotnet.driver
         /// </summary>
         internal int Denominate(int amount)
         {
-            int a;
+            int count;
             int[] denomination = new int[hoppers_no];
 
             UpdateUnitData();
@@ -1066,9 +1062,9 @@ namespace CLS.dotnet.driver
             foreach (int d in denomination)
             {
                 if (d == 0) continue;
-                a = amount / d;
-                a -= Denominate(d, a);
-                amount -= a * d;
+                count = amount / d;
+                count -= Denominate(d, count);
+                amount -= count * d;
                 if (amount <= 0)
                 {
                     return 0;
@@ -1084,9 +1080,9 @@ namespace CLS.dotnet.driver
         /// </summary>
         internal int CustomDispense(int amount)
         {
-            int a;
+            int count;
             int[] denomination = new int[hoppers_no];
-            List<int> dd, aa;
+            List<int> values, counts;
 
             UpdateUnitData();
 
@@ -1097,29 +1093,29 @@ namespace CLS.dotnet.driver
             Array.Sort(denomination);
             Array.Reverse(denomination);
 
-            dd = new List<int>();
-            aa = new List<int>();
+            values = new List<int>();
+            counts = new List<int>();
 
             foreach (int d in denomination)
             {
                 if (d == 0) continue;
-                a = amount / d;
-                a -= (Denominate(d, a));
-                if (a > 0)
+                count = amount / d;
+                count -= (Denominate(d, count));
+                if (count > 0)
                 {
-                    aa.Add(a);
-                    dd.Add(d);
+                    counts.Add(count);
+                    values.Add(d);
                 }
-                amount -= a * d;
+                amount -= count * d;
                 if (amount <= 0)
                 {
                     break;
                 }
             }
 
-            if (dd.Count() > 0)
+            if (values.Count() > 0)
             {
-                Dispense(dd.ToArray(), aa.ToArray());
+                Dispense(values.ToArray(), counts.ToArray());
             }
             else
             {
@@ -1321,20 +1317,20 @@ namespace CLS.dotnet.driver
                 }
                 else
                 {
-                    byte c = 0x00;
+                    byte hoppersFlags = 0x00;
                     foreach (CashType d in denomination)
                     {
                         for (int i = 0; i < hoppers_no; i++)
                         {
                             if (_hopperDatas[i].Value == d.Value)
                             {
-                                c |= (byte)(1 << i);
+                                hoppersFlags |= (byte)(1 << i);
                                 break;
                             }
                         }
                     }
 
-                    emptyHoppers(c);
+                    emptyHoppers(hoppersFlags);
                 }
 
                 if (!_operationCompleteEvent.WaitOne(CLS_LONG_TIMEOUT))
@@ -1562,7 +1558,7 @@ namespace CLS.dotnet.driver
             // raised and the coin's value comes from the device.
             if ((hopperNumberWithType & 0xF0) == 0x40)
             { //CLS_IE_COIN_IN
-                int coinType = (int)hopperNumberWithType & 0x0F;
+                int coinType = hopperNumberWithType & 0x0F;
                 index = _hopperDatas.FindIndex(obj => obj.coinType == coinType);
                 if (pathOrCode > hoppers_no || pathOrCode < 1)
                 {
@@ -1591,19 +1587,19 @@ namespace CLS.dotnet.driver
             } else if((hopperNumberWithType & 0xF0) == 0xC0 || (hopperNumberWithType & 0xF0) == 0x80) {
                 //Acceptor - Unknown or rejected or unsorted coin 
                 string aeMsg = $"AcceptorEvent: 0x{data:X} {(CLS_AcceptorEvent)(hopperNumberWithType & 0xF0)}";
-                ErrorCode aeEf;
+                ErrorCode aeErrorCode;
                 float? coinValue; 
                 string codeS;
                 if ((hopperNumberWithType & 0xF0) == 0xC0)
                 {
                     Log.Log.WriteLine($"{aeMsg} {(CLS_UnknownCoinCode)pathOrCode}");
-                    aeEf = (ErrorCode)CashInDeviceEvents.InvalidCurrency;
+                    aeErrorCode = (ErrorCode)CashInDeviceEvents.InvalidCurrency;
                     codeS = null;
                 }
                 else
                 {
-                    aeEf = (ErrorCode)CashInDeviceEvents.Notsorted;
-                    int coinType = (int)hopperNumberWithType & 0x0F;
+                    aeErrorCode = (ErrorCode)CashInDeviceEvents.Notsorted;
+                    int coinType = hopperNumberWithType & 0x0F;
                     // No value is known for a coin type mapped to no hopper.
                     coinValue = _hopperDatas.Find(obj => obj.coinType == coinType)?.Value;
                     codeS = ((float?)(coinValue / 100.0))?.ToString("0.00");
@@ -1611,12 +1607,12 @@ namespace CLS.dotnet.driver
                 }
 
                 e = new OperationEventArgs(_operation.Id, _operationType,
-                            IntermediateEvent.ChunkInfo, aeEf, codeS);
+                            IntermediateEvent.ChunkInfo, aeErrorCode, codeS);
             } else if ((hopperNumberWithType & 0xF0) == 0x70 || (hopperNumberWithType & 0xF0) == 0x90) {
                 //transitional events
-                int coinType = (int)hopperNumberWithType & 0x0F;
-                int index1 = _hopperDatas.Find(obj => obj.coinType == coinType)?.Value ?? 0;
-                var coinTypeS = ((float)(index1 / 100.0)).ToString("0.00");
+                int coinType = hopperNumberWithType & 0x0F;
+                int coinValue = _hopperDatas.Find(obj => obj.coinType == coinType)?.Value ?? 0;
+                var coinTypeS = ((float)(coinValue / 100.0)).ToString("0.00");
                 Log.Log.WriteLine($"AcceptorEvent: 0x{data:X} {(CLS_AcceptorEvent)(hopperNumberWithType & 0xF0)}-[{coinTypeS}] n={pathOrCode}");
                 e = null;
             } else {
@@ -1731,7 +1727,7 @@ namespace CLS.dotnet.driver
                             }
                             else
                             { // multiple operation started 
-                                if ((id != _operation.Id) && (_operation.Id != -1))
+                                if ((id != _operation.Id) && (_operation.Id != Operation.NO_OPERATION))
                                 {
                                     Log.Log.WriteLine("CLS: Multiple operation has been initiated simultaneously! (wait for " + _operation.Id.ToString() + ")");
                                     throw new Exception("CLS: Multiple operation has been initiated simultaneously! (wait for " + _operation.Id.ToString() + ")");
